@@ -1,0 +1,137 @@
+/*
+ * Maps a control's CLASS, BTNTYPE, BTNID or key to the picture paths used to draw it, plus a
+ * display scale per BTNTYPE. Resolve switches on the class, falling back to the button type, and
+ * builds IconArt through small helpers that fix the folder and file pattern. Switch radios get a
+ * second lookup by BTNID. Callers get three distinct results: null for text panels, an IconArt
+ * with every part null for unknown types, and filled art otherwise.
+ */
+namespace M2UI.Core.Layout;
+
+/// 按鍵樣式來自 engine 預設配置
+public sealed record IconArt(string? Bg, string? Sprite, string? Select, string? Text)
+{
+    /// <summary>
+    /// False for the all-null art that Resolve returns for unknown types.
+    /// </summary>
+    public bool HasAny => Bg is not null || Sprite is not null || Select is not null || Text is not null;
+}
+
+public static class IconResolver
+{
+    // 語音鍵的狀態圖（共用一張雪碧圖）
+    public const string VoiceBg = "pic/console/btn_voice.png";
+
+    // 依 BTNTYPE 縮放（STD 鍵整體縮放顯示）:
+    //  0.8533333 基礎
+    //  1.0578653 BTNTYPE=PAUSE (STD 最大 slot)
+    //  0.6745905 BTNTYPE=WEAPON_CHANGE (STD 最小 slot)
+    public const double PanelScale = 0.8533333333333334; // GameConfig 基礎縮放
+
+    /// <summary>
+    /// Unknown or null types get the base factor.
+    /// </summary>
+    public static double ScaleFor(string? btntype) => btntype switch
+    {
+        "PAUSE" => 1.05786531,
+        "WEAPON_CHANGE" => 0.67459052,
+        "SCOPE" => 0.855,
+        _ => 0.85333333,
+    };
+
+    /// <summary>預設配置中 OperatePanel 與 *Panel 兩類非按鍵控制器的圖</summary>
+    public static IconArt? ResolveBtnFixed(string key) => key switch
+    {
+        "OperatePanel" => new("pic/console/btn_iline.png", null, null, null),
+        "DancePanel" => new("pic/console/btn_dance_bg.png", null, null, null),
+        "GestureOperatePanel" => new("pic/console/btn_iline.png", null, null, null),
+        _ => null,
+    };
+
+    public static IconArt Resolve(string? cls, string? btntype, string? btnid, string key, string? magicId = null)
+    {
+        // CLASS takes precedence, so a control with CLASS BUTTON is drawn as a button whatever its
+        // BTNTYPE. BTN_SLIDER reached only through BTNTYPE gives empty art, since that arm checks
+        // CLASS. BtnFill prefixes btn_ to the base stem, so WEAPON_CHANGE gets
+        // pic/console/btn_keycircle_bg.png with pic/console/attributeA1.png on top.
+        return (cls ?? btntype) switch
+        {
+            "IDE_OPERATE_PANEL" => new(null, "pic/console/btn_iline.png", null, null),
+            "GESTURE_OPERATE_PANEL" => new("pic/console/btn_iline.png", null, null, null),
+            "DANCE_OPERATE_PANEL" => new("pic/console/btn_dance_bg.png", null, null, null),
+            "SCOPE_PANEL" => new("pic/match/btn_dialogue_back_off - 副本.png", null, null, null),
+            "NOFILL_RADIO" => new("pic/match/btn_dialogue_back_off.png", null, null, null),
+            // 無底圖的文字面板
+            "IDE_TEXT_PANEL" or "TEXT_TOUCH_PANEL" => null,
+
+            "BUTTON" or "N_BUTTON" => Bg("btn_normal") with { Select = "pic/console/btn_press_new.png" },
+            "TOGGLE" or "N_TOGGLE" => Bg("btn_toggle_unselected") with { Select = "pic/console/btn_press_new.png" },
+            // BTN_SWITCH_RADIO：依 BTNID 取 pic/match 下的開 / 關底座（例 btn_swap_btn_off.png）
+            "BTN_SWITCH_RADIO" => ResolveSwitchRadio(btnid) ?? throw new InvalidOperationException(
+                $"engine BTN_SWITCH_RADIO BTNID={btnid ?? "<null>"} 查無對應的 engine 資產"),
+            "WEAPON_CHANGE" => BtnFill("keycircle_bg", "attributeA1"),
+            "WEAPON_SHOOT" => BtnFill("keycircle_bg", "keycenter_bg"),
+            "WEAPON_PANEL" => BtnFill("keycenter_bg", "motionA2"),
+            "BTN_MOUSE_DEF_FIX" => BtnFill("keycircle_bg", "keycenter_bg"),
+            "RAINBOW" => BtnFill("rainbow_bg", "crosslineC2"),
+            // 只有 CLASS 為 BTN_SLIDER 的才有底圖
+            "BTN_SLIDER" => cls == "BTN_SLIDER" ? Bg("btn_slide") : new(null, null, null, null),
+            "BTN_ANALOG_STICK" => new("pic/console/slidePad_bg.png", null, null, null),
+            "BTN_NAME_PLATE" => new("pic/console/btn_normal_circle.png", null, null, null),
+
+            _ => new(
+                Bg: null,
+                Sprite: null,
+                Select: null,
+                Text: null),
+        };
+    }
+
+    /// <summary>
+    /// A null BTNID gets a default set; any other unlisted id returns null, which makes Resolve
+    /// throw. Three-argument calls fill off, onNormal and onSelect and leave Text empty: lampLight,
+    /// lampAuto, LightOperation gives Bg pic/match/lampLight.png, Sprite pic/match/lampAuto.png and
+    /// Select pic/match/LightOperation.png.
+    /// </summary>
+    static IconArt? ResolveSwitchRadio(string? btnid) => btnid switch
+    {
+        var _ when btnid is null => Btn2("lampLight", "lampAuto", "LightOperation"),
+        "STYLE7_LIGHT" => Btn2("lampLight", "lampBright", "Active_TFX_Lighting_MagicUI_XML"),
+        "light1" => Btn2("lampLowmode", "lampLowmode_2", "IDEButtonRadio23_xml"),
+        "clean" => Btn2("btn_swap_btn_off", null, "btn_swap_btn_select", "IdeFiring23_xml"),
+        "8RG" => Btn2("btn_lamp_off", "btn_lamp_on", "btn_lamp_select", "IDEButtonRadio23_lmp"),
+        "Mess" => Btn2("faketex_bg", null, "btn_dialogue_back_on", "GuideRadioBtn"),
+        "Anotherover" => Btn2("btn_setBtn_off_normal", null, "btn_setBtn_on", "RadioBtn"),
+        "detach" => Btn2("drop_fire_btn", null, "drop_fire_btn_select", "IDEButtonDefine"),
+        "Trilateral" => Btn2("btn_bwz3", null, "btn_bwz3_select", "RightShoot"),
+        "PubgNo" => Btn2("btn_dialogue_back_off", null, "btn_dialogue_back_on", "NoFillBtn"),
+        "btnaim3" => Btn2("btn_setBtn_off", null, "btn_setBtn_on", "RectangleRadio"),
+        "ButtonLocation1" => Btn2("btn_lamp_off", null, "btn_lamp_on", "ButtonLocation8-White"),
+        "Stateswitch" => Btn2("up", "down", "game_magic_dpad"),
+        _ => null,
+    };
+
+    /// <summary>
+    /// Arguments are positional: off is the base, onNormal the optional sprite and onSelect the
+    /// selected image. scene, when given, becomes Text with _prefix appended, as in
+    /// RadioBtn_prefix.
+    /// </summary>
+    static IconArt Btn2(string off, string? onNormal, string onSelect, string? scene = null) => new(
+        Bg: Img(off),
+        Sprite: onNormal is null ? null : Img(onNormal),
+        Select: Img(onSelect),
+        Text: scene is not null ? $"{scene}_prefix" : null);
+
+    /// <summary>
+    /// Uses the console folder with btn_press as the selected image. BUTTON and TOGGLE replace it
+    /// with btn_press_new through a with expression.
+    /// </summary>
+    static IconArt Bg(string stem) => new(
+        Bg: $"pic/console/{stem}.png", Sprite: null, Select: "pic/console/btn_press.png", Text: null);
+
+    /// 底圖 + 徽記兩層
+    static IconArt BtnFill(string bgStem, string sprite) => new(
+        Bg: $"pic/console/btn_{bgStem}.png", Sprite: $"pic/console/{sprite}.png", Select: "pic/console/btn_press.png", Text: null);
+
+    /// <summary>pic/match 下的 engine 資產路徑</summary>
+    static string Img(string stem) => $"pic/match/{stem}.png";
+}

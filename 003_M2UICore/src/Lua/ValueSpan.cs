@@ -1,0 +1,52 @@
+/*
+ * Records where a field's value text sits in the source, as a start offset, a length and the
+ * verbatim text, so an editor can replace exactly that range. RawEntry groups the fields of one
+ * table entry, and RawField exposes each field's value as a ValueSpan.
+ */
+namespace M2UI.Core.Lua;
+
+/// <summary>
+/// A source-level value span whose Raw is a verbatim copy of the field text the
+/// writer matched; ReplaceEntry(Raw, v.ToLua()) is true single-field surgery.
+/// </summary>
+public sealed record ValueSpan(int Start, int Length, string Raw)
+{
+    /// <summary>
+    /// End is exclusive: a span at 10 with length 3 covers offsets 10 to 12 and ends at 13.
+    /// </summary>
+    public int End => Start + Length;
+}
+
+/// <summary>
+/// One `key = value` field inside a Lua entry table, with the exact source span of its
+/// value expression (span-preserving; a simple single-value replacement is byte-exact).
+/// </summary>
+public sealed class RawField
+{
+    public required string Name { get; init; }
+    public required int ValStart { get; init; }
+    public required int ValLen { get; init; }
+    public required string ValRaw { get; init; }
+    public bool IsArrayItem { get; }
+    /// <summary>
+    /// A new span is built on each access from the stored start, length and text.
+    /// </summary>
+    public ValueSpan Span => new(ValStart, ValLen, ValRaw);
+}
+
+/// <summary>
+/// One top-level `{ ... }` entry inside a `datas` block, with its field list.
+/// Mirrors hero-v2 readLocalControls(entry, index) output.
+/// </summary>
+public sealed class RawEntry
+{
+    public required int Start { get; init; } // brace-open offset in the local source
+    public required int End { get; init; }   // brace-close offset
+    public List<RawField> Fields { get; } = [];
+    
+    
+    /// <summary>
+    /// Returns the first field with this exact, case-sensitive name, or null.
+    /// </summary>
+    public RawField? Field(string name) => this.Fields.FirstOrDefault(f => f.Name == name);
+}

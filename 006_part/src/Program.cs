@@ -1,0 +1,33 @@
+using System.Buffers.Binary;
+using M2UI.Core.Adapters;
+using M2UI.Core.Artifacts;
+using M2UI.Core.Lua;
+using M2UI.Core.NineSlice;
+using M2UI.Core.Packs;
+using M2UI.Core.Render;
+using M2UI.Core.Scene;
+
+internal partial class Program
+{
+    /// <summary>
+    /// Records one check: a true cond counts as a pass, a false one as a failure, and extra is
+    /// printed only on failure and only when not null.
+    /// </summary>
+    static void T(string name, bool cond, string? extra = null)
+    {
+        if (cond) { Pass++; Console.WriteLine("  ok   " + name); }
+        else { Fail++; Console.WriteLine("  FAIL " + name + (extra == null ? "" : "  => " + extra)); }
+    }
+    internal static bool E(double a, double b, double eps = 0.01) => Math.Abs(a - b) <= eps;
+    /// <summary>
+    /// Counts CR LF pairs in raw bytes; a lone CR or LF is not counted, so "\r\n\n" yields 1, and
+    /// arrays shorter than two bytes yield 0.
+    /// </summary>
+    internal static int LF(byte[] b) { int n=0; for (int i=0;i+1<b.Length;i++) if (b[i]==13&&b[i+1]==10) n++; return n; }
+    internal static int LF2(string s) { int n=0; for (int i=0;i+1<s.Length;i++) if (s[i]=='\r'&&s[i+1]=='\n')n++; return n; }
+/// <summary>
+/// Writes exactly four bytes, low byte first, so 0x01020304 lands on disk as 04 03 02 01.
+/// </summary>
+static void W32(uint v, ref FileStream fs){Span<byte> b=stackalloc byte[4];BinaryPrimitives.WriteUInt32LittleEndian(b,v);fs.Write(b);}
+    static void W16(short v, ref FileStream fs){Span<byte> b=stackalloc byte[2];BinaryPrimitives.WriteInt16LittleEndian(b,v);fs.Write(b);}
+}

@@ -1,0 +1,91 @@
+namespace M2UI.Core.Client;
+
+using System.Text.RegularExpressions;
+using M2UI.Core.Editing;
+using Edit = M2UI.Core.Editing.BytePatcher.Edit;
+
+/// <summary>
+/// 客户端版本与 HUD 开关。改的是 <c>mir2.def.init</c> 与 <c>mir2.bzconfig</c> 的文本。
+/// </summary>
+public static class ClientTunables
+{
+    /// <summary>版本的「改动口」单元名。</summary>
+    public const string InitModule = "mir2.def.init";
+
+    /// <summary>HUD 开关所在单元名。</summary>
+    public const string BzConfigModule = "mir2.bzconfig";
+
+    /// <summary>支持的版本号(<c>def.gameVersionType</c>)。176 / 180 / 185。</summary>
+    public static readonly string[] KnownVersions = { "176", "180", "185" };
+
+    /// <summary>
+    /// Only the first match is read or rewritten; any later gameVersionType lines are left as they
+    /// are.
+    /// </summary>
+    private static readonly Regex VersionRe = new("def\\.gameVersionType\\s*=\\s*\"(\\d+)\"", RegexOptions.Compiled);
+    /// <summary>
+    /// A new compiled Regex is built on every call, once per flag name per read or write.
+    /// </summary>
+    private static Regex FlagRe(string name) => new("def\\." + Regex.Escape(name) + "\\s*=\\s*(true|false)", RegexOptions.Compiled);
+
+    public static string? ReadVersion(string initText)
+    {
+        var m = VersionRe.Match(initText);
+        return m.Success ? m.Groups[1].Value : null;
+    }
+
+    /// <summary>改版本号 —— 原地替换引号里的值,行的其余部分不动。</summary>
+    public static string WriteVersion(string initText, string target)
+    {
+        // The target is checked before the text is searched, so an unknown version throws
+        // ArgumentException even when the line is missing.
+        if (!KnownVersions.Contains(target)) throw new ArgumentException($"未知版本 {target},支持: {string.Join("/", KnownVersions)}");
+        var m = VersionRe.Match(initText);
+        if (!m.Success) throw new InvalidDataException("mir2.def.init 里找不到 def.gameVersionType = \"...\" 行");
+        var g = m.Groups[1];   // "176" / "180" / "185"
+        // Only the digits inside the quotes are replaced, so spacing and the rest of the line stay
+        // byte-for-byte. For example, "176" becomes "185" at the same index.
+        return BytePatcher.Apply(initText, [new Edit(g.Index, g.Length, target)]);
+    }
+
+    /// <summary>三个开关的当前情况。</summary>
+    public sealed record HudSwitches(bool ShowTasks, bool ShowHeroBtns, bool BigAttackBtn);
+
+    /// <summary>
+    /// A missing line reads as false here, but WriteSwitches throws for the same missing line.
+    /// </summary>
+    public static HudSwitches ReadSwitches(string bzconfigText)
+        => new(ReadFlag(bzconfigText, "showTasks") ?? false,
+               ReadFlag(bzconfigText, "showHeroBtns") ?? false,
+               ReadFlag(bzconfigText, "BIGAttackBtn") ?? false);
+
+    /// <summary>读 <paramref name="name"/> 对应那行字面量 <c>true</c>/<c>false</c>;没有这行就是 <see langword="null"/>。</summary>
+    public static bool? ReadFlag(string bzconfigText, string name)
+    {
+        var m = FlagRe(name).Match(bzconfigText);
+        return m.Success ? m.Groups[1].Value == "true" : null;
+    }
+
+    /// <summary>批量改开关 —— 一次应用全部改动,返回新文本与改动数。只动字面量位置。</summary>
+    public static (string Text, int Changed) WriteSwitches(string bzconfigText, HudSwitches target)
+    {
+        var edits = new List<Edit>();
+        void Want(string name, bool want)
+        {
+            // Every match uses the original text, so the edit indexes all refer to one unchanged
+            // string and are applied together in a single Apply call.
+            var m = FlagRe(name).Match(bzconfigText);
+            if (!m.Success) throw new InvalidDataException($"mir2.bzconfig 里找不到 def.{name} = true/false 行");
+            var g = m.Groups[1];
+            var cur = g.Value;
+            var next = want ? "true" : "false";
+            if (cur != next) edits.Add(new Edit(g.Index, g.Length, next));   // 只在现值与目标不同才产生改动
+        }
+        Want("showTasks", target.ShowTasks);
+        Want("showHeroBtns", target.ShowHeroBtns);
+        Want("BIGAttackBtn", target.BigAttackBtn);
+        // When every flag already matches, the edit list is empty and Changed is 0.
+        var text = BytePatcher.Apply(bzconfigText, edits);
+        return (text, edits.Count);
+    }
+}
