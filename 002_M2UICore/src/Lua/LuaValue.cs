@@ -10,18 +10,8 @@ using System.Text;
 namespace M2UI.Core.Lua;
 
 /// <summary>Lua 值(結構化 table 表示,給「整表輸出」重組用):string / number / bool / nil / 運算式 / table。</summary>
-public sealed class LuaValue
+public sealed partial class LuaValue
 {
-    public LuaKind Kind { get; }
-    public bool Bool { get; private init; }
-    public double Number { get; private init; }
-    public string? Text { get; private init; }   // String 字面、Expr raw
-    /// <summary>
-    /// A list rather than a dictionary, so ToLua writes fields in the order they were added.
-    /// </summary>
-    public List<KeyValuePair<string, LuaValue>>? Fields { get; private init; } // table:{key,value}
-    public List<LuaValue>? Items { get; private init; } // table:array form
-
     LuaValue(LuaKind kind) => Kind = kind;
 
     /// <summary>
@@ -72,12 +62,6 @@ public sealed class LuaValue
     /// converts, while ScreenW - 4 gives null.
     /// </summary>
     public double? AsNumber() => Kind == LuaKind.Number ? Number : (Kind == LuaKind.Expr && TryEvalExpr(Text!) is { } v ? v : (double?)null);
-    public bool? AsBool() => Kind == LuaKind.Bool ? Bool : null;
-    /// <summary>
-    /// Numbers become a base-less static LuaExpr. Other kinds parse their text, and kinds without
-    /// text parse 0.
-    /// </summary>
-    public LuaExpr AsExpr() => Kind == LuaKind.Number ? LuaExpr.FromParts("", Number) : LuaExpr.Parse(Text ?? "0");
 
     /// <summary>輸出為 Lua source(table→`{...}`、String→`'…'`、Expr→raw、Number→快速格式、Bool→`true`/`false`、Nil→`nil`)。</summary>
     public string ToLua()
@@ -134,5 +118,3 @@ public sealed class LuaValue
 
     public override string ToString() => ToLua();
 }
-
-public enum LuaKind { Nil, Bool, Number, String, Expr, Table }

@@ -11,76 +11,13 @@ using System.Text;
 namespace M2UI.Core.Lua;
 
 /// <summary>
-/// Expr marks text kept verbatim because it is not a plain literal, such as an identifier or an
-/// arithmetic expression.
-/// </summary>
-public enum LuaKind { Nil, Bool, Number, String, Expr, Table }
-
-/// <summary>
 /// Dynamic Lua value: the editor mirror of the M2Studio_decompiled.cs `dataTemplate`
 /// Lua table (924 atlasJson/label entries). Keys and array items are kept in
 /// source order; the export in hero-v2 re-renders atlasJson via tableToString(),
 /// so parse order must be deterministic.
 /// </summary>
-public sealed class LuaValue
+public sealed partial class LuaValue
 {
-    /// <summary>
-    /// Shared sentinel returned by Field for a missing key and by ParseValue at the end of input.
-    /// Every miss returns this same object, so callers must not add to its Fields or Items.
-    /// </summary>
-    public static readonly LuaValue Nil = new();
-
-    public LuaKind Kind { get; private set; } = LuaKind.Nil;
-    public bool Bool { get; private set; }
-    public double Number { get; private set; }
-    public string? Text { get; private set; }
-    /// <summary>
-    /// Named entries of a table, with unique keys when built through SetField. The parser fills
-    /// either this list or Items for a table, never both.
-    /// </summary>
-    public List<KeyValuePair<string, LuaValue>> Fields { get; } = new();
-    public List<LuaValue> Items { get; } = new();
-
-    // ---------- construction ----------
-    public static LuaValue FromBool(bool b) => new() { Kind = LuaKind.Bool, Bool = b };
-    public static LuaValue FromNumber(double d) => new() { Kind = LuaKind.Number, Number = d };
-    public static LuaValue FromString(string s) => new() { Kind = LuaKind.String, Text = s };
-    public static LuaValue FromExpr(string raw) => new() { Kind = LuaKind.Expr, Text = raw };
-    public static LuaValue NewTable() => new() { Kind = LuaKind.Table };
-
-    // ---------- accessors ----------
-    public LuaValue Field(string key) =>
-        Fields.FirstOrDefault(kv => kv.Key == key, new KeyValuePair<string, LuaValue>(key, Nil)).Value;
-
-    /// <summary>
-    /// Replaces an existing key in place, keeping its position, or appends a new key, so rewriting
-    /// a value does not reorder the exported table.
-    /// </summary>
-    public void SetField(string key, LuaValue v)
-    {
-        int i = Fields.FindIndex(kv => kv.Key == key);
-        if (i < 0) Fields.Add(new(key, v)); else Fields[i] = new(key, v);
-    }
-
-    public void RemoveField(string key)
-    {
-        int i = Fields.FindIndex(kv => kv.Key == key);
-        if (i >= 0) Fields.RemoveAt(i);
-    }
-
-    /// <summary>
-    /// Returns Text for strings and expressions alike, and null for other kinds.
-    /// </summary>
-    public string? AsString() => Text;
-    public double? AsNumber() => Kind == LuaKind.Number ? Number : (double?)null;
-    public bool? AsBool() => Kind == LuaKind.Bool ? Bool : (bool?)null;
-    /// <summary>
-    /// Wraps the raw text without parsing it, so the result always has the fixed base and offset 0;
-    /// LuaExpr.Parse is the way to get a real base and offset.
-    /// </summary>
-    public LuaExpr AsExpr() => new LuaExpr(Text ?? string.Empty, "fixed", 0, false);
-
-    // ---------- parse ----------
     internal static LuaValue ParseValue(string src, ref int pos)
     {
         // Leading whitespace and line comments are skipped; the end of input yields the shared
@@ -275,57 +212,4 @@ public sealed class LuaValue
 
     // ---------- serialize (parity: writers' tableToString format) ----------
     static string KeyStr(string k) => System.Text.RegularExpressions.Regex.IsMatch(k, @"^[A-Za-z_\x80-\xff][A-Za-z0-9_\x80-\xff]*$") ? k : $"[\"{k}\"]";
-
-    public string ToLua()
-    {
-        switch (Kind)
-        {
-            case LuaKind.Nil: return "nil";
-            case LuaKind.Bool: return Bool ? "true" : "false";
-            case LuaKind.Number:
-                // Whole numbers below 1e15 in magnitude print without a decimal point, so 3.0
-                // becomes 3; other numbers use invariant formatting.
-                if (Number == Math.Floor(Number) && Math.Abs(Number) < 1e15) return ((long)Number).ToString();
-                return Number.ToString(System.Globalization.CultureInfo.InvariantCulture);
-            case LuaKind.String:
-            {
-                string j = Text!;
-                return "\"" + (j.Replace("\\", "\\\\").Replace("\"", "\\\"")
-                               .Replace("\n", "\\n").Replace("\r", "\\r").Replace("\t", "\\t")) + "\"";
-            }
-            // Expressions are written back verbatim, which keeps bare names and arithmetic
-            // unquoted.
-            case LuaKind.Expr: return Text!;
-            case LuaKind.Table:
-            {
-                var sb = new StringBuilder("{");
-                // Named fields take precedence, and Items are written only when there are no
-                // fields. KeyStr writes keys that are not identifier-like in quoted brackets.
-                // Fields x = 1 and y = 2 give "{ x = 1, y = 2 }".
-                if (Fields.Count > 0)
-                {
-                    sb.Append(' ');
-                    for (int i = 0; i < Fields.Count; i++)
-                    {
-                        var (k, v) = Fields[i];
-                        sb.Append($"{KeyStr(k)} = {v.ToLua()}");
-                        sb.Append(i < Fields.Count - 1 ? ", " : " ");
-                    }
-                }
-                else
-                    for (int i = 0; i < Items.Count; i++)
-                    {
-                        // Each item gets a space before it, and all but the last get a comma and a
-                        // space after. So items 1 and 2 give "{ 1,  2 }" with two spaces, and an
-                        // empty table gives "{}".
-                        sb.Append(' ').Append(Items[i].ToLua());
-                        if (i < Items.Count - 1) sb.Append(',');
-                        sb.Append(' ');
-                    }
-
-                return sb + "}";
-            }
-            default: return "nil";
-        }
-    }
 }

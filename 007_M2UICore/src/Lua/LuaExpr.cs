@@ -5,7 +5,7 @@ using M2UI.Core.Layout;
 namespace M2UI.Core.Lua;
 
 /// <summary>聚合器引擎使用的受限算术表达式：<c>display.width/2 + 0.5</c>、<c>self:getw()/2</c> 等。</summary>
-public readonly record struct LuaExpr(string Raw, string? Base, double Offset, bool Static)
+public readonly partial record struct LuaExpr(string Raw, string? Base, double Offset, bool Static)
 {
     /// <summary>
     /// Only these base spellings are recognised; any other display or self access leaves the

@@ -5,7 +5,7 @@ using System.Text.RegularExpressions;
 namespace M2UI.Core.Lua;
 
 /// <summary>在 Lua 源码里读取“局部数据表”的轻量解析器：<c>local name = {...}</c> 与 <c>name[#name+1] = {...}</c>。</summary>
-public sealed class LuaTableReader
+public sealed partial class LuaTableReader
 {
     private readonly string _s;
     private int _i;

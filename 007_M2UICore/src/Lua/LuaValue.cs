@@ -2,13 +2,8 @@ using System.Globalization;
 
 namespace M2UI.Core.Lua;
 
-/// <summary>
-/// Expr holds source text that is not evaluated and is written back unchanged.
-/// </summary>
-public enum LuaKind { Nil, Bool, Number, String, Table, Expr }
-
 /// <summary>Lua 字面量的最小模型：nil/布尔/数字/字符串/表。以及不可求值的表达式访问（ScreenArea.UL 等）当作 Expr 透传。</summary>
-public sealed class LuaValue
+public sealed partial class LuaValue
 {
     public LuaKind Kind { get; private init; }
     public bool Bool { get; private init; }
@@ -19,35 +14,6 @@ public sealed class LuaValue
     /// </summary>
     public List<KeyValuePair<string, LuaValue>> Fields { get; private init; } = new();
     public List<LuaValue> Items { get; private init; } = new();
-
-    public static readonly LuaValue Nil = new() { Kind = LuaKind.Nil };
-    public static LuaValue FromBool(bool b) => new() { Kind = LuaKind.Bool, Bool = b };
-    public static LuaValue FromNumber(double d) => new() { Kind = LuaKind.Number, Number = d };
-    public static LuaValue FromString(string s) => new() { Kind = LuaKind.String, Text = s };
-    public static LuaValue FromExpr(string raw) => new() { Kind = LuaKind.Expr, Text = raw }; // 表达式原样码
-    public static LuaValue NewTable() => new() { Kind = LuaKind.Table };
-
-    public LuaValue? Field(string key)
-    {
-        foreach (var kv in Fields)
-            if (string.Equals(kv.Key, key, StringComparison.Ordinal)) return kv.Value;
-        return null;
-    }
-    public void SetField(string key, LuaValue v)
-    {
-        for (int i = 0; i < Fields.Count; i++)
-            if (string.Equals(Fields[i].Key, key, StringComparison.Ordinal)) { Fields[i] = new KeyValuePair<string, LuaValue>(key, v); return; }
-        Fields.Add(new KeyValuePair<string, LuaValue>(key, v));
-    }
-    public void RemoveField(string key) => Fields.RemoveAll(kv => string.Equals(kv.Key, key, StringComparison.Ordinal));
-
-    public string? AsString() => Kind == LuaKind.String ? Text : null;
-    public double? AsNumber() => Kind switch
-    {
-        LuaKind.Number => Number,
-        LuaKind.String when double.TryParse(Text, NumberStyles.Any, CultureInfo.InvariantCulture, out var d) => d,
-        _ => null,
-    };
     /// <summary>
     /// A string counts as true only when it is "true" or "1"; every other string gives false, not
     /// null.
@@ -62,17 +28,6 @@ public sealed class LuaValue
         _ => new LuaExpr(string.Empty, null, 0, false),
     };
 
-    public string ToLua() => Kind switch
-    {
-        LuaKind.Nil => "nil",
-        LuaKind.Bool => Bool ? "true" : "false",
-        LuaKind.Number => Number == Math.Floor(Number) ? ((long)Number).ToString(CultureInfo.InvariantCulture) : Number.ToString("0.###", CultureInfo.InvariantCulture),
-        LuaKind.String => "\"" + Text.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"",
-        LuaKind.Expr => Text,
-        LuaKind.Table => TableToLua(),
-        _ => "nil",
-    };
-
     /// <summary>
     /// Positional items are written before named fields, so a table that mixed them is reordered on
     /// output.
@@ -84,6 +39,4 @@ public sealed class LuaValue
         foreach (var kv in Fields) parts.Add(kv.Key + " = " + kv.Value.ToLua());
         return "{" + string.Join(", ", parts) + "}";
     }
-
-    public override string ToString() => ToLua();
 }
