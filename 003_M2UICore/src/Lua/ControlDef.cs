@@ -13,24 +13,6 @@ namespace M2UI.Core.Lua;
 /// span and raw source text; edit pipelines recompile only the target span
 /// (hero-v2-style single-field surgery), never the whole entry.
 /// </summary>
-public sealed class ControlDef
+public sealed partial class ControlDef
 {
-    public required string Key { get; init; }
-    public string? Class { get; init; }
-    public string? BtnType { get; init; }
-    public string? BtnId { get; init; }
-    public string? Name { get; init; }
-    public string? Desc { get; init; }
-    public int? Id { get; init; }
-    public bool BanRemove { get; init; }
-    
-    
-    public required RawEntry Raw { get; init; }
-
-    /// <summary>Fixed global-coord x/y value spans (no metrics dependency).</summary>
-    public ValueSpan? FixedXSpan => this.Raw.Field("x")?.Span;
-    public ValueSpan? FixedYSpan => this.Raw.Field("y")?.Span;
-    /// <summary>Exprs via findShowRelation mirror; null ⇒ span unresolved/unparseable.</summary>
-    public LuaExpr? FixedX { get; }
-    public LuaExpr? FixedY { get; }
 }

@@ -21,4 +21,18 @@ public enum GuardKind
 
     /// <summary>Variável local não resolvida no mesmo corpo.</summary>
     Unknown,
+    /// <summary>無守衛，或為簡單的 const == value 比較 → 視為 Default</summary>
+    Active,
+    /// <summary>條件恒假（如 `x == nil`）→ 整段 append 不會跑</summary>
+    Suppressed,
+    /// <summary>包含 ios_is10_plus() / is_voice / has_* 等執行期 API 條件</summary>
+    ApiCondition,
+    /// <summary>使用遊戲 Lua 端會 assert 的比較（~= / &lt;= / &gt;=）</summary>
+    AssertViolating,
+    /// <summary>以 and / or / not 組合的複合條件</summary>
+    ActiveWeak,
+    /// <summary>無法判定 — UI 顯示以備人工確認</summary>
+    Unparsed,
+    Simple,
+    Opaque,
 }

@@ -21,13 +21,8 @@ public sealed record ValueSpan(int Start, int Length, string Raw)
 /// One `key = value` field inside a Lua entry table, with the exact source span of its
 /// value expression (span-preserving; a simple single-value replacement is byte-exact).
 /// </summary>
-public sealed class RawField
+public sealed partial class RawField
 {
-    public required string Name { get; init; }
-    public required int ValStart { get; init; }
-    public required int ValLen { get; init; }
-    public required string ValRaw { get; init; }
-    public bool IsArrayItem { get; }
     /// <summary>
     /// A new span is built on each access from the stored start, length and text.
     /// </summary>
@@ -38,15 +33,6 @@ public sealed class RawField
 /// One top-level `{ ... }` entry inside a `datas` block, with its field list.
 /// Mirrors hero-v2 readLocalControls(entry, index) output.
 /// </summary>
-public sealed class RawEntry
+public sealed partial class RawEntry
 {
-    public required int Start { get; init; } // brace-open offset in the local source
-    public required int End { get; init; }   // brace-close offset
-    public List<RawField> Fields { get; } = [];
-    
-    
-    /// <summary>
-    /// Returns the first field with this exact, case-sensitive name, or null.
-    /// </summary>
-    public RawField? Field(string name) => this.Fields.FirstOrDefault(f => f.Name == name);
 }

@@ -3,17 +3,9 @@ using M2UI.Core.Scene;
 
 namespace M2UI.Core.Lua;
 
-/// <summary>WidgetDef.lua 的值 span（相对整文件 raw source）。值 span 只到解析出的边界（值 expr 之后、
-/// 分隔逗号/注释之前）。</summary>
-public sealed record ValueSpan(int Start, int Length, string Raw)
-{
-    /// <summary>值（expr 之后）end（不含）；EditPlan 的插入点。</summary>
-    public int End => Start + Length;
-}
-
 /// <summary>WidgetDef.lua 的一个 <c>field = value</c> 半行。arr 索引式无名字段 <see cref="Name"/> = ""。
 /// <see cref="ValRaw"/> 只帮助手工定位 span（至值 expr end，不含其后注释/分隔符）。</summary>
-public sealed class RawField
+public sealed partial class RawField
 {
     public required string Name { get; init; }
     public required int ValStart { get; init; }
@@ -24,12 +16,11 @@ public sealed class RawField
     /// 两条 arr 项的 Name 都是 ""，相等会让 plan 把两条不同 arr 项算成"同一 span"冲突。
     /// 条件 = <see cref="Name"/> 为空（构造上唯一的 arr 索引形态，bracket 形式恒有名）。</summary>
     public bool IsArrayItem => Name.Length == 0;
-    public ValueSpan Span => new(ValStart, ValLen, ValRaw);
 }
 
 /// <summary>WidgetDef.lua 里一条表项 entry（如 <c>{ key="Foo", class=..., id=3 }</c>）。parse 覆盖
 /// <c>name = value</c> 与 <c>[expr] = value</c> 两种显式命名字段 + 无名索引项（<see cref="RawField.Name"/> = ""）。</summary>
-public sealed class RawEntry
+public sealed partial class RawEntry
 {
     /// <summary>entry 源范围（半开，{ 到 }）。insert 类 EditOp 的插入点。</summary>
     public required int Start { get; init; }
@@ -43,7 +34,7 @@ public sealed class RawEntry
 
 /// <summary>WidgetDef.lua 配置表的一条专用视图。key 是原始字符串（global 与 per-map override 通过文件行序
 /// 取 first-match 区分）；无 key 字段的 entry 不生成视图。</summary>
-public sealed class ControlDef
+public sealed partial class ControlDef
 {
     public required string Key { get; init; }
     public string? Class { get; init; }
@@ -61,13 +52,10 @@ public sealed class ControlDef
     public LuaExpr? FixedY => Raw.Field("fixedY") is null ? null : LuaExpr.Parse(Raw.Field("fixedY")!.ValRaw);
 }
 
-/// <summary>appends 追加站点的条件挂接：挂接种类、是否处于 then 分支、原始 cond 文本。</summary>
-public sealed record AppendGuard(GuardKind Kind, bool ThenBranch, string Condition);
-
 /// <summary>WidgetDef.lua default / default_pc 表的一个 entry。<see cref="Key"/> = entry 含
 /// <c>key = "Foo"</c> 字段时值的字符串（如 "Foo"）；arr 索引式 entry（无 key 字段）key = null + <c>Raw.Fields[0].Name = ""</c>。
 /// 两种 default 表形态必须在此类型判别（<see cref="RawField.IsArrayItem"/>），否则 EditOp span 碰撞规则会把两个 arr 项误判同一。</summary>
-public sealed class LayoutEntry
+public sealed partial class LayoutEntry
 {
     /// <summary>显式命名 entry 的 key 字符串（<c>"Foo"</c>）；expr-key<c>{ key = "xxx_" .. k, ... }</c> 时 null+<see cref="KeyIsStatic"/>=false。</summary>
     public string? Key { get; init; }
@@ -96,14 +84,8 @@ public sealed class LayoutEntry
 /// 多行 / 跨行 value（<c>-1027 + bit.rshift(...) +\n 14</c>）按 lua table 风格多行续接。
 /// 函数体 / if-then 分支内条件挂接（<c>if showTasks then default[#default+1] = {...}</c>）也由 parse 处理：
 /// 扫 keyword + do/end/then/function 深度栈判定外层 if 的 cond。</summary>
-public sealed class WidgetDefDocument
+public sealed partial class WidgetDefDocument
 {
-    public string Source { get; }
-    public IReadOnlyList<ControlDef> Config { get; }
-    public IReadOnlyDictionary<string, ControlDef> ConfigByKey { get; }
-    public IReadOnlyList<LayoutEntry> Default { get; }
-    public IReadOnlyList<LayoutEntry> DefaultPc { get; }
-    public IReadOnlyList<LayoutEntry> ConditionalAppends { get; }
 
     private WidgetDefDocument(string src, List<ControlDef> config,
         List<LayoutEntry> def, List<LayoutEntry> defPc, List<LayoutEntry> appends)
@@ -304,9 +286,9 @@ public sealed class WidgetDefDocument
         if (innermostIf is null) return new AppendGuard(GuardKind.None, true, "");
         var cond2 = innermostIf.Cond ?? "";
         // The substring tests run in this order, so a condition naming both showHeroBtns and
-        // showTasks is classified HeroView.
-        GuardKind kind = cond2.Contains("showHeroBtns", StringComparison.Ordinal) ? GuardKind.HeroView :
-                         cond2.Contains("showTasks", StringComparison.Ordinal) ? GuardKind.TasksView :
+        // showTasks is classified Hero.
+        GuardKind kind = cond2.Contains("showHeroBtns", StringComparison.Ordinal) ? GuardKind.Hero :
+                         cond2.Contains("showTasks", StringComparison.Ordinal) ? GuardKind.Tasks :
                          cond2.Contains("BIGAttackBtn", StringComparison.Ordinal) ? GuardKind.BigAttack :
                          GuardKind.Dynamic;
         return new AppendGuard(kind, !innermostIf.InElse, cond2);
@@ -539,17 +521,5 @@ public sealed class WidgetDefDocument
         // Text without quotes is returned trimmed but otherwise unchanged, so an expression key
         // still gives non-null text, e.g. ControlDef gets a Key for it.
         return IsQuoted(raw) ? raw[1..^1] : raw;
-    }
-
-    /// <summary>cond 扫描 Frame；<see cref="Kind"/>：'i' if ... then ... end；'f' function ... end；'l' for/while ... do ... end；
-    /// 'd' do ... end（独立 do 块，非 for/while 携带）；'r' repeat ... until cond；'i' Frame 的 Cond 在 "then" 到达时填，
-    /// <see cref="InElse"/>=true 表示位于 else 分支。</summary>
-    private sealed class Frame
-    {
-        public required char Kind { get; init; }  // 'i' | 'f' | 'l' | 'd' | 'r'
-        public string? Cond;
-        public int CondStart;
-        public bool InElse;
-        public bool NeedsDo;  // 'l' Frame 初始 true 直到 do 到达
     }
 }
