@@ -12,37 +12,6 @@ public sealed partial class LuaTableReader
 
     private LuaTableReader(string src, int start) { _s = src; _i = start; }
 
-    /// <summary><c>local name = {...}</c> 的值；未找到定义时为 null（追加形式走 <see cref="ReadAppends"/>）。</summary>
-    public static LuaValue? ReadLocalTable(string source, string name)
-    {
-        // Only the first definition is read; the match ends on "{", which is where the reader
-        // starts.
-        var m = Regex.Match(source, @"local\s+" + Regex.Escape(name) + @"\s*=\s*\{");
-        if (!m.Success) return null;
-        var r = new LuaTableReader(source, m.Index + m.Length - 1);
-        return r.ReadTable();
-    }
-
-    /// <summary>全部 <c>name[#name+1] = {...}</c> 追加体（按源码顺序）。</summary>
-    public static List<LuaValue> ReadAppends(string source, string name)
-    {
-        var list = new List<LuaValue>();
-        // Matches forms such as "items[#items+1] = {", with any whitespace around the brackets and
-        // the plus sign.
-        var rx = new Regex(Regex.Escape(name) + @"\s*\[\s*#" + Regex.Escape(name) + @"\s*\+\s*1\s*\]\s*=\s*\{");
-        foreach (Match m in rx.Matches(source))
-        {
-            // A malformed append body is skipped so the remaining appends are still returned.
-            try
-            {
-                var r = new LuaTableReader(source, m.Index + m.Length - 1);
-                list.Add(r.ReadTable());
-            }
-            catch (Exception) { /* 跳过无法读取的个例 */ }
-        }
-        return list;
-    }
-
     /// <summary>剥离 Lua 注释（字符串里的 <c>--</c> 保留）。</summary>
     public static string StripComments(string src)
     {
