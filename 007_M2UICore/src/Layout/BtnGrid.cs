@@ -3,7 +3,7 @@ namespace M2UI.Core.Layout;
 /// <summary>
 /// btnpos("row-col")↔ 屏幕像素。行列均为 1..8,格距 Space,边距 Begin。
 /// </summary>
-public static class BtnGrid
+public static partial class BtnGrid
 {
     /// <summary>
     /// Columns count from the right edge of the 960-wide screen, rows from the top; a slot centre
@@ -70,9 +70,3 @@ public static class BtnGrid
         }
     }
 }
-
-/// <summary>不可变 2D 点。</summary>
-public readonly record struct Point2(double X, double Y);
-
-/// <summary>不可变 2D 尺寸。</summary>
-public readonly record struct Size2(double Width, double Height);

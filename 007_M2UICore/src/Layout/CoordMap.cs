@@ -1,13 +1,11 @@
 namespace M2UI.Core.Layout;
 
-public enum AnchorKind { Center, Left, TopLeft, Right }
-
 /// <summary>
 /// 引擎锚点绘制 ↔ Canvas 左上角绘制 的坐标换算。
 /// 引擎:Y 自底向上,绘制点按锚定位(left=左下角,center=中点,topleft=左上角,right=右下角)。
 /// Canvas:Y 自顶向下,绘制点 = 左上角。
 /// </summary>
-public static class CoordMap
+public static partial class CoordMap
 {
     /// <summary>大写锚:绘制点相对盒左下角的插值系数。</summary>
     public static (double Ax, double Ay) AnchorOf(AnchorKind k) => k switch

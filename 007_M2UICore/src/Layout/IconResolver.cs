@@ -3,7 +3,7 @@ namespace M2UI.Core.Layout;
 /// <summary>
 /// 按钮图标规则统一入口。
 /// </summary>
-public static class IconResolver
+public static partial class IconResolver
 {
     /// <summary>btnVoice / btnVoiceJIT 的专用图(只画底盘)。</summary>
     public const string VoiceBg = "pic/console/btn_voice.png";

@@ -1,6 +1,6 @@
 namespace M2UI.Core.Layout;
 
-public readonly record struct ScreenMetrics(int Height)
+public readonly partial record struct ScreenMetrics(int Height)
 {
     public const int Width = 960;
     /// <summary>
