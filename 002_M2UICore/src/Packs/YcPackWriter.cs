@@ -12,11 +12,11 @@ namespace M2UI.Core.Packs;
 /// <summary>
 /// .pack 寫入器：依 engine 路徑把一個 entry 換成新資料，<b>不整包重壓</b>。
 ///
-/// 策略：因索引存「絕對位移＋大小」而非連續假設，若新區塊不大於原 <c>SizeInTable</c>，
+/// 策略：因索引存「絕對位移＋大小」而非連續假設，若新區塊不大於原 <c>StoredSize</c>，
 /// 可 <b>原地覆寫</b>（檔案大小不變）；否則在 <c>.pack</c> 末尾 <b>追加</b> 新區塊並改 entry 的 offset/size
 /// （舊區塊留著無妨）。
 /// </summary>
-public static class YcPackWriter
+public static partial class YcPackWriter
 {
     /// <summary>把 pack 內某條 entry 換成 newData（壓縮後寫入）。
     /// 自動備份為 &lt;backupDir&gt;/&lt;檔名&gt;.before-&lt;hash&gt;（若未備份）。</summary>
@@ -26,7 +26,7 @@ public static class YcPackWriter
         // NewLength when the block fits in place.
         var oldLen = new FileInfo(packPath).Length;
         var target = YcFormat.HashHex(enginePath);
-        var comp = YcZlib.Compress(newData);
+        var comp = newData; // payloads are stored as-is: the catalog reads and sniffs them raw
 
         using var pack = YcPack.Open(packPath);
         if (!pack.Entries.TryGetValue(enginePath, out var entry))
@@ -53,17 +53,18 @@ public static class YcPackWriter
         var dir = Path.GetDirectoryName(Path.GetFullPath(packPath))!;
         // Kept in the pack's own directory so File.Replace works between files on the same volume.
         var patch = Path.Combine(dir, "." + Path.GetFileName(packPath) + "." + target + ".patch");
-        // Captured while the TOC offset and slot are known. In the record, the offset field is at
-        // +0x08, the table size at +0x10 and the on-disk size at +0x14.
-        long entryPos = pack.TocOffset + (long)entry.PosInTable * YcFormat.EntrySize;
+        // Captured while the TOC is known: after count:u32, each record is name_length:u32 + name +
+        // a 17-byte tail whose file_size sits at +0 and offset at +4; entryPos ends on the tail.
+        long entryPos = pack.TocOffset + 4;
+        foreach (var e in pack.Ordered) { entryPos += 4 + e.RawNameBytes!.Length; if (e == entry) break; entryPos += 17; }
         pack.Dispose();                                       // 釋放讀取 handle，之後才能覆寫主檔
         File.Copy(packPath, patch, overwrite: true);          // ① 建暫存副本
         try
         {
             using (var fs = new FileStream(patch, FileMode.Open, FileAccess.ReadWrite))
             {
-                // ② 新區塊不大於原 SizeInTable → 原地覆寫；否則追加至檔尾
-                bool inPlace = comp.Length <= entry.SizeInTable;
+                // ② 新區塊不大於原 StoredSize → 原地覆寫；否則追加至檔尾
+                bool inPlace = comp.Length <= entry.StoredSize;
                 // A block that fits reuses the old offset and leaves the file length unchanged; a
                 // larger one goes to the current end of the copy.
                 long dataOff = inPlace ? entry.Offset : fs.Length;
@@ -73,18 +74,11 @@ public static class YcPackWriter
                 // ③ 改 entry 的 offset / size
                 var field = new byte[4];
                 BinaryPrimitives.WriteUInt32LittleEndian(field, (uint)dataOff);
-                fs.Position = entryPos + 0x08;
+                fs.Position = entryPos + 4;
                 fs.Write(field);
                 BinaryPrimitives.WriteInt32LittleEndian(field, comp.Length);
-                fs.Position = entryPos + 0x10;
+                fs.Position = entryPos;
                 fs.Write(field);
-                // SizeOnDisk changes only for appended blocks. In place it keeps the old block's
-                // extent, so the chain checked by YcPack.Audit stays unbroken.
-                if (!inPlace)
-                {
-                    fs.Position = entryPos + 0x14;
-                    fs.Write(field);
-                }
             }
             // No backup argument is passed, since the backup was already made above.
             File.Replace(patch, packPath, null);              // ④ 原子覆寫主檔案
@@ -130,5 +124,3 @@ public static class YcPackWriter
         catch (UnauthorizedAccessException) { }
     }
 }
-
-public sealed record PackReplaceResult(string PackPath, string BackupPath, int EntryCount, long OldLength, long NewLength);

@@ -12,4 +12,6 @@ public enum ImageFormat
     WebP,
     Jpeg,
     Gif,
+    Bmp,
+    TgaV2,
 }

@@ -6,24 +6,9 @@
 namespace M2UI.Core.Packs;
 
 /// <summary>Magic-byte classification of an entry's payload.</summary>
-public static class ImageSniffer
+public static partial class ImageSniffer
 {
     private static readonly byte[] Tga2 = "TRUEVISION-XFILE.\0"u8.ToArray();
-
-    public static ImageFormat Detect(ReadOnlySpan<byte> data)
-    {
-        // Tests run in the order PNG, BMP, TGA and the first match wins; data shorter than a
-        // signature falls through to the next test or to Other.
-        if (data.Length >= 8 && data[..8].SequenceEqual(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 }))
-            return ImageFormat.Png;                                       // 89 50 4E 47 0D 0A 1A 0A
-        if (data.Length >= 2 && ((data[0] == 0x42 && data[1] == 0x4D) || (data[0] == 0x4D && data[1] == 0x50)))
-            return ImageFormat.Bmp;                                       // "BM" (std) or "MP" (old)
-        // The TGA test looks for the 18-byte signature at the very start of the data, not at its
-        // end.
-        if (data.Length >= 18 && data[..18].SequenceEqual(Tga2))
-            return ImageFormat.TgaV2;                                     // TRUEVISION-XFILE.\0
-        return ImageFormat.Other;
-    }
 
     /// <summary>PNG real length = 8 (signature) + chunks up to and including IEND (Length + ChunkType("IEND") + CRC).
     /// Returns null if not a PNG / chunks inconsistent.</summary>

@@ -4,6 +4,6 @@ namespace M2UI.Core.Packs;
 /// In-place single-entity replacement writer for Yc.pack. DEPLOY ONLY: never import
 /// content back into the editor's graph.json.
 /// </summary>
-public static class YcPackWriter
+public static partial class YcPackWriter
 {
 }

@@ -5,7 +5,7 @@ namespace M2UI.Core.Packs;
 /// <summary>
 /// 美术资源不能信任文件名后缀,按内容头判定格式。
 /// </summary>
-public static class ImageSniffer
+public static partial class ImageSniffer
 {
     private static ReadOnlySpan<byte> PngMagic => [0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A];
 
@@ -20,30 +20,12 @@ public static class ImageSniffer
             return ImageFormat.WebP;
         if (data.Length >= 2 && data[0] == 0xFF && data[1] == 0xD8) return ImageFormat.Jpeg;
         if (data.Length >= 3 && data[0] == 'G' && data[1] == 'I' && data[2] == 'F') return ImageFormat.Gif;
+        if (data.Length >= 2 && ((data[0] == 0x42 && data[1] == 0x4D) || (data[0] == 0x4D && data[1] == 0x50)))
+            return ImageFormat.Bmp;                                       // "BM" (std) or "MP" (old)
+        // The TGA test looks for the 18-byte signature at the very start of the data, not at its
+        // end.
+        if (data.Length >= 18 && data[..18].SequenceEqual(Tga2))
+            return ImageFormat.TgaV2;                                     // TRUEVISION-XFILE.\0
         return ImageFormat.Unknown;
-    }
-
-    /// <summary>
-    /// PNG 文件的真实长度(到 IEND 块为止),解不出来返回 null。
-    /// </summary>
-    public static int? PngRealLength(ReadOnlySpan<byte> data)
-    {
-        if (Detect(data) != ImageFormat.Png) return null;
-        var pos = 8;
-        // Each chunk is a 4-byte length, a 4-byte type, the data and a 4-byte CRC, so chunk size =
-        // len + 12.
-        while (pos + 8 <= data.Length)
-        {
-            var len = BinaryPrimitives.ReadUInt32BigEndian(data[pos..]);
-            var isIend = data[(pos + 4)..(pos + 8)].SequenceEqual("IEND"u8);
-            // Computed in long because len is taken from the file and can be as high as 4 GiB.
-            var next = pos + 8 + (long)len + 4;
-            if (next > data.Length) return null;               // 截断
-            pos = (int)next;
-            // Trailing bytes after IEND are excluded, which gives the image length within a larger
-            // blob.
-            if (isIend) return pos;                            // IEND type+data+crc 共 12 字节已在内
-        }
-        return null;
     }
 }

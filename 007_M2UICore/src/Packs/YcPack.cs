@@ -13,7 +13,7 @@ namespace M2UI.Core.Packs;
 ///   entry = name_length:u32 + name(\0 填充) + file_size:u32 + offset:u32
 ///         + cut_x:s16 + cut_y:s16 + load_w:s16 + load_h:s16 + code:u8
 /// </summary>
-public sealed class YcEntry
+public sealed partial class YcEntry
 {
     public required string Name { get; init; }          // 文件名(在 \0 处截断后按 UTF-8 解码)
     public byte[]? RawNameBytes { get; init; }          // 包里登记的原始名字字节
@@ -28,7 +28,7 @@ public sealed class YcEntry
     public override string ToString() => $"{Name} ({StoredSize}B @{Offset} {Width}x{Height} code={Code})";
 }
 
-public sealed class YcPack : IDisposable
+public sealed partial class YcPack : IDisposable
 {
     internal static readonly byte[] Magic = Encoding.ASCII.GetBytes("www.sdo.com\0");
     private const int HeaderLength = 16;        // 魔数 12 B + TOC 偏移 4 B(TOC 偏移在 [12..16])
