@@ -1,5 +1,6 @@
 /*
- * Shows the shell window at startup, then treats the first argument not starting with "--" as a
+ * Makes the shell window the main window, gives its canvas default render options and shows it,
+ * then treats the first argument not starting with "--" as a
  * scene title and asks the shell to select it, logging the request and the result to standard
  * error.
  */
@@ -12,8 +13,9 @@ public partial class App : Application
     protected override void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
-        var shell = new M2UI.App.Views.ShellWindow();
-        MainWindow = shell;
+        MainWindow = new Views.ShellWindow();
+        var shell = (Views.ShellWindow)MainWindow;
+        shell.Canvas.Options = new Rendering.RenderOptions();
         shell.Show();
 
         var target = e.Args.FirstOrDefault(a => !a.StartsWith("--", StringComparison.Ordinal));

@@ -1,14 +1,27 @@
 using System.Buffers.Binary;
-using M2UI.Core.Adapters;
-using M2UI.Core.Artifacts;
 using M2UI.Core.Lua;
-using M2UI.Core.NineSlice;
 using M2UI.Core.Packs;
 using M2UI.Core.Render;
 using M2UI.Core.Scene;
 
 internal partial class Program
 {
+    static int Pass, Fail;
+
+    static int Main()
+    {
+        Console.WriteLine("Lua");
+        var t = LuaTableReader.ReadLocalTable("local cfg = { name = 'hp', size = { 180, 120 } }", "cfg");
+        T("ReadLocalTable reads a field and a nested item", t.Field("name")?.AsString() == "hp"
+            && t.Field("size")?.Items.Count == 2 && E(t.Field("size")!.Items[1].AsNumber() ?? 0, 120), t.ToLua());
+        Checks();
+
+        Console.WriteLine($"{Pass} passed, {Fail} failed");
+        return Fail == 0 ? 0 : 1;
+    }
+
+    static partial void Checks();
+
     /// <summary>
     /// Records one check: a true cond counts as a pass, a false one as a failure, and extra is
     /// printed only on failure and only when not null.

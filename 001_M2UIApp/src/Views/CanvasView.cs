@@ -4,7 +4,7 @@
  * times the user zoom, plus a horizontal pan. ToEngine inverts that same mapping for hit-testing
  * and dragging. SetScene must run first, because rendering and input return early until a session
  * and an image cache are set. Clicks, the host's Select and SetScene all write the one selection
- * field, and each raises SelectionChanged. Moves go through MoveTool and raise Edited.
+ * field, and each raises SelectionChanged. Moves go through the session's MoveTo and raise Edited.
  */
 using System.Globalization;
 using System.Windows;
@@ -20,7 +20,7 @@ namespace M2UI.App.Views;
 /// <summary>
 /// Zoomable device canvas. 1 engine pixel == <see cref="PixelZoom"/> screen pixels.
 /// </summary>
-public sealed class CanvasView : FrameworkElement
+public sealed partial class CanvasView : FrameworkElement
 {
     /// <summary>
     /// Used for the canvas's desired size; the drawing scale itself comes from
@@ -43,7 +43,7 @@ public sealed class CanvasView : FrameworkElement
     private static readonly Typeface LabelFace = new("Segoe UI");
 
     /// <summary>
-    /// Every item at all depths, rebuilt by SetScene; scene.Items holds only the top level.
+    /// Every item of the scene, rebuilt by SetScene.
     /// </summary>
     private readonly List<RenderItem> _items = new();
     private AssetImageCache? _imgs;
@@ -80,17 +80,8 @@ public sealed class CanvasView : FrameworkElement
         _imgs = imgs;
         _session = session;
         _selected = null;
-        // Flatten every hierarchy level so hit-test and selection cover nested items.
         _items.Clear();
-        // Depth-first walk with an explicit stack: each popped item's children are pushed and
-        // visited later, so deep nesting needs no recursion.
-        var stack = new Stack<RenderItem>(scene.Items);
-        while (stack.Count > 0)
-        {
-            var it = stack.Pop();
-            _items.Add(it);
-            foreach (var c in it.Children) stack.Push(c);
-        }
+        _items.AddRange(scene.Items);
         SelectionChanged?.Invoke(null);
     }
 
@@ -129,22 +120,24 @@ public sealed class CanvasView : FrameworkElement
         var ppd = Options.PixelsPerDip;
         var surface = SurfaceWidth * ppd;
         // Drawn before the zoom transform is pushed, so the area is scaled by PixelsPerDip only.
-        dc.DrawRectangle(AreaFill, null, new Rect(_panX, 0, surface, scene.Metrics.AreaHeight * ppd));
+        dc.DrawRectangle(AreaFill, null, new Rect(_panX, 0, surface, scene.CanvasH * ppd));
 
         // With PixelsPerDip 2 and zoom 1.5, engine point (10, 20) lands at screen (30 plus pan,
         // 60).
         dc.PushTransform(new MatrixTransform(
             ppd * _zoom, 0, 0, ppd * _zoom, _panX, 0));
-        RenderContext.DrawScene(dc, scene, _imgs, _selected?.Id, Options);
+        SceneRenderer.Draw(dc, scene, _imgs, 1, _selected?.Id, Options);
         // Outline and handles are drawn inside the transform, so they follow the item's engine
         // rect at any zoom.
         if (_selected != null)
         {
             var b = SceneRenderer.ItemEngineRect(_selected, _imgs, scene);
             dc.DrawRectangle(null, Selection, b);
-            RenderContext.DrawHandles(dc, b, ppd, true);
+            DrawHandles(dc, b, ppd);
         }
         if (GameMode) DrawIngameHud(dc, scene);
+        // The overlay is drawn after the scene and without a selection, so it covers the scene.
+        if (Overlay != null) SceneRenderer.Draw(dc, Overlay, _imgs, 1, null, Options);
         dc.Pop();
 
         // Drawn after Pop, so the metrics box sits in unscaled element pixels.
@@ -176,10 +169,8 @@ public sealed class CanvasView : FrameworkElement
         var dy = e.Key switch { Key.Down => 1, Key.Up => -1, _ => 0 };
         if (dx == 0 && dy == 0) return;
 
-        var move = new MoveTool();
-        // Drag gets a relative step here, whereas OnMouseMove hands DragTo an absolute engine
-        // point.
-        move.Drag(_selected, _imgs, dx, dy);
+        // Engine Y grows upward, so the Down key lowers Y.
+        _session!.MoveTo(_selected, _selected.X + dx, _selected.Y - dy);
         Edited?.Invoke();
         InvalidateVisual();
         e.Handled = true;
@@ -190,9 +181,13 @@ public sealed class CanvasView : FrameworkElement
         var scene = GetScene();
         if (scene == null || _imgs == null) return;
 
+        // An open overlay takes the click and closes.
+        if (CloseOverlay()) { e.Handled = true; return; }
         var p = ToEngine(e.GetPosition(this));
         MouseEngine?.Invoke(p.X, p.Y);
         var hit = SceneRenderer.HitTest(scene, _imgs, p);
+        // In game mode a button with a navigation target asks the host to open it.
+        if (GameMode && hit?.Nav is not null) { NavRequested?.Invoke(hit); e.Handled = true; return; }
         // A miss stores null, so clicking empty canvas clears the selection.
         _selected = hit;
         SelectionChanged?.Invoke(hit);
@@ -211,9 +206,8 @@ public sealed class CanvasView : FrameworkElement
         if (!IsMouseCaptured || _selected == null || _imgs == null) return;
         var p = ToEngine(e.GetPosition(this));
         MouseEngine?.Invoke(p.X, p.Y);
-        var move = new MoveTool();
         // Edited fires on every move event of a drag, not once per drag.
-        move.DragTo(_selected, _imgs, new System.Drawing.PointF((float)p.X, (float)p.Y));
+        _session!.MoveTo(_selected, p.X, _session.Scene.CanvasH - p.Y);
         Edited?.Invoke();
         InvalidateVisual();
     }
@@ -268,13 +262,14 @@ public sealed class CanvasView : FrameworkElement
         // Only top-level items are visited; hidden items and items without text are skipped.
         foreach (var it in scene.Items)
         {
-            if (!it.Visible || it.Texts.Count == 0) continue;
-            // Lines stack downward 16 engine units apart from the item's X and Z; a single line
+            if (it.Hidden || it.Name.Length == 0) continue;
+            var texts = it.Name.Split('\n');
+            // Lines stack downward 16 engine units apart from the item's position; a single line
             // gets a 140-high box, several lines get 12 each.
-            float px = it.Rect.X, y = it.Rect.Z;
-            for (var i = 0; i < it.Texts.Count; i++)
+            double px = it.X, y = scene.CanvasH - it.Y;
+            for (var i = 0; i < texts.Length; i++)
             {
-                RenderContext.DrawText(dc, new Rect(px, y, 180, it.Texts.Count > 1 ? 12 : 140), it.Texts[i], RenderContext.Pt);
+                DrawText(dc, new Rect(px, y, 180, texts.Length > 1 ? 12 : 140), texts[i]);
                 y += 16;
             }
         }
@@ -284,16 +279,28 @@ public sealed class CanvasView : FrameworkElement
     private static void DrawMetrics(DrawingContext dc, RenderScene scene, RenderItem it)
     {
         var file = it.Id;
-        // Prefers the first state's file over the id when it is set; backslashes become forward
+        // Prefers the item's image file over the id when it is set; backslashes become forward
         // slashes for display.
-        if (it.States.Count > 0 && !string.IsNullOrEmpty(it.States[0].File)) file = it.States[0].File;
-        var text = $"{it.Id}   x:{it.Rect.X} y:{it.Rect.Z}   {file.Replace('\\', '/')}";
+        if (!string.IsNullOrEmpty(it.Bg)) file = it.Bg;
+        var text = $"{it.Id}   x:{it.X} y:{it.Y}   {file.Replace('\\', '/')}";
         var ft = new FormattedText(text, CultureInfo.InvariantCulture, FlowDirection.LeftToRight, LabelFace,
                                    11, Brushes.White, 1.0);
         // Black box sized to the measured text plus padding, placed 26 above the viewport height.
         dc.DrawRectangle(new SolidColorBrush(Color.FromArgb(255, 0, 0, 0)), null,
-                         new Rect(10, scene.Metrics.ViewportHeight - 26, ft.Width + 14, 19));
-        dc.DrawText(ft, new Point(17, scene.Metrics.ViewportHeight - 24));
+                         new Rect(10, scene.Metrics.Height - 26, ft.Width + 14, 19));
+        dc.DrawText(ft, new Point(17, scene.Metrics.Height - 24));
+    }
+
+    private static void DrawText(DrawingContext dc, Rect r, string text) =>
+        dc.DrawText(new FormattedText(text, CultureInfo.InvariantCulture, FlowDirection.LeftToRight, LabelFace, 11,
+            Brushes.White, 1.0) { MaxTextWidth = r.Width, MaxTextHeight = r.Height }, r.TopLeft);
+
+    /// <summary>Small squares on the corners of the selection, 6 / PixelsPerDip engine units across.</summary>
+    private static void DrawHandles(DrawingContext dc, Rect b, double ppd)
+    {
+        var k = 6 / ppd;
+        foreach (var c in new[] { b.TopLeft, b.TopRight, b.BottomLeft, b.BottomRight })
+            dc.DrawRectangle(Brushes.White, Selection, new Rect(c.X - k / 2, c.Y - k / 2, k, k));
     }
 
     /// <summary>Screen point -> pre-pan engine space.</summary>

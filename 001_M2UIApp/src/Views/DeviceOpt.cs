@@ -4,7 +4,7 @@
 namespace M2UI.App.Views;
 
 /// <summary>A device preset: display name and viewport height.</summary>
-public sealed record DeviceOpt(string Name, int Height)
+public sealed partial record DeviceOpt(string Name, int Height)
 {
     public string Label => $"{Name} ({Height})";
 }

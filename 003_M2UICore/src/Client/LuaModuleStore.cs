@@ -5,6 +5,7 @@
  * the entry atomically. A refusal from that step becomes a CideRejectedException carrying the
  * reason and advice for the operator.
  */
+using System.IO.Compression;
 using System.Text;
 
 namespace M2UI.Core.Client;
@@ -115,4 +116,35 @@ public sealed partial class LuaModuleStore(LuaModuleIndex index)
             ByteCount: byteCount);
     }
 
+    private readonly ClientPaths? paths;
+
+    public LuaModuleStore(ClientPaths paths, LuaModuleIndex index) : this(index) => this.paths = paths;
+
+    /// <summary>
+    /// Bytes do módulo: sem <paramref name="layer"/>, o mirror do pack vencedor quando existe, senão
+    /// o entry do pack vencedor; com <paramref name="layer"/>, o entry daquele pack.
+    /// </summary>
+    private (byte[] Bytes, string Layer) Resolve(string moduleName, string? layer)
+    {
+        var info = Index.Resolve(moduleName)
+            ?? throw new FileNotFoundException($"módulo '{moduleName}' não existe no conjunto de packs do cliente.");
+        if (layer is null && info.MirrorPath is not null)
+            return (File.ReadAllBytes(info.MirrorPath), info.WinningPack);
+        var pack = layer ?? info.WinningPack;
+        if (paths is null || !info.Packs.Contains(pack))
+            throw new FileNotFoundException($"módulo '{moduleName}' não está em {pack}.");
+        using var zip = ZipFile.OpenRead(paths.PackPath(pack));
+        using var entry = zip.GetEntry(moduleName)!.Open();
+        using var ms = new MemoryStream();
+        entry.CopyTo(ms);
+        return (ms.ToArray(), pack);
+    }
+
+    /// <summary>Backup <c>&lt;arquivo&gt;.luaedit.bak</c>: feito uma vez, guarda o original anterior à primeira edição.</summary>
+    private static string EnsureLuaEditBackup(string path)
+    {
+        var bak = path + ".luaedit.bak";
+        if (!File.Exists(bak)) File.Copy(path, bak);
+        return bak;
+    }
 }

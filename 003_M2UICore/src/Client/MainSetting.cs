@@ -17,6 +17,10 @@ namespace M2UI.Core.Client;
 public sealed class MainSetting
 {
     public const double Line2Step = 62d;
+    /// <summary>File name of the main setting in the patch layer.</summary>
+    public const string File = "mainsetting.json";
+    /// <summary>Path of the main setting in the engine's pack.</summary>
+    public const string EnginePath = "js/setting.json";
 
     /// <summary>
     /// Private, so every instance comes from Parse after both field checks have passed.
@@ -163,6 +167,26 @@ public sealed partial class PatchLayer
             full);
     }
 
+    /// <summary>Lê os membros: do diretório, cada arquivo pelo caminho relativo; do pack, cada entry.</summary>
+    private static PatchLayer Open(string full, bool isDirectory)
+    {
+        var layer = new PatchLayer { SourcePath = full, IsDirectory = isDirectory };
+        if (isDirectory)
+        {
+            foreach (var f in Directory.EnumerateFiles(full, "*", SearchOption.AllDirectories))
+                layer.assets[Path.GetRelativePath(full, f).Replace('\\', '/')] = File.ReadAllBytes(f);
+            return layer;
+        }
+        using var zip = System.IO.Compression.ZipFile.OpenRead(full);
+        foreach (var e in zip.Entries.Where(e => e.Name.Length > 0))
+        {
+            using var ms = new MemoryStream();
+            using (var st = e.Open()) st.CopyTo(ms);
+            layer.assets[e.FullName] = ms.ToArray();
+        }
+        return layer;
+    }
+
     /// <summary>Bytes de um membro pelo <c>file_name</c> literal do manifesto.</summary>
     public bool TryRead(string fileName, out byte[] data)
         => assets.TryGetValue(fileName, out data!);
@@ -170,4 +194,11 @@ public sealed partial class PatchLayer
     public string Describe => IsDirectory
         ? $"{SourcePath}: patch/ cru, {FileCount} member(s)"
         : $"{SourcePath}: patch.pack, {FileCount} member(s)";
+}
+
+/// <summary>Extensões aceitas para um patch empacotado.</summary>
+public static class PatchPackPaths
+{
+    public static bool HasZipExtension(string path) =>
+        Path.GetExtension(path).ToLowerInvariant() is ".zip" or ".pack";
 }

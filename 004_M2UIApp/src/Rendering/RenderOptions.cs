@@ -8,7 +8,7 @@ namespace M2UI.App.Rendering;
 /// 注意：组件的 x/y/anchor/pivot 是用户编辑数据，任何开关都不能改它们；关闭基线/参考轮廓后这些值必须字节不变。
 /// </para>
 /// </summary>
-public sealed class RenderOptions
+public sealed partial class RenderOptions
 {
     /// <summary>画布像素 / DIP。真实客户端走高 DPI 时可提高，让预览逼近真机清晰度。</summary>
     public double PixelsPerDip { get; init; } = 1;

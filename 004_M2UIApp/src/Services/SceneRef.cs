@@ -3,7 +3,7 @@
  */
 namespace M2UI.App.Services;
 
-public sealed record SceneRef(string Title, string Module, bool IsPanel)
+public sealed partial record SceneRef
 {
     public override string ToString() => Title;
 }

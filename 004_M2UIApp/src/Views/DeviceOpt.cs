@@ -3,8 +3,7 @@
  */
 namespace M2UI.App.Views;
 
-public sealed record DeviceOpt(string Name, int Height)
+public sealed partial record DeviceOpt
 {
-    public string Label => $"{Name} ({Height})";
     public override string ToString() => Label;
 }

@@ -12,7 +12,7 @@ namespace M2UI.App.Rendering;
 /// <summary>
 /// 场景渲染器（WPF DrawingContext）：引擎棋盘（Y 向上）→ 屏幕（Y 向下），由 canvas 高度翻转。
 /// </summary>
-public static class SceneRenderer
+public static partial class SceneRenderer
 {
     private static readonly Brush Board = new SolidColorBrush(Color.FromRgb(15, 13, 10));
     private static readonly Brush BoxFill = new SolidColorBrush(Color.FromArgb(85, 110, 140, 168));
@@ -273,25 +273,5 @@ public static class SceneRenderer
             double bottom = scene.CanvasH - pos.Y - half; // 屏幕 y（上边）
             dc.DrawRectangle(null, GridPen, new Rect(left * zoom, bottom * zoom, 75 * zoom, 75 * zoom));
         }
-    }
-
-    /// <summary>把场景按 zoom 渲染并保存为 PNG 文件（不带选中高亮）。</summary>
-    public static void RenderToPng(RenderScene scene, AssetImageCache imgs, string outPath, double zoom = 1.0, RenderOptions? opt = null)
-    {
-        opt ??= new RenderOptions();
-        double cw = scene.CanvasW * zoom;
-        double ch = scene.CanvasH * zoom;
-        var dv = new DrawingVisual();
-        using (var dc = dv.RenderOpen())
-            Draw(dc, scene, imgs, zoom, null, opt); // 导出 PNG 不带选中高亮
-        // Rounds up so a fractional zoom does not clip the last row or column; the 96 DPI matches
-        // the default PixelsPerDip of 1.0.
-        var rtb = new RenderTargetBitmap((int)System.Math.Ceiling(cw), (int)System.Math.Ceiling(ch), 96, 96, PixelFormats.Pbgra32);
-        rtb.Render(dv);
-        var enc = new PngBitmapEncoder();
-        enc.Frames.Add(BitmapFrame.Create(rtb));
-        // File.Create overwrites an existing file at outPath.
-        using var fs = File.Create(outPath);
-        enc.Save(fs);
     }
 }

@@ -17,7 +17,7 @@ namespace M2UI.App.Services;
 ///  - 面板(背包、人物装备…):以背景图为画布;
 ///  - 流程界面与 HUD(登录、选区 / mir2.bzUIConfig、主界面):画布宽 960,高随窗口。
 /// </summary>
-public sealed class Workspace : IDisposable
+public sealed partial class Workspace : IDisposable
 {
     /// <summary>主界面 HUD 的模块名。</summary>
     public const string HudModule = "mir2.scenes.main.console.widget._def";

@@ -7,7 +7,7 @@ using Edit = M2UI.Core.Editing.BytePatcher.Edit;
 /// <summary>
 /// 客户端版本与 HUD 开关。改的是 <c>mir2.def.init</c> 与 <c>mir2.bzconfig</c> 的文本。
 /// </summary>
-public static class ClientTunables
+public static partial class ClientTunables
 {
     /// <summary>版本的「改动口」单元名。</summary>
     public const string InitModule = "mir2.def.init";
@@ -47,9 +47,6 @@ public static class ClientTunables
         // byte-for-byte. For example, "176" becomes "185" at the same index.
         return BytePatcher.Apply(initText, [new Edit(g.Index, g.Length, target)]);
     }
-
-    /// <summary>三个开关的当前情况。</summary>
-    public sealed record HudSwitches(bool ShowTasks, bool ShowHeroBtns, bool BigAttackBtn);
 
     /// <summary>
     /// A missing line reads as false here, but WriteSwitches throws for the same missing line.

@@ -6,7 +6,7 @@ using System.IO.Compression;
 /// 客户端 Lua 板块的索引 —— 板块名 → (哪些包里有、优先包叫什么、明文镜像路径)。
 /// <para>包优先顺序按 <see cref="ClientPaths.PackOrder"/>,靠前者赢。</para>
 /// </summary>
-public sealed class LuaModuleIndex
+public sealed partial class LuaModuleIndex
 {
     private readonly ClientPaths _paths;
     /// <summary>

@@ -1,4 +1,4 @@
-using static BytePatcher;
+using static M2UI.Core.Editing.BytePatcher;
 using M2UI.Core.Layout;
 using M2UI.Core.Lua;
 using M2UI.Core.Render;
@@ -9,7 +9,7 @@ namespace M2UI.Core.Editing;
 /// 可视化编辑会话。每次编辑都转成「原文本上的区间替换」，由 BytePatcher 套回原文本。
 /// 源代码若有多个文件，保留来源文件名，避免一个文件的旧偏移污染另一个文件。
 /// </summary>
-public sealed class EditSession
+public sealed partial class EditSession
 {
     public RenderScene Scene { get; }
 
@@ -310,12 +310,4 @@ public sealed class EditSession
         _edits.Clear();
         _undo.Clear(); _redo.Clear();
     }
-
-    // 只抓编辑器会改动的标量字段（Item 为本体引用，仅作还原目标）
-    private sealed record ItemState(
-        RenderItem Item, double X, double Y, double XOrigin, double YOrigin,
-        double BoxW, double BoxH, double ScaleV,
-        LuaExpr? XExpr, LuaExpr? YExpr, string? Btnpos);
-    private sealed record Snapshot(
-        Dictionary<string, Dictionary<int, Edit>> Edits, List<ItemState> Items);
 }

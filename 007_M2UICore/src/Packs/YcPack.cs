@@ -155,12 +155,14 @@ public sealed partial class YcPack : IDisposable
     {
         var escaping = 0;
         var maxEnd = 0L;
+        var tocEnd = TocOffset + 4L + Ordered.Sum(e => 4 + e.RawNameBytes!.Length + EntryTailLength);
         foreach (var e in Entries.Values)
         {
             var end = (long)e.Offset + e.StoredSize;
-            // Counts entries whose data extends into the TOC region; the last value is the gap
-            // between the data and the TOC, which goes negative on overlap.
-            if (end > TocOffset) escaping++;
+            // Counts entries whose data extends into the TOC region or past the file's end (data
+            // appended after the TOC is sound); the last value is the gap between the data and the
+            // TOC, which goes negative on overlap or append.
+            if (e.Offset < tocEnd && end > TocOffset || end > FileLength) escaping++;
             if (end > maxEnd) maxEnd = end;
         }
         // TocOffset < FileLength 已由 Open 保证

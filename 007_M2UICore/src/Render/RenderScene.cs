@@ -6,7 +6,7 @@ namespace M2UI.Core.Render;
 /// <summary>
 /// 画布上的一个渲染项:控件的位置、分类、美术与可编辑的源码位置。
 /// </summary>
-public sealed class RenderItem
+public sealed partial class RenderItem
 {
     /// <summary>
     /// Unique within a scene; the part after the first colon is looked up as a config key when
@@ -82,16 +82,9 @@ public sealed class RenderItem
     public string Source { get; set; } = "";          // "default" | "append" | "panelset"
 }
 
-public enum ItemKind { Box, Button }
-
-public sealed class RenderScene
+public sealed partial class RenderScene
 {
-    public required string Title { get; init; }
-    public required string ModuleName { get; init; }
-    public bool IsPanelLocal { get; set; }            // 面板坐标是模块局部
-    public string? Background { get; set; }           // 底图预览
     public ScreenMetrics Metrics { get; set; } = ScreenMetrics.Design;
-    public List<RenderItem> Items { get; } = new();
     public string SourceText { get; set; } = "";
     public double CanvasW { get; set; } = 960;
     public double CanvasH { get; set; } = 640;

@@ -53,15 +53,8 @@ public static partial class ConfigScenes
         var H = NumV(cfg, "hpHeight") ?? 120;
 
         RenderItem Piece(string id, string name, string path, RawEntry block,
-            double xo, double yo, double ax, double ay) => new()
-        {
-            Id = idPrefix + id, Name = name, Kind = ItemKind.Image,
-            Bg = path, AnchorX = ax, AnchorY = ay, XOrigin = xo, YOrigin = yo,
-            XSpan = Span(block, "offsetX"), XExpr = ExprOf(block, "offsetX"),
-            YSpan = Span(block, "offsetY"), YExpr = ExprOf(block, "offsetY"),
-            X = xo + (NumV(block, "offsetX") ?? 0), Y = yo + (NumV(block, "offsetY") ?? 0),
-            Source = "cfg", FollowParentId = followId, SourceModule = sourceModule,
-        };
+            double xo, double yo, double ax, double ay) =>
+            OffsetPiece(idPrefix + id, name, path, block, "offsetX", "offsetY", xo, yo, ax, ay, followId, sourceModule);
 
         // === hpbg 锚点公式(hp.lua:139) ===
         if (SubBlock(bzUi, cfg, "hpbg") is not { } bg) return items;
@@ -183,6 +176,47 @@ public static partial class ConfigScenes
         scene.Items.AddRange(BottomSubItems(src, texSize, "cfg:", null, null));
         return scene;
     }
+
+    /// <summary>
+    /// 底栏子件(等级底图、经验条底)按 bottom.lua 的锚点公式定位,相对底栏盒 960×28 的左下角;
+    /// 偏移字段是源码里的字面量,可拖动改写。
+    /// </summary>
+    public static List<RenderItem> BottomSubItems(string bzUi, Func<string, (double W, double H)?> texSize,
+        string idPrefix, string? followId, string? sourceModule)
+    {
+        var items = new List<RenderItem>();
+        if (Block(bzUi, @"bottomCfg") is not { } cfg) return items;
+
+        void Piece(string id, string name, string path, RawEntry block, string xField, string yField,
+            double xo, double yo, double ax, double ay)
+        {
+            var item = OffsetPiece(idPrefix + id, name, path, block, xField, yField, xo, yo, ax, ay, followId, sourceModule);
+            if (texSize(path) is { } size) { item.BoxW = size.W; item.BoxH = size.H; }
+            items.Add(item);
+        }
+
+        // 等级底图:底栏中线,比半高低 2 像素
+        if (SubBlock(bzUi, cfg, "lv") is { } lv)
+            Piece("lv", "等级底图", "pic/bzmir/newui/bottom/" + (StrV(lv, "lvbg") ?? "lvbg") + ".png", lv,
+                "lvPosOffsetx", "lvPosOffsety", 960 / 2.0, 28 / 2.0 - 2, 0.5, 0.5);
+        // 经验条底:锚左下,从中线起
+        if (SubBlock(bzUi, cfg, "jingyan") is { } jy)
+            Piece("jingyan", "经验条", "pic/bzmir/newui/bottom/" + (StrV(jy, "expbg") ?? "expbg") + ".png", jy,
+                "jyPosOffsetx", "jyPosOffsety", 960 / 2.0, 0, 0, 0);
+        return items;
+    }
+
+    /// <summary>A config image placed at (xo, yo) plus the literal offsets in xField / yField, which stay editable.</summary>
+    private static RenderItem OffsetPiece(string id, string name, string path, RawEntry block, string xField, string yField,
+        double xo, double yo, double ax, double ay, string? followId, string? sourceModule) => new()
+    {
+        Id = id, Name = name, Kind = ItemKind.Image,
+        Bg = path, AnchorX = ax, AnchorY = ay, XOrigin = xo, YOrigin = yo,
+        XSpan = Span(block, xField), XExpr = ExprOf(block, xField),
+        YSpan = Span(block, yField), YExpr = ExprOf(block, yField),
+        X = xo + (NumV(block, xField) ?? 0), Y = yo + (NumV(block, yField) ?? 0),
+        Source = "cfg", FollowParentId = followId, SourceModule = sourceModule,
+    };
 
     // ------------------------------------------------------------ 装备槽/页签 bzconfig
 

@@ -1,0 +1,194 @@
+using System.IO.Compression;
+using System.Text;
+using M2UI.Core.Client;
+using M2UI.Core.Editing;
+using M2UI.Core.Layout;
+using M2UI.Core.Lua;
+using M2UI.Core.Packs;
+using M2UI.Core.Render;
+using M2UI.Core.Scene;
+
+internal partial class Program
+{
+    const string Hud = "mir2.scenes.main.console.widget._def";
+    static readonly string Data = Path.Combine(AppContext.BaseDirectory, "testdata", "client");
+
+    static partial void Checks()
+    {
+        var root = Path.Combine(Path.GetTempPath(), "m2ui-selfcheck-" + Guid.NewGuid().ToString("N"));
+        try { MakeClient(root); Jobs(root); }
+        finally { Directory.Delete(root, true); }
+    }
+
+    /// <summary>Lays the hand-made modules out as a client: res/mir2.zip, its mirror folder, and rs.zip with images.</summary>
+    static void MakeClient(string root)
+    {
+        var res = Directory.CreateDirectory(Path.Combine(root, "res")).FullName;
+        var mirror = Directory.CreateDirectory(Path.Combine(res, "mir2")).FullName;
+        using (var zip = ZipFile.Open(Path.Combine(res, "mir2.zip"), ZipArchiveMode.Create))
+            foreach (var f in Directory.GetFiles(Data, "mir2.*"))
+            {
+                zip.CreateEntryFromFile(f, Path.GetFileName(f));
+                File.Copy(f, Path.Combine(mirror, Path.GetFileName(f)));
+            }
+        WritePack(Path.Combine(res, "rs.zip"), [
+            ("pic/bzmir/newui/hp/bg.png", Png(40, 30), 40, 30),
+            ("pic/console/btn_chat.png", Png(64, 64), 64, 64),
+            (MainSetting.EnginePath, File.ReadAllBytes(Path.Combine(Data, "setting.json")), 0, 0)]);
+    }
+
+    /// <summary>Pack layout: magic, TOC offset, payloads, then count and one record per entry.</summary>
+    static void WritePack(string path, (string Name, byte[] Data, short W, short H)[] entries)
+    {
+        var fs = File.Create(path);
+        fs.Write("www.sdo.com\0"u8);
+        W32(0, ref fs);
+        var offsets = new List<uint>();
+        foreach (var e in entries) { offsets.Add((uint)fs.Position); fs.Write(e.Data); }
+        var toc = (uint)fs.Position;
+        W32((uint)entries.Length, ref fs);
+        for (var i = 0; i < entries.Length; i++)
+        {
+            var name = Encoding.UTF8.GetBytes(entries[i].Name);
+            W32((uint)name.Length, ref fs); fs.Write(name);
+            W32((uint)entries[i].Data.Length, ref fs); W32(offsets[i], ref fs);
+            W16(0, ref fs); W16(0, ref fs); W16(entries[i].W, ref fs); W16(entries[i].H, ref fs);
+            fs.WriteByte(0);
+        }
+        fs.Position = 12; W32(toc, ref fs);
+        fs.Dispose();
+    }
+
+    /// <summary>A PNG signature, header chunk and end chunk; enough for sniffing, not for decoding.</summary>
+    static byte[] Png(int w, int h)
+    {
+        var b = new List<byte>([0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 0, 0, 0, 13, .. "IHDR"u8.ToArray()]);
+        b.AddRange([0, 0, (byte)(w >> 8), (byte)w, 0, 0, (byte)(h >> 8), (byte)h, 8, 6, 0, 0, 0, 0, 0, 0, 0]);
+        b.AddRange([0, 0, 0, 0, .. "IEND"u8.ToArray(), 0xAE, 0x42, 0x60, 0x82]);
+        return b.ToArray();
+    }
+
+    static void Jobs(string root)
+    {
+        var m = new ScreenMetrics(640);
+
+        Console.WriteLine("Open the client folder");
+        var paths = ClientPaths.ResolveFlexible(root);
+        var index = new LuaModuleIndex(paths);
+        var store = new LuaModuleStore(paths, index);
+        var hudInfo = index.Resolve(Hud);
+        T("index finds the HUD module in mir2.zip with its mirror file", hudInfo?.WinningPack == "mir2.zip"
+            && hudInfo.MirrorPath == Path.Combine(paths.MirrorDir("mir2.zip"), Hud), hudInfo?.ToString());
+        using var assets = AssetCatalog.Open(paths);
+        var info = assets.Info("pic/bzmir/newui/hp/bg.png");
+        T("asset catalog reads an image's size and format", assets.Count == 3 && info is { Width: 40, Height: 30, Format: ImageFormat.Png },
+            info?.ToString());
+        assets.TryRead(MainSetting.EnginePath, out var json, out _);
+        var main = MainSetting.Parse(json);
+        var pos = main.Positions(new MainSetting.ScreenSize(960, 640)).ToList();
+        T("main setting reads its panels and positions", main.HasPanels && pos.Count == 2 && pos[0].TypeName == "btnChat",
+            string.Join(" ", pos));
+        var refused = false;
+        try { MainSetting.Parse("""{ "world": { "startPos_x": 1, "space_x": 2 } }"""u8.ToArray()); }
+        catch (NotSupportedException ex) { refused = ex.Message.Contains("startPos_y"); }
+        T("main setting refuses a world without startPos_y", refused);
+
+        Console.WriteLine("Parse Lua");
+        var hudText = store.ReadText(Hud);
+        var doc = WidgetDefDocument.Parse(hudText);
+        T("widget def reads config, default and guarded append", doc.Config.Count == 5 && doc.Default.Count == 4
+            && doc.ConditionalAppends.Single().Guard?.Kind == GuardKind.Tasks && doc.ConfigByKey["btnBag"].BtnId == "bag8",
+            $"{doc.Config.Count} {doc.Default.Count} {doc.ConditionalAppends.Count}");
+        T("an expression on the screen width evaluates", E(doc.ConfigByKey["btnMap"].FixedX!.Value.Eval(m), 900));
+        var malformed = false;
+        try { LuaTableReader.ReadLocalTable("local t = { [1 = 2 }", "t"); }
+        catch (FormatException) { malformed = true; }
+        T("reader reports an unclosed bracket", malformed);
+
+        Console.WriteLine("Build scenes");
+        var bzUi = store.ReadText("mir2.bzUIConfig");
+        var art = new CompositeArtContext
+        {
+            TexSize = p => assets.Entries.TryGetValue(p, out var e) && e.Width > 0 ? (e.Width, e.Height) : null,
+            BzUIConfigText = bzUi,
+        };
+        var sw = ClientTunables.ReadSwitches(store.ReadText("mir2.bzconfig"));
+        var hud = HudSceneBuilder.Build(doc, m, HudFlags.Of("176", sw), main, art);
+        var hp = hud.Items.Single(i => i.Id == "default:hp");
+        var bag = hud.Items.Single(i => i.Id == "default:btnBag");
+        var grid = BtnGrid.ToPixel("1-2")!.Value;
+        T("HUD places items from expressions and the button grid", E(hp.X, 480) && E(hp.Y, 80)
+            && E(bag.X, grid.X) && E(bag.Y, grid.Y) && bag.Nav == "panel:bag8", $"{hp.X},{hp.Y} {bag.X},{bag.Y} {bag.Nav}");
+        T("HUD leaves out the append its switch turns off, adds panel items and hp art",
+            hud.Items.All(i => i.Id != "append:task") && hud.Items.Count(i => i.Source == "panelset") == 2
+            && hud.Items.Any(i => i.Id == "hudcfg:hpbg" && E(i.X, 480 + 4)));
+        var hudOn = HudSceneBuilder.Build(doc, m, HudFlags.Of("176", sw with { ShowTasks = true }), main, art);
+        T("HUD shows the append when its switch is on", hudOn.Items.Any(i => i.Id == "append:task"));
+        var login = LoginAreaBuilder.Build(bzUi, m);
+        var ret = login.Items.Single(i => i.Id == "cfg:返回按钮");
+        T("login area reads positions and links buttons", E(ret.Y, 600) && ret.Nav == "flow:login", $"{ret.X},{ret.Y}");
+        var skills = JobSkillsScene.Build(store.ReadText("mir2.settingConfig"), 0, m);
+        T("job skills take only the chosen job's table", skills.Items.Count == 2, skills.Items.Count.ToString());
+        var bagText = store.ReadText("mir2.scenes.main.panel.bag8");
+        T("site extractor finds every node", PosSiteExtractor.Extract(bagText).Count == 4);
+        var bag0 = SceneSceneBuilder.Build(bagText, "mir2.scenes.main.panel.bag8", "bag", true, m, null, 0);
+        var bag1 = SceneSceneBuilder.Build(bagText, "mir2.scenes.main.panel.bag8", "bag", true, m, "init", 1);
+        var pages = SettingScenes.Pages(bagText);
+        T("scene builder drops other jobs' nodes and keeps one function; pages are functions", bag0.Items.Count == 3
+            && bag1.Items.Count == 3 && bag0.Items.Any(i => E(i.X, 480) && E(i.Y, 10))
+            && pages.SequenceEqual([("init", 3), ("page2", 1)]), $"{bag0.Items.Count} {bag1.Items.Count} {string.Join(",", pages)}");
+        var loginScene = SceneSceneBuilder.Build("an.newBtn(\"pic/login/close.png\"):pos(1, 2)\nan.newBtn(\"pic/login/go.png\"):pos(3, 4)",
+            GameFlow.LoginModule, "login", false, m, null, 0);
+        foreach (var it in loginScene.Items) it.IsButton = true;
+        GameFlow.Annotate(loginScene);
+        T("game flow links close to back and other buttons on", loginScene.Items[0].Nav == "back"
+            && loginScene.Items[1].Nav == "flow:areas", string.Join(",", loginScene.Items.Select(i => i.Nav)));
+
+        Console.WriteLine("Edit and save");
+        var chat = hud.Items.Single(i => i.Id == "default:btnChat");
+        var session = new EditSession(hud);
+        session.MoveTo(chat, 130, chat.Y);
+        var saved = store.SaveText(Hud, session.PatchedText());
+        var before = File.ReadAllBytes(saved.BackupPath);
+        var after = File.ReadAllBytes(saved.MirrorPath);
+        var reread = WidgetDefDocument.Parse(store.ReadText(Hud)).Default.Single(e => e.Key == "btnChat");
+        var at = Encoding.UTF8.GetByteCount(hudText[..reread.XSpan!.Start]);
+        T("a moved item is written back and read again", reread.X?.Eval(m) == 130 && reread.Y?.Eval(m) == 590,
+            reread.Raw.Field("x")?.ValRaw);
+        T("untouched bytes and CRLF line ends stay", LF(after) == LF(before) && LF2(hudText) == LF(before)
+            && before.AsSpan(0, at).SequenceEqual(after.AsSpan(0, at)) && before.Length == after.Length,
+            $"{LF(after)} {LF(before)} {LF2(hudText)} {before.Length} {after.Length}");
+
+        Console.WriteLine("Tunables");
+        var init = store.ReadText("mir2.def.init");
+        var v185 = ClientTunables.WriteVersion(init, "185");
+        T("version is written and read back", ClientTunables.ReadVersion(v185) == "185" && v185.Length == init.Length);
+        var badVersion = false;
+        try { ClientTunables.WriteVersion(init, "999"); } catch (ArgumentException) { badVersion = true; }
+        T("an unknown version is refused", badVersion);
+        var bz = store.ReadText("mir2.bzconfig");
+        var same = ClientTunables.WriteSwitches(bz, sw);
+        var flip = ClientTunables.WriteSwitches(bz, sw with { ShowTasks = true, ShowHeroBtns = false });
+        T("writing the same switches changes nothing", same.Changed == 0 && same.Text == bz);
+        T("changed switches are written and read back", flip.Changed == 2
+            && ClientTunables.ReadSwitches(flip.Text) == new ClientTunables.HudSwitches(true, false, false));
+
+        Console.WriteLine("Packs");
+        assets.Dispose();
+        var newPng = Png(64, 64);
+        newPng[^5] = 1;
+        var replaced = YcPackWriter.ReplaceEntry(paths.PackFile, paths.BackupDir, "pic/console/btn_chat.png", newPng);
+        using var pack = YcPack.Open(paths.PackFile);
+        using var old = YcPack.Open(replaced.BackupPath);
+        T("replace keeps a backup and the entry reads the new bytes", pack.TryRead("pic/console/btn_chat.png", out var now)
+            && now.SequenceEqual(newPng) && old.TryRead("pic/console/btn_chat.png", out var was) && was.SequenceEqual(Png(64, 64))
+            && replaced.NewLength == replaced.OldLength);
+        T("audit finds the pack healthy", pack.Audit().Healthy, pack.Audit().ToString());
+        var big = YcPackWriter.ReplaceEntry(paths.PackFile, paths.BackupDir, MainSetting.EnginePath, new byte[600]);
+        using var grown = YcPack.Open(paths.PackFile);
+        // An entry that no longer fits is appended after the TOC, which leaves the pack healthy.
+        T("a larger entry is appended, still reads, and the audit finds the pack healthy", big.NewLength == big.OldLength + 600
+            && grown.TryRead(MainSetting.EnginePath, out var z) && z.Length == 600 && grown.Audit().Healthy,
+            $"{big.OldLength} {big.NewLength} {grown.Audit()}");
+    }
+}
