@@ -10,6 +10,48 @@ namespace M2UI.Core.Layout;
 public static partial class IconResolver
 {
     /// <summary>
+    /// The engine's CLASS table, used by Resolve for classes other than btnMove and cls_*.
+    /// </summary>
+    static IconArt? ResolveClass(string? cls, string? btntype, string? btnid)
+    {
+        // CLASS takes precedence, so a control with CLASS BUTTON is drawn as a button whatever its
+        // BTNTYPE. BTN_SLIDER reached only through BTNTYPE gives empty art, since that arm checks
+        // CLASS. BtnFill prefixes btn_ to the base stem, so WEAPON_CHANGE gets
+        // pic/console/btn_keycircle_bg.png with pic/console/attributeA1.png on top.
+        return (cls ?? btntype) switch
+        {
+            "IDE_OPERATE_PANEL" => new(null, "pic/console/btn_iline.png", null, null),
+            "GESTURE_OPERATE_PANEL" => new("pic/console/btn_iline.png", null, null, null),
+            "DANCE_OPERATE_PANEL" => new("pic/console/btn_dance_bg.png", null, null, null),
+            "SCOPE_PANEL" => new("pic/match/btn_dialogue_back_off - 副本.png", null, null, null),
+            "NOFILL_RADIO" => new("pic/match/btn_dialogue_back_off.png", null, null, null),
+            // 無底圖的文字面板
+            "IDE_TEXT_PANEL" or "TEXT_TOUCH_PANEL" => null,
+
+            "BUTTON" or "N_BUTTON" => Bg("btn_normal") with { Select = "pic/console/btn_press_new.png" },
+            "TOGGLE" or "N_TOGGLE" => Bg("btn_toggle_unselected") with { Select = "pic/console/btn_press_new.png" },
+            // BTN_SWITCH_RADIO：依 BTNID 取 pic/match 下的開 / 關底座（例 btn_swap_btn_off.png）
+            "BTN_SWITCH_RADIO" => ResolveSwitchRadio(btnid) ?? throw new InvalidOperationException(
+                $"engine BTN_SWITCH_RADIO BTNID={btnid ?? "<null>"} 查無對應的 engine 資產"),
+            "WEAPON_CHANGE" => BtnFill("keycircle_bg", "attributeA1"),
+            "WEAPON_SHOOT" => BtnFill("keycircle_bg", "keycenter_bg"),
+            "WEAPON_PANEL" => BtnFill("keycenter_bg", "motionA2"),
+            "BTN_MOUSE_DEF_FIX" => BtnFill("keycircle_bg", "keycenter_bg"),
+            "RAINBOW" => BtnFill("rainbow_bg", "crosslineC2"),
+            // 只有 CLASS 為 BTN_SLIDER 的才有底圖
+            "BTN_SLIDER" => cls == "BTN_SLIDER" ? Bg("btn_slide") : new(null, null, null, null),
+            "BTN_ANALOG_STICK" => new("pic/console/slidePad_bg.png", null, null, null),
+            "BTN_NAME_PLATE" => new("pic/console/btn_normal_circle.png", null, null, null),
+
+            _ => new(
+                Bg: null,
+                Sprite: null,
+                Select: null,
+                Text: null),
+        };
+    }
+
+    /// <summary>
     /// A null BTNID gets a default set; any other unlisted id returns null, which makes Resolve
     /// throw. Three-argument calls fill off, onNormal and onSelect and leave Text empty: lampLight,
     /// lampAuto, LightOperation gives Bg pic/match/lampLight.png, Sprite pic/match/lampAuto.png and

@@ -13,6 +13,81 @@ namespace M2UI.Core.Layout;
 /// </summary>
 public static partial class IconResolver
 {
+    /// <summary>
+    /// Artwork for <c>cls_*</c> elements and the magic keys; <c>null</c> when nothing matches.
+    /// </summary>
+    private static IconArt? ResolveCls (string cls, string btntype, string btnid, string key, string? magicId)
+    {
+        // Class names are compared exactly and with case; any cls not listed falls to the default
+        // branch.
+        switch (cls)
+        {
+            // btnid goes into the text image name, so btnid "3" gives "pic/console/chat_3.dds";
+            // rectc101 shares this art with cls_channel01.
+            case "cls_channel01" or "rectc101":
+                return new IconArt("pic/console/chatbtn.png", null,
+                                   "pic/console/chatbtn_hover.png", "pic/console/chat_" + btnid + ".dds");
+            case "cls_channel02":
+                return new IconArt("pic/console/chatactive.png", null, null,
+                                   "pic/console/chat_" + btnid + ".dds");
+
+            case "cls_chat03":                               // btn_send
+                return new IconArt("pic/console/btn_send.png",
+                                   "pic/console/btn_sendicon.png", null, null);
+            case "cls_chat04" or "cls_chatblock":            // btn_func
+                return new IconArt("pic/console/btn_func.png",
+                                   "pic/console/btn_funcicon.png", null, null);
+            // Three classes share one background, and btntype picks the icon, so btntype "2" gives
+            // "pic/console/btnicon_chataddbutton_02.png".
+            case "cls_chat":                                 // btn_chataddbutton*
+            case "cls_chatdisplay":
+            case "cls_chatdisplay01":
+                return new IconArt("pic/console/btn_chataddbutton_01.png",
+                                   "pic/console/btnicon_chataddbutton_0" + btntype + ".png", null, null);
+            case "cls_chatwhisper":                          // btn_whisperonof*
+                return new IconArt("pic/console/btn_whisperonof_01.png",
+                                   "pic/console/btnicon_whisperonof_01_0" + btntype + ".png", null, null);
+            // btntype feeds both the icon and the selection image.
+            case "cls_chatmore":                             // btn_moreview*
+                return new IconArt("pic/console/btn_moreview_01.png",
+                                   "pic/console/btnicon_moreview_0" + btntype + ".png",
+                                   "pic/console/btn_moreview_02_0" + btntype + ".png", null);
+            case "cls_chatmoveview":                         // scroll buttons
+                // Key rightchatview takes the _01 background and plain icon, and any other key
+                // takes the _02 pair; in both cases btntype "1" gives a .png background and any
+                // other value gives .dds.
+                if (key == "rightchatview")
+                    return new IconArt(
+                        "pic/console/btn_chatmoveview_01_0" + btntype + ((btntype == "1") ? ".png" : ".dds"),
+                        "pic/console/btnicon_chatmoveview_0" + btntype + ".png", null, null);
+                return new IconArt(
+                    "pic/console/btn_chatmoveview_02_0" + btntype + ((btntype == "1") ? ".png" : ".dds"),
+                    "pic/console/btnicon_chatmoveview_02_0" + btntype + ".png", null, null);
+            case "cls_chatblockview":
+                return new IconArt("pic/console/btn_mini_0" + btntype + ".png",
+                                   "pic/console/icon_mini_0" + btntype + ".png", null, null);
+
+            case "cls_button":                               // by btnid/btntype
+                return ResolveButton(btnid, btntype);
+
+            default:
+                // The prefix test runs only after every exact class name has failed, so any cls
+                // beginning with cls_radio reaches ResolveRadio with just its btntype; magic_order
+                // then yields null whatever btnid and magicId are, since MgOrder returns null.
+                if (cls.StartsWith("cls_radio"))
+                    return ResolveRadio(btntype);
+                // magic icons come from the catalog
+                if (key == "magic_order")
+                    return MgOrder(btnid, magicId) is { } com ? CatalogIcons.Resolve("command", com) : null;
+                // magic_activateon needs magicId; without it the result is null, otherwise the id
+                // itself is passed with "magic" to CatalogIcons.Resolve.
+                if (key == "magic_activateon")
+                    return magicId is { } sl ? CatalogIcons.Resolve("magic", sl) : null;
+                // Any other cls or key yields no artwork.
+                return null;
+        }
+    }
+
     /// <summary>Artwork of <c>cls_button</c> buttons by <c>btnid</c>/<c>btntype</c>.</summary>
     private static IconArt? ResolveButton (string btnid, string btntype)
     {

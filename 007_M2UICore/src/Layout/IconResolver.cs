@@ -6,16 +6,49 @@ namespace M2UI.Core.Layout;
 public static partial class IconResolver
 {
     /// <summary>btnVoice / btnVoiceJIT 的专用图(只画底盘)。</summary>
+    /// <remarks>
+    /// Background shared by the voice button in ResolveButton.
+    /// </remarks>
+    // 語音鍵的狀態圖（共用一張雪碧圖）
     public const string VoiceBg = "pic/console/btn_voice.png";
 
     /// <summary>btntype='panel' 的全局缩放。</summary>
+    // 依 BTNTYPE 縮放（STD 鍵整體縮放顯示）:
+    //  0.8533333 基礎
+    //  1.0578653 BTNTYPE=PAUSE (STD 最大 slot)
+    //  0.6745905 BTNTYPE=WEAPON_CHANGE (STD 最小 slot)
     public const double PanelScale = 0.8533333333333334;
 
-    public static double ScaleFor(string btntype) => btntype == "panel" ? PanelScale : 1.0;
+    /// <summary>
+    /// Scale of a button by its <c>btntype</c>; 1 for any other type.
+    /// </summary>
+    public static double ScaleFor(string? btntype) => btntype switch
+    {
+        "panel" => PanelScale,
+        "type1" => 0.549353676520602,
+        "type2" => 0.7942130133195538,
+        "PAUSE" => 1.05786531,
+        "WEAPON_CHANGE" => 0.67459052,
+        "SCOPE" => 0.855,
+        _ => 1.0
+    };
 
     /// <summary>固定按钮:统一底图 btnbg10 + 按键对应的文字图。</summary>
+    /// <remarks>預設配置中 OperatePanel 與 *Panel 兩類非按鍵控制器的圖; close_button and scroll keys have fixed art.</remarks>
     public static IconArt ResolveBtnFixed(string key)
     {
+        IconArt? panel = key switch
+        {
+            "OperatePanel" => new("pic/console/btn_iline.png", null, null, null),
+            "DancePanel" => new("pic/console/btn_dance_bg.png", null, null, null),
+            "GestureOperatePanel" => new("pic/console/btn_iline.png", null, null, null),
+            "close_button"     => new IconArt("pic/console/btn_close.png",
+                                               "pic/console/btnicon_close.png", null, null),
+            "scroll_button" or "scroll" => new IconArt("pic/moreview/show_01.png",
+                                                       "pic/moreview/show_02.png", null, null),
+            _ => null,
+        };
+        if (panel is not null) return panel;
         string? sp = key switch
         {
             "btnMap" => "pic/console/fixedBtn/text_map.png",
@@ -31,7 +64,11 @@ public static partial class IconResolver
     /// <summary>
     /// 按 cls/btntype/btnid/key 推导按钮图标路径。
     /// </summary>
-    public static IconArt Resolve(string cls, string btntype, string btnid, string key, string? magicId = null)
+    /// <summary>
+    /// Artwork for an element. <paramref name="magicId"/> is the magic shown by the element, if any.
+    /// Returns <c>null</c> for text panels.
+    /// </summary>
+    public static IconArt? Resolve(string cls, string btntype, string btnid, string key, string? magicId = null)
     {
         string? bg = null, sp = null, sel = null, text = null;
 
@@ -118,6 +155,11 @@ public static partial class IconResolver
                     break;
             }
         }
+        else if (ResolveCls(cls, btntype, btnid, key, magicId) is { } clsArt)
+            return clsArt;
+        // An all-null art means the CLASS is unknown there too; a null one is a text panel.
+        else if (ResolveClass(cls, btntype, btnid) is var classArt && classArt?.HasAny != false)
+            return classArt;
         else // btnWidget:底盘 iconbg1 + widget-icons/<key>.png
         {
             // Every cls other than btnMove is handled as a widget, whatever its btntype.

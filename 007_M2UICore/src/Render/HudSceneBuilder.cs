@@ -212,7 +212,7 @@ public static class HudSceneBuilder
         // Only btnMove buttons get a type-based scale; btnFixed buttons keep the default of 1.
         if (cfg?.Class is "btnMove")
         {
-            var art = IconResolver.Resolve(cfg.Class, cfg.BtnType, cfg.BtnId, cfg.Key);
+            var art = IconResolver.Resolve(cfg.Class, cfg.BtnType, cfg.BtnId, cfg.Key)!;
             item.Kind = ItemKind.Button;
             item.AnchorX = item.AnchorY = 0.5;
             item.Scale = IconResolver.ScaleFor(cfg.BtnType);
