@@ -162,7 +162,9 @@ internal partial class Program
         Console.WriteLine("Tunables");
         var init = store.ReadText("mir2.def.init");
         var v185 = ClientTunables.WriteVersion(init, "185");
-        T("version is written and read back", ClientTunables.ReadVersion(v185) == "185" && v185.Length == init.Length);
+        var marker = ClientTunables.WriteVersion("local v = 9 menos lado *940", "4760");
+        T("version is written and read back, as def.gameVersionType or as markers", ClientTunables.ReadVersion(v185) == "185"
+            && v185.Length == init.Length && ClientTunables.ReadVersion(marker) == "4760", marker);
         var badVersion = false;
         try { ClientTunables.WriteVersion(init, "999"); } catch (ArgumentException) { badVersion = true; }
         T("an unknown version is refused", badVersion);
@@ -172,6 +174,9 @@ internal partial class Program
         T("writing the same switches changes nothing", same.Changed == 0 && same.Text == bz);
         T("changed switches are written and read back", flip.Changed == 2
             && ClientTunables.ReadSwitches(flip.Text) == new ClientTunables.HudSwitches(true, false, false));
+        var objects = "tasks_show = 1 and 1 or 0\nhero_show = 0 and 1 or 0\nbig_show = 1 and 1 or 0";
+        T("switches are read from and 1 or 0 assignments, also by flag name", ClientTunables.ReadSwitches(objects)
+            == new ClientTunables.HudSwitches(true, false, true) && ClientTunables.ReadFlag(objects, "is_attack") == true);
 
         Console.WriteLine("Packs");
         assets.Dispose();

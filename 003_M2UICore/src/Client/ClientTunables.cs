@@ -3,9 +3,7 @@
  * module and the HUD switch block inside the bzconfig module. Readers return null when their
  * pattern is absent or ambiguous, and writers throw before producing text they cannot match to a
  * known layout. Every method takes a string and returns a string, so loading and saving belong to
- * the caller, and the private regexes at the bottom are the only shared state. WriteSwitches
- * checks the block header, the comment body and the date table in that order, and it throws
- * instead of returning a partial rewrite.
+ * the caller, and the private regexes at the bottom are the only shared state.
  */
 using System.Text.RegularExpressions;
 
@@ -50,17 +48,4 @@ big_show\s*=\s*(?<big>[01])\s+and\s+1\s+or\s+0",
     private static readonly Regex ModularMainRegex = new(
         @"if\s+true\s+then\s+--\s+模块化接入",
         RegexOptions.Singleline);
-    /// <summary>
-    /// Matches the header with its count, optional whitespace, a body whose first line starts with
-    /// "-- ", then "}," and lazily everything up to the first "]".
-    /// </summary>
-    private static readonly Regex BzConfigBlockRegex = new(
-        "(?s)" + Regex.Escape("-- hud_mini_data.lua - ") + @"(?<count>\d+) level win open configs\.(?<gap>\s*)(?<body>-- [^\n]*(?:\n[^\n]+)+)\}\," +
-        @"\s*(?s:.+?)" + Regex.Escape("]"));
-    /// <summary>
-    /// The "values" group holds the contents of the brace pair after the two-call layout and stops
-    /// at the first "{", so nested tables are excluded.
-    /// </summary>
-    private static readonly Regex DataStopRegex = new(
-        @"div_calendar\(""[^""]*"",\s*""[^""]*""\)\s*\r?\n\s*\},\s*\r?\n\s*\{\s*(?s:(?:-- [^\n]*\n\s*)?div_downx\(""[^""]*"",\s*""[^""]*""\)\))\s*\}\s*\},\s*\r?\n\s*\{(?<values>[^{]*)\}");
 }

@@ -16,7 +16,8 @@ public static partial class ClientTunables
     public const string BzConfigModule = "mir2.bzconfig";
 
     /// <summary>支持的版本号(<c>def.gameVersionType</c>)。176 / 180 / 185。</summary>
-    public static readonly string[] KnownVersions = { "176", "180", "185" };
+    /// <remarks>Versões conhecidas dos marcadores <c>9 menos lado *N</c>: 940 / 4760 / 4124.</remarks>
+    public static readonly string[] KnownVersions = { "176", "180", "185", "940", "4760", "4124" };
 
     /// <summary>
     /// Only the first match is read or rewritten; any later gameVersionType lines are left as they
@@ -28,19 +29,34 @@ public static partial class ClientTunables
     /// </summary>
     private static Regex FlagRe(string name) => new("def\\." + Regex.Escape(name) + "\\s*=\\s*(true|false)", RegexOptions.Compiled);
 
+    /// <summary>Versão lida; <c>null</c> quando ausente ou quando os casamentos
+    /// divergem entre si.</summary>
     public static string? ReadVersion(string initText)
     {
         var m = VersionRe.Match(initText);
-        return m.Success ? m.Groups[1].Value : null;
+        if (m.Success) return m.Groups[1].Value;
+        // This early exit turns a text with no version marker into null rather than an empty list.
+        if (!Version.Match(initText).Success)
+        {
+            return null;
+        }
+
+        // Every capture is compared, so a text whose markers all carry "4760" yields "4760", while
+        // one "940" plus one "4124" yields null.
+        var values = Version.Matches(initText).Select(m => m.Groups[1].Value).Distinct().ToList();
+        return values.Count == 1 ? values[0] : null;
     }
 
     /// <summary>改版本号 —— 原地替换引号里的值,行的其余部分不动。</summary>
+    /// <remarks>Sem a linha <c>def.gameVersionType</c>, reescreve os casamentos
+    /// <c>9 menos lado *N</c>.</remarks>
     public static string WriteVersion(string initText, string target)
     {
         // The target is checked before the text is searched, so an unknown version throws
         // ArgumentException even when the line is missing.
         if (!KnownVersions.Contains(target)) throw new ArgumentException($"未知版本 {target},支持: {string.Join("/", KnownVersions)}");
         var m = VersionRe.Match(initText);
+        if (!m.Success && Version.Match(initText).Success) return Version.Replace(initText, $"9 menos lado *{target}");
         if (!m.Success) throw new InvalidDataException("mir2.def.init 里找不到 def.gameVersionType = \"...\" 行");
         var g = m.Groups[1];   // "176" / "180" / "185"
         // Only the digits inside the quotes are replaced, so spacing and the rest of the line stay
@@ -50,17 +66,40 @@ public static partial class ClientTunables
 
     /// <summary>
     /// A missing line reads as false here, but WriteSwitches throws for the same missing line.
+    /// Without a <c>def.showTasks</c> line the three <c>= 1 and 1 or 0</c> assignments are read.
     /// </summary>
     public static HudSwitches ReadSwitches(string bzconfigText)
-        => new(ReadFlag(bzconfigText, "showTasks") ?? false,
+    {
+        // Only the first match is read, and all three assignments must follow each other with only
+        // whitespace between them.
+        var objects = CalcObjectsRegex.Match(bzconfigText);
+        if (ReadFlag(bzconfigText, "showTasks") is null && objects.Success)
+        {
+            return new HudSwitches(
+                Flag(objects.Groups["tasks"].Value),
+                Flag(objects.Groups["hero"].Value),
+                Flag(objects.Groups["big"].Value));
+        }
+
+        return new(ReadFlag(bzconfigText, "showTasks") ?? false,
                ReadFlag(bzconfigText, "showHeroBtns") ?? false,
                ReadFlag(bzconfigText, "BIGAttackBtn") ?? false);
+    }
 
     /// <summary>读 <paramref name="name"/> 对应那行字面量 <c>true</c>/<c>false</c>;没有这行就是 <see langword="null"/>。</summary>
+    /// <remarks>Um flag por nome, com ou sem o prefixo <c>is_</c>, quando não há linha <c>def.NAME</c>.</remarks>
     public static bool? ReadFlag(string bzconfigText, string name)
     {
         var m = FlagRe(name).Match(bzconfigText);
-        return m.Success ? m.Groups[1].Value == "true" : null;
+        if (m.Success) return m.Groups[1].Value == "true";
+        return name switch
+        {
+            "is_tasks" or "tasks" => ReadSwitches(bzconfigText).ShowTasks,
+            "is_heroBtns" or "heroBtns" => ReadSwitches(bzconfigText).ShowHeroBtns,
+            "is_attack" or "attack" => ReadSwitches(bzconfigText).BigAttackBtn,
+            "is_scene" or "scene" => !ModularMainRegex.IsMatch(bzconfigText),
+            _ => null
+        };
     }
 
     /// <summary>批量改开关 —— 一次应用全部改动,返回新文本与改动数。只动字面量位置。</summary>
