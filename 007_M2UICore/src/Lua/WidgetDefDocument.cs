@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.RegularExpressions;
 using M2UI.Core.Scene;
 
@@ -65,14 +66,15 @@ public sealed partial class LayoutEntry
 
     public required RawEntry Raw { get; init; }
 
-    public ValueSpan? XSpan => Raw.Field("x")?.Span;
-    public ValueSpan? YSpan => Raw.Field("y")?.Span;
-    public ValueSpan? BtnposSpan => Raw.Field("btnpos")?.Span;
+    /// <summary>X 欄範圍</summary>
+    public ValueSpan? XSpan => (Raw.Field("x") ?? Raw.Field("X"))?.Span;
+    public ValueSpan? YSpan => (Raw.Field("y") ?? Raw.Field("Y"))?.Span;
+    public ValueSpan? BtnposSpan => (Raw.Field("btnpos") ?? Raw.Field("BTNPOS"))?.Span;
 
     /// <summary>跨半行多行值（如 x = -1027 + bit.rshift(BtnSize, 1) + \n 14）原地反解出完整值字段。null = 无该字段。</summary>
-    public LuaExpr? X => Raw.Field("x") is null ? null : LuaExpr.Parse(Raw.Field("x")!.ValRaw);
-    public LuaExpr? Y => Raw.Field("y") is null ? null : LuaExpr.Parse(Raw.Field("y")!.ValRaw);
-    public string? Btnpos => Raw.Field("btnpos") is null ? null : Raw.Field("btnpos")!.ValRaw.Trim().Trim('"', '\'');
+    public LuaExpr? X => XSpan is { } f ? LuaExpr.Parse(f.Raw) : null;
+    public LuaExpr? Y => YSpan is { } f ? LuaExpr.Parse(f.Raw) : null;
+    public string? Btnpos => BtnposSpan?.Raw.Trim().Trim('"', '\'');
 
     /// <summary>appends 内条件挂接（<see cref="WidgetDefDocument.ClassifyAppends"/> 计算）。default 表为 null。</summary>
     public AppendGuard? Guard { get; set; }
@@ -101,14 +103,38 @@ public sealed partial class WidgetDefDocument
     public static WidgetDefDocument Parse(string source)
     {
         var config = ParseNamedTable(source, "config").Select(ToControlDef).Where(c => c is not null).Select(c => c!).ToList();
+        // The engine layout: WIDGET_CONFIG, DEFAULT_CONFIG and PC_CONFIG with upper-case fields.
+        foreach (var k in ParseNamedTable(source, "WIDGET_CONFIG"))
+        {
+            var key = Str(k, "KEY");
+            // Entries without KEY produce no control definition.
+            if (key is null) continue;
+            // ID becomes null unless it is a plain integer. BANREMOVE is true only for the literal
+            // true, in any letter case.
+            var cdef = new ControlDef
+            {
+                Key = key,
+                Raw = k,
+                Class = Str(k, "CLASS"),
+                BtnType = Str(k, "BTNTYPE"),
+                BtnId = Str(k, "BTNID"),
+                Name = Str(k, "NAME"),
+                Desc = Str(k, "DESC"),
+                Id = k.Field("ID") is { } id && int.TryParse(id.ValRaw.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var v) ? v : (int?)null,
+                BanRemove = k.Field("BANREMOVE") is { } br && string.Equals(br.ValRaw.Trim(), "true", StringComparison.OrdinalIgnoreCase),
+            };
+            config.Add(cdef);
+        }
         var def = ParseNamedTable(source, "default").Select(ToLayout).ToList();
+        def.AddRange(ParseNamedTable(source, "DEFAULT_CONFIG").ConvertAll(r => ToLayout(r, null)));
         var defPc = ParseNamedTable(source, "default_pc").Select(ToLayout).ToList();
+        defPc.AddRange(ParseNamedTable(source, "PC_CONFIG").ConvertAll(r => ToLayout(r, null)));
         var appendEntries = ParseAppends(source);
         var guards = ClassifyAppends(source, appendEntries);
         var appends = new List<LayoutEntry>(appendEntries.Count);
         // Guards are matched by index, which holds because ClassifyAppends returns exactly one
         // guard per append entry, in the same source order as ParseAppends produced them.
-        for (var i = 0; i < appendEntries.Count; i++) { var e = ToLayout(appendEntries[i]); e.Guard = guards[i]; appends.Add(e); }
+        for (var i = 0; i < appendEntries.Count; i++) { var e = Engine(source) ? ToLayout(appendEntries[i], null) : ToLayout(appendEntries[i]); e.Guard = guards[i]; appends.Add(e); }
         return new WidgetDefDocument(source, config, def, defPc, appends);
     }
 
@@ -175,7 +201,8 @@ public sealed partial class WidgetDefDocument
         {
             while (ai < appends.Count && appends[ai].Start < uptoPos)
             {
-                result[ai] = Classify(stack, src);
+                // The engine layout's appends are judged by their condition's form (EvaluateAppend).
+                result[ai] = Engine(src) ? EvaluateAppend(src, appends[ai]) : Classify(stack, src);
                 ai++;
             }
         }
@@ -255,6 +282,9 @@ public sealed partial class WidgetDefDocument
         return result.Select(g => g!).ToList();
     }
 
+    /// <summary>The source declares the engine layout's <c>WIDGET_CONFIG</c> table.</summary>
+    private static bool Engine(string src) => Regex.IsMatch(src, @"local\s+WIDGET_CONFIG\s*=");
+
     private static Frame? Top(List<Frame> s) => s.Count > 0 ? s[^1] : null;
 
     /// <summary>从 stack 顶向底弹出最近一个 kind 匹配的 Frame（用于 until；若栈内无匹配则不动）。</summary>
@@ -305,13 +335,15 @@ public sealed partial class WidgetDefDocument
         return ReadEntryList(src, open, out _);
     }
 
-    /// <summary>按源序收集所有 <c>default[#default + 1] = { entry }</c> 追加站点的 entry。</summary>
+    /// <summary>按源序收集所有 <c>default[#default + 1] = { entry }</c> 追加站点的 entry。
+    /// The engine layout appends to <c>DEFAULT_CONFIG</c> and <c>PC_CONFIG</c> the same way.</summary>
     public static List<RawEntry> ParseAppends(string src)
     {
         var list = new List<RawEntry>();
         // Every match in the text is collected, including any inside strings or comments, because
         // this search does not use the code mask.
-        foreach (Match m in Regex.Matches(src, @"default\s*\[\s*#default\s*\+\s*1\s*\]\s*=\s*\{"))
+        // The backreference requires the same name on both sides of the brackets.
+        foreach (Match m in Regex.Matches(src, @"(?<name>default|DEFAULT_CONFIG|PC_CONFIG)\s*\[\s*#\s*\k<name>\s*\+\s*1\s*\]\s*=\s*\{"))
         {
             var open = m.Index + m.Length - 1;
             list.Add(ReadEntry(src, open));

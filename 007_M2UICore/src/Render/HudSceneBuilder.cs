@@ -53,6 +53,10 @@ public static class HudSceneBuilder
                 GuardKind.Hero => flags.ShowHeroBtns == guard.ThenBranch,
                 GuardKind.BigAttack => flags.BigAttackBtn == guard.ThenBranch,
                 GuardKind.None => true,
+                // Engine layout: a simple const == value guard runs its then branch, a guard that
+                // is always false runs only its else branch.
+                GuardKind.Active => guard.ThenBranch,
+                GuardKind.Suppressed => !guard.ThenBranch,
                 _ => null,
             };
             if (active == false) continue;            // 没走这条 if 分支,不存在于本次构建
