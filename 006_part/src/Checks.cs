@@ -136,6 +136,18 @@ internal partial class Program
             engine.ConfigByKey.GetValueOrDefault("jump") is { Class: "BUTTON", Id: 3 } && engineHud.Items.Count == 2
             && engineHud.Items.Any(i => E(i.X, 120) && E(i.Y, 40)) && engineHud.Items.Any(i => E(i.X, 1) && E(i.Y, 2)),
             string.Join(" ", engineHud.Items.Select(i => $"{i.Id}@{i.X},{i.Y}")));
+        var titled = WidgetDefDocument.Parse("""
+            Config = { { key = "ok", class = "btnMove", btntype = "normal" } }
+            Default = { { key = "ok", x = 10, y = 20 } }
+            if config.mode == 1 then Default[#Default + 1] = { key = "pc", x = 30, y = 40 } end
+            for i = 1, 2 do Default[#Default + 2] = { key = "loop", x = 50, y = 60 } end
+            """);
+        var titledHud = HudSceneBuilder.Build(titled, m, HudFlags.Of("176", sw));
+        T("HUD reads the title-case layout: a simple guard is shown read-only, a loop append runs",
+            titled.ConditionalAppends.Select(a => a.Guard?.Kind).SequenceEqual([GuardKind.Simple, GuardKind.Unconditional])
+            && titledHud.Items.Count == 3 && titledHud.Items.Single(i => E(i.X, 30)).Locked
+            && !titledHud.Items.Single(i => E(i.X, 50)).Locked,
+            string.Join(" ", titledHud.Items.Select(i => $"{i.Id}@{i.X},{i.Y}")));
         var login = LoginAreaBuilder.Build(bzUi, m);
         var ret = login.Items.Single(i => i.Id == "cfg:返回按钮");
         T("login area reads positions and links buttons", E(ret.Y, 600) && ret.Nav == "flow:login", $"{ret.X},{ret.Y}");

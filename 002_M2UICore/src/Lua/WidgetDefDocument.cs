@@ -200,6 +200,9 @@ public sealed partial class WidgetDefDocument
         return Math.Min(i + 1, src.Length);
     }
 
+    /// <summary>cond 扫描 Frame；<see cref="Kind"/>：'i' if ... then ... end；'f' function ... end；'l' for/while ... do ... end；
+    /// 'd' do ... end（独立 do 块，非 for/while 携带）；'r' repeat ... until cond；'i' Frame 的 Cond 在 "then" 到达时填，
+    /// <see cref="InElse"/>=true 表示位于 else 分支。</summary>
     sealed class Frame
     {
         public required char Kind { get; init; } // 'i' = if, 'l' = for/while, 'd' = do, 'f' = function, 'r' = repeat
@@ -212,6 +215,6 @@ public sealed partial class WidgetDefDocument
         /// <summary>
         /// True for a for or while frame until its do is read.
         /// </summary>
-        public bool NeedsDo;
+        public bool NeedsDo;  // 'l' Frame 初始 true 直到 do 到达
     }
 }

@@ -33,6 +33,10 @@ public enum GuardKind
     ActiveWeak,
     /// <summary>無法判定 — UI 顯示以備人工確認</summary>
     Unparsed,
+    /// <summary>Title-case layout: <c>not ...</c> or <c>a.b ==/~= n</c>, with the branch it enables.</summary>
     Simple,
+    /// <summary>Title-case layout: a condition or loop that cannot be judged.</summary>
     Opaque,
+    /// <summary>Title-case layout: inside a loop with no condition of its own.</summary>
+    Unconditional,
 }

@@ -33,6 +33,97 @@ public sealed partial class WidgetDefDocument
     /// </summary>
     public IReadOnlyList<LayoutEntry> ConditionalAppends { get; private init; }
 
+    /// <summary><see cref="AppendGuard"/> for each append of the title-case layout, in the order of <see cref="ParseAppends"/>.</summary>
+    private static List<AppendGuard> ClassifyBlockAppends(string src, IReadOnlyList<RawEntry> appends)
+    {
+        // The capacity matches the append count because the method adds exactly one guard per
+        // append.
+        var guards = new List<AppendGuard>(appends.Count);
+        // Index of the next append still to classify; the walk relies on appends being sorted by
+        // Start, as ParseAppends returns them.
+        int appendIdx = 0;
+
+        // Open blocks, outermost first.
+        var stack = new List<Frame>();
+
+        // Keywords match as whole words in source order; an if match captures the text up to then
+        // on the same line as its condition, and elseif matches on its own because else is
+        // followed by a word character there.
+        foreach (Match m in Regex.Matches(src, @"\bif\b([^\n]*?)then\b|\belse\b|\belseif\b|\bend\b|\bfor\b"))
+        {
+            // Appends before this keyword are classified by the blocks open at this point.
+            while (appendIdx < appends.Count && appends[appendIdx].Start < m.Index)
+            {
+                // FindEnclosing returns -1 when no open block holds the append, which leads to
+                // GuardKind.None.
+                int fi = FindEnclosing(stack, appends[appendIdx].Start);
+                Frame? fr = fi >= 0 ? stack[fi] : null;
+
+                // Checks run in this order: no block gives None, a block marked NeedsDo gives
+                // Opaque even if it has a condition, a block without a condition (a loop) gives
+                // Unconditional, and only then is the if condition read by AppendBranch.
+                var guard = fr == null              ? new AppendGuard(GuardKind.None)
+                            : fr.NeedsDo            ? new AppendGuard(GuardKind.Opaque)
+                            : fr.Cond == null       ? new AppendGuard(GuardKind.Unconditional)
+                            : AppendBranch(fr);
+
+                guards.Add(guard);
+                appendIdx++;
+            }
+
+            // Both "if ... then" (group 1 matched) and "elseif" become "if"; "else", "end" and
+            // "for" keep their own text.
+            string kw = m.Groups[1].Success || m.Value == "elseif" ? "if" : m.Value;
+
+            switch (kw)
+            {
+                case "if":
+                {
+                    // For an elseif, group 1 takes no part in the match, so cond is an empty
+                    // string and condStart is 0.
+                    var cond = m.Groups[1].Value.Trim();
+                    int condStart = m.Groups[1].Index;
+                    for (int g = 0; g < stack.Count; g++)
+                    {
+                        var fr = stack[g];
+                        char gk = fr.Cond == null ? '?' : !fr.InElse                ? '+' : '-';
+                        if (gk != fr.Kind)
+                            fr.NeedsDo = true;
+                    }
+                    // Kind stores the first letter of kw, 'i' here, and CondStart lets
+                    // FindEnclosing pass over this frame for positions before its condition.
+                    stack.Add(new Frame { Kind = kw[0], Cond = cond, CondStart = condStart });
+                    break;
+                }
+                case "else":
+                    // else only moves the innermost open block to its else branch; with no open
+                    // block it is ignored.
+                    if (stack.Count > 0) stack[^1].InElse = true;
+                    break;
+                case "end":
+                    // end closes the innermost open block of either kind; an end with an empty
+                    // stack is ignored.
+                    if (stack.Count > 0) stack.RemoveAt(stack.Count - 1);
+                    break;
+                default: // for
+                    // Inside a loop the `#tbl` index of an append is not known, so every enclosing block
+                    // becomes opaque.
+                    for (int g = 0; g < stack.Count; g++)
+                        stack[g].NeedsDo = true;
+                    stack.Add(new Frame { Kind = 'f' }); // closed by its `end`
+                    break;
+            }
+        }
+        // Appends after the last keyword are never reached inside the loop and get GuardKind.None,
+        // which keeps the count at one guard per append.
+        while (appendIdx < appends.Count)
+        {
+            guards.Add(new AppendGuard(GuardKind.None));
+            appendIdx++;
+        }
+        return guards;
+    }
+
     /// <summary>Innermost frame that contains <paramref name="pos"/> (for an <c>if</c>, from <see cref="Frame.CondStart"/> on).</summary>
     private static int FindEnclosing(List<Frame> stack, int pos)
     {

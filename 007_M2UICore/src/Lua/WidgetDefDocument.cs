@@ -125,10 +125,14 @@ public sealed partial class WidgetDefDocument
             };
             config.Add(cdef);
         }
+        // The title-case layout: Config, Default and DefaultPc with the same fields.
+        config.AddRange(ParseNamedTable(source, "Config").Select(ToControlDef).OfType<ControlDef>());
         var def = ParseNamedTable(source, "default").Select(ToLayout).ToList();
+        def.AddRange(ParseNamedTable(source, "Default").Select(ToLayout));
         def.AddRange(ParseNamedTable(source, "DEFAULT_CONFIG").ConvertAll(r => ToLayout(r, null)));
         var defPc = ParseNamedTable(source, "default_pc").Select(ToLayout).ToList();
         defPc.AddRange(ParseNamedTable(source, "PC_CONFIG").ConvertAll(r => ToLayout(r, null)));
+        defPc.AddRange(ParseNamedTable(source, "DefaultPc").Select(ToLayout));
         var appendEntries = ParseAppends(source);
         var guards = ClassifyAppends(source, appendEntries);
         var appends = new List<LayoutEntry>(appendEntries.Count);
@@ -181,6 +185,7 @@ public sealed partial class WidgetDefDocument
     /// </summary>
     public static List<AppendGuard> ClassifyAppends(string src, IReadOnlyList<RawEntry> appends)
     {
+        if (TitleCase(src)) return ClassifyBlockAppends(src, appends);
         var raw = PosSiteExtractor.BuildCodeMask(src);
         var arr = src.ToCharArray();
         // Characters outside code become spaces rather than being removed, so every match index in
@@ -285,6 +290,9 @@ public sealed partial class WidgetDefDocument
     /// <summary>The source declares the engine layout's <c>WIDGET_CONFIG</c> table.</summary>
     private static bool Engine(string src) => Regex.IsMatch(src, @"local\s+WIDGET_CONFIG\s*=");
 
+    /// <summary>The source declares the title-case layout's <c>Config</c> or <c>Default</c> table.</summary>
+    private static bool TitleCase(string src) => Regex.IsMatch(src, @"(?<![\w.])(Config|Default)\s*=\s*\{");
+
     private static Frame? Top(List<Frame> s) => s.Count > 0 ? s[^1] : null;
 
     /// <summary>从 stack 顶向底弹出最近一个 kind 匹配的 Frame（用于 until；若栈内无匹配则不动）。</summary>
@@ -330,20 +338,24 @@ public sealed partial class WidgetDefDocument
         // The match ends at the opening brace, so open = Index + Length - 1 points at that "{". If
         // the name occurs more than once, only the first "local name = {" is used.
         var m = Regex.Match(src, @"local\s+" + Regex.Escape(name) + @"\s*=\s*\{");
+        // Without local, the lookbehind rejects matches inside longer names or after a dot, so
+        // MY_PC_CONFIG and cfg.PC_CONFIG are not taken.
+        if (!m.Success) m = Regex.Match(src, @"(?<![\w.])" + Regex.Escape(name) + @"\s*=\s*\{", RegexOptions.CultureInvariant);
         if (!m.Success) return new List<RawEntry>();
         var open = m.Index + m.Length - 1;
         return ReadEntryList(src, open, out _);
     }
 
     /// <summary>按源序收集所有 <c>default[#default + 1] = { entry }</c> 追加站点的 entry。
-    /// The engine layout appends to <c>DEFAULT_CONFIG</c> and <c>PC_CONFIG</c> the same way.</summary>
+    /// The engine layout appends to <c>DEFAULT_CONFIG</c> and <c>PC_CONFIG</c> the same way, and the
+    /// title-case layout to <c>Config</c>, <c>Default</c> or <c>DefaultPc</c> with <c>+ n</c>.</summary>
     public static List<RawEntry> ParseAppends(string src)
     {
         var list = new List<RawEntry>();
         // Every match in the text is collected, including any inside strings or comments, because
         // this search does not use the code mask.
         // The backreference requires the same name on both sides of the brackets.
-        foreach (Match m in Regex.Matches(src, @"(?<name>default|DEFAULT_CONFIG|PC_CONFIG)\s*\[\s*#\s*\k<name>\s*\+\s*1\s*\]\s*=\s*\{"))
+        foreach (Match m in Regex.Matches(src, @"\b(?<name>default|DEFAULT_CONFIG|PC_CONFIG|Config|Default|DefaultPc)\s*\[\s*#\s*\k<name>\s*\+\s*\d+\s*\]\s*=\s*\{"))
         {
             var open = m.Index + m.Length - 1;
             list.Add(ReadEntry(src, open));

@@ -57,6 +57,8 @@ public static class HudSceneBuilder
                 // is always false runs only its else branch.
                 GuardKind.Active => guard.ThenBranch,
                 GuardKind.Suppressed => !guard.ThenBranch,
+                // Title-case layout: an append in a loop with no condition of its own always runs.
+                GuardKind.Unconditional => true,
                 _ => null,
             };
             if (active == false) continue;            // 没走这条 if 分支,不存在于本次构建
