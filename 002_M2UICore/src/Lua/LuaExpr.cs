@@ -15,13 +15,4 @@ namespace M2UI.Core.Lua;
 /// <see cref="Static"/> 為 true 表示已拆成 <see cref="Base"/> + <see cref="Offset"/>，可直接換算像素。</summary>
 public readonly partial record struct LuaExpr
 {
-    static string Compose(string bas, double offset)
-    {
-        // Up to six decimals are kept. A zero offset with a base prints just the base, and a
-        // negative offset prints as base - magnitude.
-        if (bas.Length == 0) return offset.ToString("0.######", CultureInfo.InvariantCulture);
-        if (offset == 0) return bas;
-        string num = Math.Abs(offset).ToString("0.######", CultureInfo.InvariantCulture);
-        return offset < 0 ? $"{bas} - {num}" : $"{bas} + {num}";
-    }
 }

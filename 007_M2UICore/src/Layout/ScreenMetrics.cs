@@ -21,6 +21,7 @@ public readonly partial record struct ScreenMetrics(int Height)
     /// Width stays 960, so only the height changes with aspect ratio; entries are ordered from
     /// tallest to shortest.
     /// </summary>
+    /// <summary>Device presets for the selector (label, height).</summary>
     public static readonly (string Name, int Height)[] Devices =
     {
         ("4:3 平板", 720),
@@ -29,5 +30,8 @@ public readonly partial record struct ScreenMetrics(int Height)
         ("18:9", 480),
         ("19.5:9 刘海屏", 443),
         ("20:9 长屏", 432),
+        ("540p",  540),
+        ("winpc", 720),
+        ("FHD",   1080),
     };
 }

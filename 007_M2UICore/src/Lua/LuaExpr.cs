@@ -11,13 +11,15 @@ public readonly partial record struct LuaExpr(string Raw, string? Base, double O
     /// Only these base spellings are recognised; any other display or self access leaves the
     /// expression without a base.
     /// </summary>
-    public static readonly string[] KnownBases = { "display.width", "display.height", "display.cx", "display.cy", "self:getw()", "self:geth()" };
+    /// <remarks>可辨識的基準符號（Engine 綁定，GameConfig.lua 螢幕換算後）: ScreenW, ScreenH, selfW, selfH and their halves.</remarks>
+    public static readonly string[] KnownBases = { "display.width", "display.height", "display.cx", "display.cy", "self:getw()", "self:geth()",
+        "ScreenW", "ScreenH", "ScreenW/2", "ScreenH/2", "selfW", "selfH", "selfW/2", "selfH/2" };
 
     /// <summary>
     /// Whitespace inside a match such as "self:getw ( )" is stripped before comparing against the
-    /// known bases.
+    /// known bases; it is dropped so that ScreenW / 2 matches the KnownBases entry ScreenW/2.
     /// </summary>
-    static readonly Regex BaseRe = new(@"\(?\s*(display\.\w+|self:get[wh]\s*\(\s*\))", RegexOptions.Compiled);
+    static readonly Regex BaseRe = new(@"\(?\s*(display\.\w+|self:get[wh]\s*\(\s*\)|(?:Screen|self)[WH]\b(?:\s*/\s*2)?)", RegexOptions.Compiled);
     static readonly Regex TermRe = new(@"([+-])\s*(\d+(?:\.\d+)?)", RegexOptions.Compiled);
     static readonly Regex PureNumRe = new(@"^-?\d+(?:\.\d+)?$", RegexOptions.Compiled);
     static readonly Regex OnlyTermsRe = new(@"^(?:\s*[+-]\s*\d+(?:\.\d+)?)+$", RegexOptions.Compiled);
@@ -98,6 +100,14 @@ public readonly partial record struct LuaExpr(string Raw, string? Base, double O
         "display.cy" => m.Cy,
         "self:getw()" => selfW,
         "self:geth()" => selfH,
+        "ScreenW" => ScreenMetrics.Width,
+        "ScreenH" => m.Height,
+        "ScreenW/2" => m.Cx,
+        "ScreenH/2" => m.Cy,
+        "selfW" => selfW,
+        "selfH" => selfH,
+        "selfW/2" => selfW / 2,
+        "selfH/2" => selfH / 2,
         _ => 0,
     };
 
