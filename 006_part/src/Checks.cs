@@ -126,14 +126,19 @@ internal partial class Program
         T("HUD shows the append when its switch is on", hudOn.Items.Any(i => i.Id == "append:task"));
         var engine = WidgetDefDocument.Parse("""
             local WIDGET_CONFIG = { { KEY = "jump", CLASS = "BUTTON", ID = 3 } }
-            local DEFAULT_CONFIG = { { KEY = "jump", X = ScreenW/2 - 360, Y = 40 } }
+            local DEFAULT_CONFIG = { { KEY = "jump", X = ScreenW/2 - 360, Y = 40 }, { KEY = "slot", BTNPOS = "1_1" } }
             if MODE == 'pc' then DEFAULT_CONFIG[#DEFAULT_CONFIG + 1] = { KEY = "aim", X = 1, Y = 2 }
             else DEFAULT_CONFIG[#DEFAULT_CONFIG + 1] = { KEY = "aim", X = 5, Y = 6 } end
             if x == nil then PC_CONFIG[#PC_CONFIG + 1] = { KEY = "gone", X = 7, Y = 8 } end
             """);
         var engineHud = HudSceneBuilder.Build(engine, m, HudFlags.Of("176", sw));
-        T("HUD reads the engine layout: upper-case tables and fields, ScreenW bases, appends by their guard's form",
-            engine.ConfigByKey.GetValueOrDefault("jump") is { Class: "BUTTON", Id: 3 } && engineHud.Items.Count == 2
+        var slot = engineHud.Items.Single(i => i.Btnpos == "1_1");
+        var (slotX, slotY) = (slot.X, slot.Y);
+        var engineEdit = new EditSession(engineHud);
+        engineEdit.MoveTo(slot, 100, 100);
+        T("HUD reads the engine layout: upper-case tables and fields, ScreenW bases, row_col slots, appends by their guard's form",
+            engine.ConfigByKey.GetValueOrDefault("jump") is { Class: "BUTTON", Id: 3 } && engineHud.Items.Count == 3
+            && E(slotX, 19.63) && E(slotY, 467.63) && engineEdit.PatchedText().Contains("BTNPOS = \"7_2\"")
             && engineHud.Items.Any(i => E(i.X, 120) && E(i.Y, 40)) && engineHud.Items.Any(i => E(i.X, 1) && E(i.Y, 2)),
             string.Join(" ", engineHud.Items.Select(i => $"{i.Id}@{i.X},{i.Y}")));
         var titled = WidgetDefDocument.Parse("""

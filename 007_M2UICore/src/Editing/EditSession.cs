@@ -166,10 +166,9 @@ public sealed partial class EditSession
         ValueSpan? gs = it.BtnposSpan;
         if (gs is not null)
         {
-            string? key = BtnGrid.FromPixel(ex, ey);
-            if (key is not null && BtnGrid.TryParse(key, out int c, out int r))
+            string? key = BtnGrid.FromPixel(ex, ey, engine: it.Btnpos?.Contains('_') == true);
+            if (key is not null && BtnGrid.ToPixel(key) is { } p)
             {
-                var p = BtnGrid.ToPixel(c, r);
                 it.Btnpos = key;
                 it.X = p.X;
                 it.Y = p.Y;

@@ -18,6 +18,15 @@ public static partial class BtnGrid
     {
         row = col = 0;
         if (string.IsNullOrWhiteSpace(btnpos)) return false;
+        // The engine layout's row_col needs exactly two parts, each 1..8: 3_5 gives row 3 and
+        // column 5, while 0_1 or 3_5_1 fail.
+        if (btnpos.Contains('_'))
+        {
+            var parts = btnpos.Split('_');
+            return parts.Length == 2
+                && int.TryParse(parts[0], out row) && row is >= 1 and <= MaxRow
+                && int.TryParse(parts[1], out col) && col is >= 1 and <= MaxCol;
+        }
         var m = btnpos.Split('-');
         // Exactly one dash is required; parsed values are not range-checked here, so "0-9" parses
         // and ToPixel still yields a point.
@@ -30,8 +39,14 @@ public static partial class BtnGrid
     public static Point2? ToPixel(string? btnpos)
     {
         if (!TryParse(btnpos, out var r, out var c)) return null;
+        // 格位座標 = kGridBegin + n * kGridSpace；row 1 在最上方（engine y 向上）
+        // Row 1 col 1 gives (19.63, 467.63); row 8 col 8 gives (467.63, 19.63).
+        if (btnpos!.Contains('_')) return new Point2(ToPx(Begin + (c - 1) * Space), ToPx(Begin + (MaxRow - r) * Space));
         return ToPixel(r, c);
     }
+
+    // LUA 單位 → 像素（GameConfig ×0.8533）
+    static double ToPx(double lua) => lua * 0.8533333333333334;
 
     /// <summary>
     /// Example: row 1, col 1 gives (960-37.5-23, 37.5+23) = (899.5, 60.5).
@@ -43,8 +58,18 @@ public static partial class BtnGrid
     /// 像素 → btnpos:row=round((y-BEGIN)/Space+0.5),
     /// col=round((960-x-BEGIN)/Space+0.5);超出 1..8 返回 null。
     /// </summary>
-    public static string? FromPixel(double x, double y)
+    /// <remarks>With <paramref name="engine"/>, the nearest engine slot row_col, clamped to 1..8.</remarks>
+    public static string? FromPixel(double x, double y, bool engine = false)
     {
+        if (engine)
+        {
+            double lx = x / 0.8533333333333334, ly = y / 0.8533333333333334;
+            // Math.Round rounds midpoints to even. Example: (100, 100) is 117.19 LUA units, 1.26
+            // spaces past Begin, which gives column 2 and row 7, so 7_2.
+            int engineCol = (int)Math.Clamp(Math.Round((lx - Begin) / Space) + 1, 1, MaxCol);
+            int engineRow = (int)Math.Clamp(MaxRow - Math.Round((ly - Begin) / Space), 1, MaxRow);
+            return $"{engineRow}_{engineCol}";
+        }
         // Inverse of ToPixel; rounding snaps any point inside a cell to its slot, so (899.5, 60.5)
         // returns "1-1".
         int col = (int)Math.Round((960 - x - Begin) / Space + 0.5);

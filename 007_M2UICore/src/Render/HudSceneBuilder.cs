@@ -163,9 +163,8 @@ public static class HudSceneBuilder
         };
 
         // 5 列格按钮:按网格换算坐标
-        if (e.Btnpos is { } bp && BtnGrid.TryParse(bp, out var col, out var row))
+        if (e.Btnpos is { } bp && BtnGrid.ToPixel(bp) is { } px)
         {
-            var px = BtnGrid.ToPixel(col, row);
             item.X = px.X; item.Y = px.Y; item.AnchorX = item.AnchorY = 0.5;
             item.Btnpos = bp;
             item.BtnposSpan = e.BtnposSpan;
