@@ -14,6 +14,8 @@ internal partial class Program
         var t = LuaTableReader.ReadLocalTable("local cfg = { name = 'hp', size = { 180, 120 } }", "cfg");
         T("ReadLocalTable reads a field and a nested item", t.Field("name")?.AsString() == "hp"
             && t.Field("size")?.Items.Count == 2 && E(t.Field("size")!.Items[1].AsNumber() ?? 0, 120), t.ToLua());
+        var cs = "const string Cfg = \"\"\"\n{ name = 'mp' }\n\"\"\";";
+        T("ReadLocalTable reads a const Lua string of C# source", LuaTableReader.ReadLocalTable(cs, "Cfg").Field("name")?.AsString() == "mp");
         Checks();
 
         Console.WriteLine($"{Pass} passed, {Fail} failed");

@@ -13,8 +13,15 @@ namespace M2UI.Core.Lua;
 public sealed partial class LuaTableReader
 {
     /// <summary>讀取 `local name = {...}` 為 <see cref="LuaValue"/>(softmenu_data 風格)。</summary>
+    /// <remarks>Reads the local const Lua string <c>const string Name = """ ... """;</c> of C# source too.</remarks>
     public static LuaValue ReadLocalTable(string source, string name)
     {
+        // The lazy body match stops at the first closing triple quote that is followed by a
+        // semicolon. Only the first value in the body is parsed; any text after it is ignored.
+        var m = Regex.Match(source,
+            $@"const\s+string\s+{Regex.Escape(name)}\s*=\s*""""""\s*(?<body>[\s\S]*?)""""""\s*;",
+            RegexOptions.Compiled);
+        if (m.Success) return ValueParser.ParseInit(m.Groups["body"].Value, 0).Value;
         var mi = Regex.Match(source,
             Regex.Escape(name) + @"\s*=\s*",
             RegexOptions.CultureInvariant);

@@ -23,35 +23,6 @@ public sealed partial class WidgetDefDocument
 {
     // ============================================================ Parsing
 
-    static int KeyEnd(string src, int i, int close, out string key)
-    {
-        key = "";
-        int keyStart, keyStop, j;
-        if (src[i] == '[')
-        {
-            if (i + 1 < close && src[i + 1] == '[') return -1; // long string literal
-            // The key text runs to the first ], so ["name"] gives name and [1] gives 1 once the
-            // quotes are trimmed.
-            int rb = src.IndexOf(']', i);
-            if (rb < 0 || rb >= close) return -1;
-            keyStart = i + 1; keyStop = rb; j = rb + 1;
-        }
-        else if (IsIdentStart(src[i]))
-        {
-            j = i;
-            while (j < close && IsIdentChar(src[j])) j++;
-            keyStart = i; keyStop = j;
-        }
-        else return -1;
-
-        while (j < close && char.IsWhiteSpace(src[j])) j++;
-        // An = followed by another = is a comparison, not a key, so x == 1 inside an array is read
-        // as an item.
-        if (j >= close || src[j] != '=' || (j + 1 < src.Length && src[j + 1] == '=')) return -1;
-        key = src[keyStart..keyStop].Trim().Trim('"', '\'');
-        return j + 1;
-    }
-
     /// <summary>
     /// Trim removes every leading and trailing quote, space and tab, so both quote styles and any
     /// padding go.

@@ -1,7 +1,6 @@
 /*
  * Keeps a name-keyed inventory of the Lua modules found in the client's packs, recording for each
- * the winning pack, every pack holding it and an optional mirror file. Lookups go through All,
- * which throws until the inventory has been populated.
+ * the winning pack, every pack holding it and an optional mirror file.
  */
 namespace M2UI.Core.Client;
 
@@ -11,9 +10,4 @@ namespace M2UI.Core.Client;
 /// </summary>
 public sealed partial class LuaModuleIndex
 {
-    /// <summary>
-    /// Null means not yet discovered or invalidated, and All throws InvalidOperationException while
-    /// it is null.
-    /// </summary>
-    private IReadOnlyDictionary<string, LuaModuleInfo>? _all;
 }

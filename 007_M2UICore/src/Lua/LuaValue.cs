@@ -27,16 +27,4 @@ public sealed partial class LuaValue
         LuaKind.String or LuaKind.Expr => LuaExpr.Parse(Text),
         _ => new LuaExpr(string.Empty, null, 0, false),
     };
-
-    /// <summary>
-    /// Positional items are written before named fields, so a table that mixed them is reordered on
-    /// output.
-    /// </summary>
-    string TableToLua()
-    {
-        var parts = new List<string>();
-        foreach (var v in Items) parts.Add(v.ToLua());
-        foreach (var kv in Fields) parts.Add(kv.Key + " = " + kv.Value.ToLua());
-        return "{" + string.Join(", ", parts) + "}";
-    }
 }
