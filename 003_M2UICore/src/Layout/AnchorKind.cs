@@ -13,4 +13,9 @@ public enum AnchorKind
     TopLeft,
     Right,
     Center,
+    // The corner codes LT, RT, LB and RB.
+    LeftTop,
+    RightTop,
+    LeftBottom,
+    RightBottom,
 }

@@ -13,18 +13,31 @@ public static partial class CoordMap
         AnchorKind.Left => (0.0, 0.0),
         AnchorKind.TopLeft => (0.0, 1.0),
         AnchorKind.Right => (1.0, 0.0),
+        AnchorKind.LeftTop => (0.0, 1.0),
+        AnchorKind.RightTop => (1.0, 1.0),
+        AnchorKind.LeftBottom => (0.0, 0.0),
+        AnchorKind.RightBottom => (1.0, 0.0),
         _ => (0.5, 0.5),
     };
 
     /// <summary>不区分大小写解析;未知返 fallback。</summary>
+    /// <remarks>The short codes E, LT (or XY), RT, LB, RB and the corner aliases are read as written.</remarks>
     public static AnchorKind ParseAnchor(string? s, AnchorKind fallback = AnchorKind.Center)
-        => s?.Trim().ToLowerInvariant() switch
+        => s switch
         {
-            "left" => AnchorKind.Left,
-            "topleft" => AnchorKind.TopLeft,
-            "right" => AnchorKind.Right,
-            "center" => AnchorKind.Center,
-            _ => fallback,
+            "E"                          => AnchorKind.Center,
+            "LT" or "XY" or "cornertl"   => AnchorKind.LeftTop,
+            "RT" or "cornertr"           => AnchorKind.RightTop,
+            "LB" or "cornerbl"           => AnchorKind.LeftBottom,
+            "RB" or "cornerbr"           => AnchorKind.RightBottom,
+            _ => s?.Trim().ToLowerInvariant() switch
+            {
+                "left" => AnchorKind.Left,
+                "topleft" => AnchorKind.TopLeft,
+                "right" => AnchorKind.Right,
+                "center" => AnchorKind.Center,
+                _ => fallback,
+            },
         };
 
     public static string ToLua(AnchorKind k) => k switch
@@ -32,6 +45,10 @@ public static partial class CoordMap
         AnchorKind.Left => "left",
         AnchorKind.TopLeft => "topleft",
         AnchorKind.Right => "right",
+        AnchorKind.LeftTop     => "LT",
+        AnchorKind.RightTop    => "RT",
+        AnchorKind.LeftBottom  => "LB",
+        AnchorKind.RightBottom => "RB",
         _ => "center",
     };
 
