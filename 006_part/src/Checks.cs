@@ -96,7 +96,7 @@ internal partial class Program
         Console.WriteLine("Parse Lua");
         var hudText = store.ReadText(Hud);
         var doc = WidgetDefDocument.Parse(hudText);
-        T("widget def reads config, default and guarded append", doc.Config.Count == 5 && doc.Default.Count == 4
+        T("widget def reads config, default and guarded append", doc.Config.Count == 6 && doc.Default.Count == 5
             && doc.ConditionalAppends.Single().Guard?.Kind == GuardKind.Tasks && doc.ConfigByKey["btnBag"].BtnId == "bag8",
             $"{doc.Config.Count} {doc.Default.Count} {doc.ConditionalAppends.Count}");
         T("an expression on the screen width evaluates", E(doc.ConfigByKey["btnMap"].FixedX!.Value.Eval(m), 900));
@@ -117,7 +117,9 @@ internal partial class Program
         var hp = hud.Items.Single(i => i.Id == "default:hp");
         var bag = hud.Items.Single(i => i.Id == "default:btnBag");
         var grid = BtnGrid.ToPixel("1-2")!.Value;
-        T("HUD places items from expressions and the button grid", E(hp.X, 480) && E(hp.Y, 80)
+        var close = hud.Items.Single(i => i.Id == "default:close_button");
+        T("HUD places items from expressions and the button grid, fixed buttons with their art", E(hp.X, 480) && E(hp.Y, 80)
+            && close.Bg == "pic/console/btn_close.png" && hud.Items.Single(i => i.Id == "default:btnMap").Bg == "pic/console/fixedBtn/btnbg10.png"
             && E(bag.X, grid.X) && E(bag.Y, grid.Y) && bag.Nav == "panel:bag8", $"{hp.X},{hp.Y} {bag.X},{bag.Y} {bag.Nav}");
         T("HUD leaves out the append its switch turns off, adds panel items and hp art",
             hud.Items.All(i => i.Id != "append:task") && hud.Items.Count(i => i.Source == "panelset") == 2
