@@ -138,7 +138,8 @@ public sealed partial class WidgetDefDocument
         var appends = new List<LayoutEntry>(appendEntries.Count);
         // Guards are matched by index, which holds because ClassifyAppends returns exactly one
         // guard per append entry, in the same source order as ParseAppends produced them.
-        for (var i = 0; i < appendEntries.Count; i++) { var e = Engine(source) ? ToLayout(appendEntries[i], null) : ToLayout(appendEntries[i]); e.Guard = guards[i]; appends.Add(e); }
+        var engine = Engine(source);
+        for (var i = 0; i < appendEntries.Count; i++) { var e = engine ? ToLayout(appendEntries[i], null) : ToLayout(appendEntries[i]); e.Guard = guards[i]; appends.Add(e); }
         return new WidgetDefDocument(source, config, def, defPc, appends);
     }
 
@@ -186,6 +187,7 @@ public sealed partial class WidgetDefDocument
     public static List<AppendGuard> ClassifyAppends(string src, IReadOnlyList<RawEntry> appends)
     {
         if (TitleCase(src)) return ClassifyBlockAppends(src, appends);
+        var engine = Engine(src);
         var raw = PosSiteExtractor.BuildCodeMask(src);
         var arr = src.ToCharArray();
         // Characters outside code become spaces rather than being removed, so every match index in
@@ -207,7 +209,7 @@ public sealed partial class WidgetDefDocument
             while (ai < appends.Count && appends[ai].Start < uptoPos)
             {
                 // The engine layout's appends are judged by their condition's form (EvaluateAppend).
-                result[ai] = Engine(src) ? EvaluateAppend(src, appends[ai]) : Classify(stack, src);
+                result[ai] = engine ? EvaluateAppend(src, appends[ai]) : Classify(stack, src);
                 ai++;
             }
         }

@@ -38,14 +38,17 @@ public sealed partial class RenderItem
     public bool Unpositioned { get; set; }
 
     public bool StretchToBox { get; set; }   // 贴图拉伸铺满 Box
+    // ---- edit/provenance (live binding fields) ----
     public bool Locked { get; set; }         // 锁定,不可拖动编辑
     public string? Note { get; set; }
+    /// <summary>X/Y/W/H expression mirrors of the field's raw value text (parsed once at load).</summary>
     public LuaExpr? XExpr { get; set; }      // 原始坐标表达式(变量/算式/具名引用),空 = 常量
     public ValueSpan? XSpan { get; set; }    // 表达式在文件里的位置,坐标窗改了直接改这里
     public LuaExpr? YExpr { get; set; }
     public ValueSpan? YSpan { get; set; }
     public string? Btnpos { get; set; }      // 5 列格原始串 "x,y"
     public ValueSpan? BtnposSpan { get; set; }
+    /// <summary>Value RawField span for x/y/btnpos/w/h/scale[1] — the export writer's exact targets.</summary>
     public ValueSpan? WSpan { get; set; }    // 尺寸字段在文件里的位置
     public ValueSpan? HSpan { get; set; }
     public ValueSpan? ScaleSpan { get; set; } // 缩放字段在文件里的位置
@@ -57,6 +60,9 @@ public sealed partial class RenderItem
     // 坐标是 Lua 表达式:只有「纯静态数值(含算式)」能安全回写,变量/函数留下来
     public bool CanEditX => XSpan is not null && XExpr?.Static == true;
     public bool CanEditY => YSpan is not null && YExpr?.Static == true;
+    /// <summary>
+    /// Btnpos and scale are gated on their span alone; no parsed expression is required for them.
+    /// </summary>
     public bool CanEditBtnpos => BtnposSpan is not null;
     public bool CanEditW => WSpan is not null;
     public bool CanEditH => HSpan is not null;
@@ -75,7 +81,11 @@ public sealed partial class RenderItem
     // Box 尺寸与锚点来自控件种类
     public double AnchorX { get; set; } = 0.5;
     public double AnchorY { get; set; } = 0.5;
+    /// <summary>
+    /// Defaults to 1 rather than 0 when no scale value is assigned.
+    /// </summary>
     public double Scale { get; set; } = 1.0;
+    /// <summary>box w/h as intrinsic fallback (the editor re-resolves boxW/boxH via Lua at runtime).</summary>
     public double BoxW { get; set; } = 96;
     public double BoxH { get; set; } = 44;
     public List<ChildArt> Children { get; } = new();   // 合成构件的子图层
