@@ -206,8 +206,11 @@ internal partial class Program
         T("changed switches are written and read back", flip.Changed == 2
             && ClientTunables.ReadSwitches(flip.Text) == new ClientTunables.HudSwitches(true, false, false));
         var objects = "tasks_show = 1 and 1 or 0\nhero_show = 0 and 1 or 0\nbig_show = 1 and 1 or 0";
-        T("switches are read from and 1 or 0 assignments, also by flag name", ClientTunables.ReadSwitches(objects)
-            == new ClientTunables.HudSwitches(true, false, true) && ClientTunables.ReadFlag(objects, "is_attack") == true);
+        var objectsOut = ClientTunables.WriteSwitches(objects, new ClientTunables.HudSwitches(false, true, true));
+        T("and 1 or 0 switches are read, also by flag name, and written back", ClientTunables.ReadSwitches(objects)
+            == new ClientTunables.HudSwitches(true, false, true) && ClientTunables.ReadFlag(objects, "is_attack") == true
+            && objectsOut.Changed == 2 && ClientTunables.ReadSwitches(objectsOut.Text) == new ClientTunables.HudSwitches(false, true, true),
+            objectsOut.Text);
 
         Console.WriteLine("Packs");
         assets.Dispose();

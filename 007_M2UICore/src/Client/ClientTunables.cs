@@ -106,6 +106,14 @@ public static partial class ClientTunables
     public static (string Text, int Changed) WriteSwitches(string bzconfigText, HudSwitches target)
     {
         var edits = new List<Edit>();
+        var objects = CalcObjectsRegex.Match(bzconfigText);
+        if (ReadFlag(bzconfigText, "showTasks") is null && objects.Success)
+        {
+            // Without def lines, each flag is the digit before "and 1 or 0", rewritten in place.
+            foreach (var (group, want) in new[] { ("tasks", target.ShowTasks), ("hero", target.ShowHeroBtns), ("big", target.BigAttackBtn) })
+                if (Flag(objects.Groups[group].Value) != want) edits.Add(new Edit(objects.Groups[group].Index, 1, want ? "1" : "0"));
+            return (BytePatcher.Apply(bzconfigText, edits), edits.Count);
+        }
         void Want(string name, bool want)
         {
             // Every match uses the original text, so the edit indexes all refer to one unchanged
