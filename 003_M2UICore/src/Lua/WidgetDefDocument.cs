@@ -161,6 +161,4 @@ public sealed partial class WidgetDefDocument
 
         return new AppendGuard(GuardKind.Opaque);
     }
-
-    private WidgetDefDocument(string source) => Source = source;
 }
