@@ -63,8 +63,6 @@ public static partial class IconResolver
 
     /// <summary>
     /// 按 cls/btntype/btnid/key 推导按钮图标路径。
-    /// </summary>
-    /// <summary>
     /// Artwork for an element. <paramref name="magicId"/> is the magic shown by the element, if any.
     /// Returns <c>null</c> for text panels.
     /// </summary>
@@ -162,7 +160,7 @@ public static partial class IconResolver
             return classArt;
         else // btnWidget:底盘 iconbg1 + widget-icons/<key>.png
         {
-            // Every cls other than btnMove is handled as a widget, whatever its btntype.
+            // Any cls that neither table knows is handled as a widget, whatever its btntype.
             bg = "pic/console/iconbg1.png";
             sp = $"pic/console/widget-icons/{key}.png";
         }
