@@ -20,6 +20,5 @@ public static class LuaStr
 
     /// <summary>可作為裸 key 寫出的識別字(非關鍵字)。</summary>
     public static bool IsIdent(string s) =>
-        s.Length > 0 && (s[0] == '_' || char.IsAsciiLetter(s[0]))
-        && s.All(c => c == '_' || char.IsAsciiLetterOrDigit(c)) && !Keywords.Contains(s);
+        s.Length > 0 && WidgetDefDocument.IsIdentStart(s[0]) && s.All(WidgetDefDocument.IsIdentChar) && !Keywords.Contains(s);
 }

@@ -145,8 +145,8 @@ public sealed partial class WidgetDefDocument
     /// <summary>
     /// ASCII only, matching Lua identifiers.
     /// </summary>
-    static bool IsIdentStart(char c) => c == '_' || char.IsAsciiLetter(c);
-    static bool IsIdentChar(char c) => c == '_' || char.IsAsciiLetterOrDigit(c);
+    internal static bool IsIdentStart(char c) => c == '_' || char.IsAsciiLetter(c);
+    internal static bool IsIdentChar(char c) => c == '_' || char.IsAsciiLetterOrDigit(c);
 
     static int SkipComment(string src, int i)
     {

@@ -70,10 +70,7 @@ public static partial class ClientTunables
     /// </summary>
     public static HudSwitches ReadSwitches(string bzconfigText)
     {
-        // Only the first match is read, and all three assignments must follow each other with only
-        // whitespace between them.
-        var objects = CalcObjectsRegex.Match(bzconfigText);
-        if (ReadFlag(bzconfigText, "showTasks") is null && objects.Success)
+        if (AndOrSwitches(bzconfigText) is { } objects)
         {
             return new HudSwitches(
                 Flag(objects.Groups["tasks"].Value),
@@ -85,6 +82,14 @@ public static partial class ClientTunables
                ReadFlag(bzconfigText, "showHeroBtns") ?? false,
                ReadFlag(bzconfigText, "BIGAttackBtn") ?? false);
     }
+
+    /// <summary>
+    /// The three <c>= 1 and 1 or 0</c> assignments when the text has no <c>def.showTasks</c> line,
+    /// else null. Only the first match is read, and all three assignments must follow each other
+    /// with only whitespace between them.
+    /// </summary>
+    private static Match? AndOrSwitches(string bzconfigText)
+        => ReadFlag(bzconfigText, "showTasks") is null && CalcObjectsRegex.Match(bzconfigText) is { Success: true } m ? m : null;
 
     /// <summary>读 <paramref name="name"/> 对应那行字面量 <c>true</c>/<c>false</c>;没有这行就是 <see langword="null"/>。</summary>
     /// <remarks>Um flag por nome, com ou sem o prefixo <c>is_</c>, quando não há linha <c>def.NAME</c>.</remarks>
@@ -106,8 +111,7 @@ public static partial class ClientTunables
     public static (string Text, int Changed) WriteSwitches(string bzconfigText, HudSwitches target)
     {
         var edits = new List<Edit>();
-        var objects = CalcObjectsRegex.Match(bzconfigText);
-        if (ReadFlag(bzconfigText, "showTasks") is null && objects.Success)
+        if (AndOrSwitches(bzconfigText) is { } objects)
         {
             // Without def lines, each flag is the digit before "and 1 or 0", rewritten in place.
             foreach (var (group, want) in new[] { ("tasks", target.ShowTasks), ("hero", target.ShowHeroBtns), ("big", target.BigAttackBtn) })

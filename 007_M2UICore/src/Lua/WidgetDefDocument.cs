@@ -187,7 +187,8 @@ public sealed partial class WidgetDefDocument
     public static List<AppendGuard> ClassifyAppends(string src, IReadOnlyList<RawEntry> appends)
     {
         if (TitleCase(src)) return ClassifyBlockAppends(src, appends);
-        var engine = Engine(src);
+        // The engine layout's appends are judged by their condition's form.
+        if (Engine(src)) return appends.Select(raw => EvaluateAppend(src, raw)).ToList();
         var raw = PosSiteExtractor.BuildCodeMask(src);
         var arr = src.ToCharArray();
         // Characters outside code become spaces rather than being removed, so every match index in
@@ -208,8 +209,7 @@ public sealed partial class WidgetDefDocument
         {
             while (ai < appends.Count && appends[ai].Start < uptoPos)
             {
-                // The engine layout's appends are judged by their condition's form (EvaluateAppend).
-                result[ai] = engine ? EvaluateAppend(src, appends[ai]) : Classify(stack, src);
+                result[ai] = Classify(stack, src);
                 ai++;
             }
         }
