@@ -165,12 +165,12 @@ internal partial class Program
         var bag0 = SceneSceneBuilder.Build(bagText, "mir2.scenes.main.panel.bag8", "bag", true, m, null, 0);
         var bag1 = SceneSceneBuilder.Build(bagText, "mir2.scenes.main.panel.bag8", "bag", true, m, "init", 1);
         var pages = SettingScenes.Pages(bagText);
-        T("scene builder drops other jobs' nodes and keeps one function; pages are functions", bag0.Items.Count == 3
-            && bag1.Items.Count == 3 && bag0.Items.Any(i => E(i.X, 480) && E(i.Y, 10))
+        T("scene builder drops other jobs' nodes and keeps one function; pages are functions; a panel's background is its bg node",
+            bag0.Items.Count == 3 && bag1.Items.Count == 3 && bag0.Items.Any(i => E(i.X, 480) && E(i.Y, 10))
+            && bag0.Background == "pic/panel/bag/bg.png"
             && pages.SequenceEqual([("init", 3), ("page2", 1)]), $"{bag0.Items.Count} {bag1.Items.Count} {string.Join(",", pages)}");
         var loginScene = SceneSceneBuilder.Build("an.newBtn(\"pic/login/close.png\"):pos(1, 2)\nan.newBtn(\"pic/login/go.png\"):pos(3, 4)",
             GameFlow.LoginModule, "login", false, m, null, 0);
-        foreach (var it in loginScene.Items) it.IsButton = true;
         GameFlow.Annotate(loginScene);
         T("game flow links close to back and other buttons on", loginScene.Items[0].Nav == "back"
             && loginScene.Items[1].Nav == "flow:areas", string.Join(",", loginScene.Items.Select(i => i.Nav)));
@@ -186,6 +186,14 @@ internal partial class Program
         var at = Encoding.UTF8.GetByteCount(hudText[..reread.XSpan!.Start]);
         T("a moved item is written back and read again", reread.X?.Eval(m) == 130 && reread.Y?.Eval(m) == 590,
             reread.Raw.Field("x")?.ValRaw);
+        var label = bag0.Items.Single(i => i.Name == "背包");
+        var bagSession = new EditSession(bag0);
+        bagSession.MoveTo(label, 170, 430);
+        store.SaveText("mir2.scenes.main.panel.bag8", bagSession.PatchedText());
+        var labelBack = SceneSceneBuilder.Build(store.ReadText("mir2.scenes.main.panel.bag8"), "mir2.scenes.main.panel.bag8",
+            "bag", true, m, null, 0).Items.Single(i => i.Name == "背包");
+        T("a moved scene node is written and read again at its new place", E(labelBack.X, 170) && E(labelBack.Y, 430),
+            $"{labelBack.X},{labelBack.Y}");
         T("untouched bytes and CRLF line ends stay", LF(after) == LF(before) && LF2(hudText) == LF(before)
             && before.AsSpan(0, at).SequenceEqual(after.AsSpan(0, at)) && before.Length == after.Length,
             $"{LF(after)} {LF(before)} {LF2(hudText)} {before.Length} {after.Length}");

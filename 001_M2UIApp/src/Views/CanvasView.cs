@@ -178,6 +178,8 @@ public sealed partial class CanvasView : FrameworkElement
 
     protected override void OnMouseLeftButtonDown(MouseButtonEventArgs e)
     {
+        // Takes keyboard focus, so arrow keys nudge the selection instead of reaching the scene list.
+        Focus();
         var scene = GetScene();
         if (scene == null || _imgs == null) return;
 

@@ -11,6 +11,8 @@ public partial class ShellWindow
 {
     private readonly Workspace? _ws;
     private EditSession? _session;
+    /// <summary>The scene shown now and the one shown before it, which a back button returns to.</summary>
+    private SceneRef? _shown, _before;
 
     public ShellWindow()
     {
@@ -45,11 +47,13 @@ public partial class ShellWindow
     private void LoadSelected()
     {
         if (_ws is null || SceneCombo.SelectedItem is not SceneRef r) return;
+        if (r != _shown) (_before, _shown) = (_shown, r);
         try
         {
             var scene = _ws.LoadScene(r, Metrics);
             _session = new EditSession(scene);
             Canvas.SetScene(scene, _ws.Images, _session);
+            Canvas.Refresh();
             StatusText.Text = $"{r.Title}：{scene.Items.Count} 项";
         }
         catch (Exception ex) { StatusText.Text = ex.Message; }
@@ -72,10 +76,16 @@ public partial class ShellWindow
 
     private void OpenNav(RenderItem it)
     {
+        if (it.Nav == "back" && _before is { } b) { SelectByKey(b.Title); return; }
         if (_ws?.ResolveNav(it.Nav!) is not { } r) { StatusText.Text = "找不到窗体：" + it.Nav; return; }
+        // A flow step switches the shown scene; panels and setting pages open as overlays.
+        if (it.Nav!.StartsWith("flow:", StringComparison.Ordinal)) { SelectByKey(r.Title); return; }
         try { Canvas.ShowOverlay(_ws.LoadScene(r, Metrics)); }
         catch (Exception ex) { StatusText.Text = ex.Message; }
     }
+
+    /// <summary>Rebuilds the shown scene from what was just written, so edits and preview follow it.</summary>
+    private string Reload(string status) { LoadSelected(); return status; }
 
     private void Run(Func<string> action)
     {
@@ -88,16 +98,15 @@ public partial class ShellWindow
     {
         var texts = _session?.DirtyTexts() ?? [];
         foreach (var (module, text) in texts) _ws!.Store.SaveText(module, text);
-        _session?.Clear();
-        return $"已保存 {texts.Count} 个模块";
+        return Reload($"已保存 {texts.Count} 个模块");
     });
 
     private void OnWriteVersion(object sender, RoutedEventArgs e) => Run(() =>
-        "已写入：" + _ws!.WriteVersion((string)VersionCombo.SelectedItem).MirrorPath);
+        Reload("已写入：" + _ws!.WriteVersion((string)VersionCombo.SelectedItem).MirrorPath));
 
     private void OnWriteSwitches(object sender, RoutedEventArgs e) => Run(() =>
         _ws!.WriteSwitches(new ClientTunables.HudSwitches(TasksCheck.IsChecked == true, HeroCheck.IsChecked == true,
-            BigAttackCheck.IsChecked == true)) is { } r ? $"已写入 {r.Changed} 处：{r.Result.MirrorPath}" : "开关未变");
+            BigAttackCheck.IsChecked == true)) is { } r ? Reload($"已写入 {r.Changed} 处：{r.Result.MirrorPath}") : "开关未变");
 
     private void OnReplaceAsset(object sender, RoutedEventArgs e) => Run(() =>
     {

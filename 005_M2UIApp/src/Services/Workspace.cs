@@ -105,6 +105,8 @@ public sealed partial class Workspace : IDisposable
                 ?? throw new DirectoryNotFoundException(
                     "未找到客户端资源。请把 res\\ 放在程序旁边,或在 m2ui.config.json 的 resPath 里指定(相对程序目录或绝对路径,也可指向含 res\\ 的客户端根目录)。")
             : ClientPaths.ResolveFlexible(resolved);
+        // Stored in memory only; SaveConfig writes it to disk.
+        cfg.ResPath = paths.Root;
 
         PatchLayer? patch = null;
         // The value "none" (any case) turns the patch layer off entirely; any other value,
@@ -392,6 +394,8 @@ public sealed partial class Workspace : IDisposable
             var text = ReadModuleText(r.Module) ?? throw new InvalidDataException(
                 $"{r.Module} 读不出明文(可能是字节码)。");
             scene = SceneSceneBuilder.Build(text, r.Module, r.Title, r.IsPanel, m, null, PreviewJob);
+            // 登录、选角色与面板的按钮接上主流程。
+            GameFlow.Annotate(scene);
         }
 
         // 登录:先用登录动画的第一帧作底,没有再用 bg.png。
@@ -455,7 +459,7 @@ public sealed partial class Workspace : IDisposable
 
     // ------------------------------------------------------ 写回控制项 --
 
-    /// <summary>写回客户端版本号,并记为客户端基线。返回磁盘落点。</summary>
+    /// <summary>写回客户端版本号,并记为客户端基线与预览取值。返回磁盘落点。</summary>
     public SaveResult WriteVersion(string version)
     {
         var hud = ReadModuleText("mir2.def.init")
@@ -465,6 +469,7 @@ public sealed partial class Workspace : IDisposable
         // the baseline is left unchanged.
         var res = Store.SaveText("mir2.def.init", patched);
         ClientVersion = version;
+        PreviewVersion = version;
         return res;
     }
 
@@ -478,6 +483,7 @@ public sealed partial class Workspace : IDisposable
         if (changed == 0) return null;
         var res = Store.SaveText("mir2.bzconfig", patched);
         ClientSwitches = target;
+        PreviewSwitches = target;
         return (res, changed);
     }
 

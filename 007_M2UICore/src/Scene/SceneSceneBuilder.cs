@@ -33,9 +33,12 @@ public static class SceneSceneBuilder
                 Id = "site:" + s.Index,
                 Name = s.LabelText ?? s.BtnLabel ?? s.SetName ?? s.BgPath ?? "node" + s.Index,
                 Kind = s.IsButton ? ItemKind.Button : s.BgPath is null ? ItemKind.Box : ItemKind.Image,
-                Bg = s.BgPath, Sprite = s.SpritePath, Scale = s.Scale,
+                Bg = s.BgPath, Sprite = s.SpritePath, Scale = s.Scale, IsButton = s.IsButton,
                 SourceModule = module, Source = "scene",
             };
+            // A panel's canvas is the picture it adds to itself first; its other nodes are added to
+            // that node.
+            if (isPanel && scene.Background is null && s.AddTarget == "self" && s.BgPath is not null) scene.Background = s.BgPath;
             if (s.HasAnchor) { it.AnchorX = s.AnchorX; it.AnchorY = s.AnchorY; }
             if (s.WVal > 0) { it.BoxW = s.WVal; it.WSpan = Span(s.WStart, s.WLen); }
             if (s.HVal > 0) { it.BoxH = s.HVal; it.HSpan = Span(s.HStart, s.HLen); }
@@ -45,10 +48,11 @@ public static class SceneSceneBuilder
                 it.XExpr = LuaExpr.Parse(s.XRaw); it.YExpr = LuaExpr.Parse(s.YRaw);
                 it.XSpan = Span(s.XStart, s.XLen); it.YSpan = Span(s.YStart, s.YLen);
                 double x = it.XExpr.Value.Eval(m), y = it.YExpr.Value.Eval(m);
-                // An expression that needs runtime values leaves the node at the origin, marked.
+                // An expression that needs runtime values leaves the node at the origin, marked. A node's
+                // number is its position, so XOrigin/YOrigin stay 0 and a move writes the new place.
                 it.Unpositioned = double.IsNaN(x) || double.IsNaN(y);
-                it.X = it.XOrigin = it.Unpositioned ? 0 : x;
-                it.Y = it.YOrigin = it.Unpositioned ? 0 : y;
+                it.X = it.Unpositioned ? 0 : x;
+                it.Y = it.Unpositioned ? 0 : y;
             }
             else it.Unpositioned = true;
             scene.Items.Add(it);
