@@ -83,6 +83,7 @@ public sealed partial class CanvasView : FrameworkElement
         _items.Clear();
         _items.AddRange(scene.Items);
         SelectionChanged?.Invoke(null);
+        InvalidateVisual();
     }
 
     /// <summary>Selects an item by programmatic reference and re-renders.</summary>

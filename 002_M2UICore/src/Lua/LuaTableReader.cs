@@ -23,7 +23,7 @@ public sealed partial class LuaTableReader
             RegexOptions.Compiled);
         if (m.Success) return ValueParser.ParseInit(m.Groups["body"].Value, 0).Value;
         var mi = Regex.Match(source,
-            Regex.Escape(name) + @"\s*=\s*",
+            @"(?<!\w)" + Regex.Escape(name) + @"\s*=(?!=)\s*",
             RegexOptions.CultureInvariant);
         // A missing name, or no brace after it, gives Nil rather than an exception.
         if (!mi.Success) return LuaValue.Nil;

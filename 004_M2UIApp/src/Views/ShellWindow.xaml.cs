@@ -53,7 +53,6 @@ public partial class ShellWindow
             var scene = _ws.LoadScene(r, Metrics);
             _session = new EditSession(scene);
             Canvas.SetScene(scene, _ws.Images, _session);
-            Canvas.Refresh();
             StatusText.Text = $"{r.Title}：{scene.Items.Count} 项";
         }
         catch (Exception ex) { StatusText.Text = ex.Message; }
