@@ -20,7 +20,7 @@ public static partial class IconResolver
         // pic/console/btn_keycircle_bg.png with pic/console/attributeA1.png on top.
         return (cls ?? btntype) switch
         {
-            "IDE_OPERATE_PANEL" => new(null, "pic/console/btn_iline.png", null, null),
+            "IDE_OPERATE_PANEL" => new("pic/console/btn_iline.png", null, null, null),
             "GESTURE_OPERATE_PANEL" => new("pic/console/btn_iline.png", null, null, null),
             "DANCE_OPERATE_PANEL" => new("pic/console/btn_dance_bg.png", null, null, null),
             "SCOPE_PANEL" => new("pic/match/btn_dialogue_back_off - 副本.png", null, null, null),

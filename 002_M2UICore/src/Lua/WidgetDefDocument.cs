@@ -63,7 +63,7 @@ public sealed partial class WidgetDefDocument
         // 無守衛：整表 append
         if (cond.Length == 0) return GuardKind.Active;
         // `x == nil` 類條件
-        if (cond.Contains("nil", StringComparison.OrdinalIgnoreCase) && cond.Contains("==", StringComparison.Ordinal))
+        if (Regex.IsMatch(cond, @"==\s*nil\b|\bnil\s*==", RegexOptions.IgnoreCase))
             return GuardKind.Suppressed;
         // has_\w+ matches any whole identifier starting with has_.
         if (Regex.IsMatch(cond, @"\b(?:ios_is10_plus|is_voice|has_\w+)\b")) return GuardKind.ApiCondition;
