@@ -99,7 +99,8 @@ internal partial class Program
         T("widget def reads config, default and guarded append", doc.Config.Count == 6 && doc.Default.Count == 5
             && doc.ConditionalAppends.Single().Guard?.Kind == GuardKind.Tasks && doc.ConfigByKey["btnBag"].BtnId == "bag8",
             $"{doc.Config.Count} {doc.Default.Count} {doc.ConditionalAppends.Count}");
-        T("an expression on the screen width evaluates", E(doc.ConfigByKey["btnMap"].FixedX!.Value.Eval(m), 900));
+        T("an expression on the screen width evaluates", E(doc.ConfigByKey["btnMap"].FixedX!.Value.Eval(m), 900)
+            && double.IsNaN(LuaExpr.Parse("10 + display.width").Eval(m)));
         var malformed = false;
         try { LuaTableReader.ReadLocalTable("local t = { [1 = 2 }", "t"); }
         catch (FormatException) { malformed = true; }

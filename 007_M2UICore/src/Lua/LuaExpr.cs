@@ -39,9 +39,9 @@ public readonly partial record struct LuaExpr(string Raw, string? Base, double O
             if (KnownBases.Contains(basRaw))
             {
                 bas = basRaw;
-                // Everything after the base is kept as the offset text, so a leading "(" before
-                // the base is discarded with it.
-                rest = raw[(m.Groups[1].Index + m.Groups[1].Length)..];
+                // The text before and after the base is kept as the offset text: a leading "(" is
+                // dropped with the other parentheses, and any other leading text makes it non-static.
+                rest = raw[..m.Groups[1].Index] + raw[(m.Groups[1].Index + m.Groups[1].Length)..];
             }
         }
 
