@@ -12,7 +12,7 @@ internal partial class Program
     {
         Console.WriteLine("Lua");
         var t = LuaTableReader.ReadLocalTable(
-            "local mycfg = { name = 'mp' }\nif cfg == nil then end\nlocal cfg = { name = 'hp', size = { 180, 120 } }", "cfg");
+            "local mycfg = { name = 'mp' }\nif cfg == nil then end\nlocal cfg = { name = 'hp', size = { 180; 120 } }", "cfg");
         T("ReadLocalTable reads a field and a nested item", t.Field("name")?.AsString() == "hp"
             && t.Field("size")?.Items.Count == 2 && E(t.Field("size")!.Items[1].AsNumber() ?? 0, 120), t.ToLua());
         var cs = "const string Cfg = \"\"\"\n{ name = 'mp' }\n\"\"\";";

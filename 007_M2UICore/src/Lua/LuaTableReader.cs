@@ -134,8 +134,8 @@ public sealed partial class LuaTableReader
             return LuaValue.FromString(sb.ToString());
         }
 
-        // Anything that is not a table or a string is scanned as raw text until a comma or "}"
-        // outside parentheses or brackets, so calls like f(a, b) stay whole.
+        // Anything that is not a table or a string is scanned as raw text until a comma, semicolon
+        // or "}" outside parentheses or brackets, so calls like f(a, b) stay whole.
         int depth = 0;
         int start = _i;
         while (_i < _s.Length)
@@ -143,7 +143,7 @@ public sealed partial class LuaTableReader
             char ch = _s[_i];
             if (ch is '(' or '[') depth++;
             else if (ch is ')' or ']') depth--;
-            else if (ch is ',' or '}' && depth <= 0) break;
+            else if (ch is ',' or ';' or '}' && depth <= 0) break;
             _i++;
         }
         var tok = _s[start.._i].Trim();

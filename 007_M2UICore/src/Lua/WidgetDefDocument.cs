@@ -544,7 +544,7 @@ public sealed partial class WidgetDefDocument
             }
             else
             {
-                if (ch == ',' && depth == 0) break;
+                if (ch is ',' or ';' && depth == 0) break;
                 if (ch is not (' ' or '\t' or '\r' or '\n')) last = i + 1;
                 i++;
             }
