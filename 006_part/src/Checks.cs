@@ -124,7 +124,8 @@ internal partial class Program
             && E(bag.X, grid.X) && E(bag.Y, grid.Y) && bag.Nav == "panel:bag8", $"{hp.X},{hp.Y} {bag.X},{bag.Y} {bag.Nav}");
         T("HUD leaves out the append its switch turns off, adds panel items and hp art",
             hud.Items.All(i => i.Id != "append:task") && hud.Items.Count(i => i.Source == "panelset") == 2
-            && hud.Items.Any(i => i.Id == "hudcfg:hpbg" && E(i.X, 480 + 4)));
+            && hud.Items.Any(i => i.Id == "hudcfg:hpbg" && E(i.X, 480 + 4))
+            && hud.Items.Any(i => i.Id == "hudcfg:btn:bag" && E(i.X, 480 + 4)));
         var hudOn = HudSceneBuilder.Build(doc, m, HudFlags.Of("176", sw with { ShowTasks = true }), main, art);
         T("HUD shows the append when its switch is on", hudOn.Items.Any(i => i.Id == "append:task"));
         var engine = WidgetDefDocument.Parse("""

@@ -103,7 +103,7 @@ public static class CompositeArtBuilder
                 var c = WidgetDefDocument.ReadEntryAt(SrcOf(ctx), f.ValStart + f.ValRaw.IndexOf('{'));
                 if (Str(c, "pic") is not string cp) continue;
                 item.Children.Add(new ChildArt("pic/bzmir/newui/hp/" + cp + ".png",
-                    dw / 2 + (Num(c, "offsetX") ?? 0), (Num(c, "offsetY") ?? 0), 0.5, 0.5, 0, 0, Num(c, "scale") ?? 1));
+                    dLeft + dw / 2 + (Num(c, "offsetX") ?? 0), dTop + (Num(c, "offsetY") ?? 0), 0.5, 0.5, 0, 0, Num(c, "scale") ?? 1));
             }
         return true;
     }

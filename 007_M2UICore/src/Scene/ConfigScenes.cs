@@ -106,10 +106,10 @@ public static partial class ConfigScenes
                 // whitespace through.
                 var block = WidgetDefDocument.ReadEntryAt(bzUi, f.ValStart + f.ValRaw.IndexOf('{'));
                 if (StrV(block, "pic") is not { } pic) continue;
-                // Buttons are placed from the area corner (blx, bly), not from the box, so they
-                // don't move with hpbg's offset.
+                // Buttons are placed from the box's top-centre, like the balls, so they move with
+                // hpbg's offset.
                 var item = Piece("btn:" + f.Name, "按钮·" + f.Name, $"pic/bzmir/newui/hp/{pic}.png", block,
-                    blx + bgW / 2, bly, 0.5, 0.5);
+                    boxX + bgW / 2, boxY, 0.5, 0.5);
                 var scale = NumV(block, "scale") ?? 1;
                 item.Scale = scale;
                 item.ScaleSpan = Span(block, "scale");   // scale 也是可编辑抽象值,面板里可拖
