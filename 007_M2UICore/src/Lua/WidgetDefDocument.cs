@@ -354,11 +354,12 @@ public sealed partial class WidgetDefDocument
     public static List<RawEntry> ParseAppends(string src)
     {
         var list = new List<RawEntry>();
-        // Every match in the text is collected, including any inside strings or comments, because
-        // this search does not use the code mask.
+        // Matches inside strings or comments are skipped by the code mask.
+        var mask = PosSiteExtractor.BuildCodeMask(src);
         // The backreference requires the same name on both sides of the brackets.
         foreach (Match m in Regex.Matches(src, @"\b(?<name>default|DEFAULT_CONFIG|PC_CONFIG|Config|Default|DefaultPc)\s*\[\s*#\s*\k<name>\s*\+\s*\d+\s*\]\s*=\s*\{"))
         {
+            if (!mask[m.Index]) continue;
             var open = m.Index + m.Length - 1;
             list.Add(ReadEntry(src, open));
         }
