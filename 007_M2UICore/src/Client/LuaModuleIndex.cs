@@ -45,7 +45,7 @@ public sealed partial class LuaModuleIndex
                 // (case-sensitive) count as modules.
                 names = zip.Entries.Select(e => e.FullName).Where(n => n.StartsWith("mir2.", StringComparison.Ordinal)).ToList();
             }
-            catch (Exception) { continue; }
+            catch (Exception ex) { throw new IOException($"无法读取包 {pack}:{ex.Message}", ex); }
             var mirror = _paths.MirrorDir(pack);
             var mirrorOn = Directory.Exists(mirror);
             foreach (var n in names)

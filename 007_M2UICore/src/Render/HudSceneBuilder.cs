@@ -66,8 +66,8 @@ public static class HudSceneBuilder
             {
                 var it = BuildItem(doc, e, m, "append", locked: false, artCtx);
                 // Unknown guards cannot reach this branch with active true, so in practice the
-                // note is always set here.
-                if (it != null) { it.Note = guard.Kind is not GuardKind.Unknown ? $"if {guard.Condition} 的{(guard.ThenBranch ? "" : " else ")}分支(当前生效)。坐标可改;增删条目请改源码" : null; scene.Items.Add(it); }
+                // note is always set here, unless BuildItem locked the item and noted why.
+                if (it != null) { if (!it.Locked) it.Note = guard.Kind is not GuardKind.Unknown ? $"if {guard.Condition} 的{(guard.ThenBranch ? "" : " else ")}分支(当前生效)。坐标可改;增删条目请改源码" : null; scene.Items.Add(it); }
                 continue;
             }
             // Reached only when active is null; dynamic guards are dropped, any other undecided

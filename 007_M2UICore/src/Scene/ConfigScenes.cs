@@ -303,7 +303,7 @@ public static partial class ConfigScenes
                     var block = WidgetDefDocument.ReadEntryAt(src, field.ValStart + field.ValRaw.IndexOf('{'));
                     var side = StrV(block, "ofSide") ?? "left";   // x 由 leftPosX/rightPosX 统一控制
                     // Line breaks in tab names are dropped so the label stays on one line.
-                    var name = (StrV(block, "name") ?? field.Name).Replace("\n", "");
+                    var name = (StrV(block, "name") ?? field.Name).Replace("\n", "").Replace("\\n", "");
                     var item = new RenderItem
                     {
                         Id = $"cfg:tab:{field.Name}", Name = $"页签·{name}", Kind = ItemKind.Image, Bg = "pic/common/btn140.png",
