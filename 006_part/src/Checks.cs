@@ -148,13 +148,14 @@ internal partial class Program
         var titled = WidgetDefDocument.Parse("""
             Config = { { key = "ok", class = "btnMove", btntype = "normal" } }
             Default = { { key = "ok", x = 10, y = 20 } }
-            if config.mode == 1 then Default[#Default + 1] = { key = "pc", x = 30, y = 40 } end
+            if config.mode == 1 then Default[#Default + 1] = { key = "pc", x = 30, y = 40 } elseif config.mode == 2 then end
+            Default[#Default + 1] = { key = "last", x = 70, y = 80 }
             for i = 1, 2 do Default[#Default + 2] = { key = "loop", x = 50, y = 60 } end
             """);
         var titledHud = HudSceneBuilder.Build(titled, m, HudFlags.Of("176", sw));
         T("HUD reads the title-case layout: a simple guard is shown read-only, a loop append runs",
-            titled.ConditionalAppends.Select(a => a.Guard?.Kind).SequenceEqual([GuardKind.Simple, GuardKind.Unconditional])
-            && titledHud.Items.Count == 3 && titledHud.Items.Single(i => E(i.X, 30)).Locked
+            titled.ConditionalAppends.Select(a => a.Guard?.Kind).SequenceEqual([GuardKind.Simple, GuardKind.None, GuardKind.Unconditional])
+            && titledHud.Items.Count == 4 && titledHud.Items.Single(i => E(i.X, 30)).Locked
             && !titledHud.Items.Single(i => E(i.X, 50)).Locked,
             string.Join(" ", titledHud.Items.Select(i => $"{i.Id}@{i.X},{i.Y}")));
         var login = LoginAreaBuilder.Build(bzUi, m);

@@ -79,6 +79,9 @@ public sealed partial class WidgetDefDocument
             {
                 case "if":
                 {
+                    // An elseif ends the branch before it and shares its end, so it replaces that
+                    // block rather than opening one inside it.
+                    if (m.Value == "elseif" && stack.Count > 0) stack.RemoveAt(stack.Count - 1);
                     // For an elseif, group 1 takes no part in the match, so cond is an empty
                     // string and condStart is 0.
                     var cond = m.Groups[1].Value.Trim();
