@@ -33,7 +33,7 @@ public static partial class ImageSniffer
             // IHDR of length 13 at 8 moves pos to 8 + 12 + 13 = 33, and an empty IEND at 57
             // returns 57 + 12 = 69.
             if (!data.Slice(pos + 4, 4).SequenceEqual("IEND"u8))
-                pos = (int)(pos + 12 + len);       // ChunkType+CRC=8, plus Length=4
+                pos = (int)Math.Min(pos + 12 + len, data.Length);       // ChunkType+CRC=8, plus Length=4
             else
                 // 12 = Length(4) + ChunkType(4) + CRC(4)
                 return (int)(pos + 12 + len);    // includes CRC
