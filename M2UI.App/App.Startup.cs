@@ -13,8 +13,8 @@ public partial class App : Application
     protected override void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
-        MainWindow = new Views.ShellWindow();
-        var shell = (Views.ShellWindow)MainWindow;
+        var shell = new Views.ShellWindow();
+        MainWindow = shell;
         shell.Canvas.Options = new Rendering.RenderOptions();
         shell.Show();
 

@@ -162,7 +162,7 @@ public sealed partial class CanvasView : FrameworkElement
     {
         if (_selected == null || _imgs == null) return;
         // Any modifier key leaves the key press to other handlers.
-        if (e.KeyboardDevice.Modifiers != System.Windows.Input.ModifierKeys.None) return;
+        if (e.KeyboardDevice.Modifiers != ModifierKeys.None) return;
 
         // Arrow keys move by one engine pixel; any other key leaves both deltas at zero and is
         // ignored.
@@ -307,7 +307,7 @@ public sealed partial class CanvasView : FrameworkElement
     }
 
     /// <summary>Screen point -> pre-pan engine space.</summary>
-    private System.Windows.Point ToEngine(System.Windows.Point p) =>
+    private Point ToEngine(Point p) =>
         new((p.X - _panX) / (Options.PixelsPerDip * _zoom), p.Y / (Options.PixelsPerDip * _zoom));
 
     /// <summary>Returns the session's current scene.</summary>
