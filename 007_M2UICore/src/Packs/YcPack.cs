@@ -32,7 +32,7 @@ public sealed partial class YcPack : IDisposable
 {
     internal static readonly byte[] Magic = Encoding.ASCII.GetBytes("www.sdo.com\0");
     private const int HeaderLength = 16;        // 魔数 12 B + TOC 偏移 4 B(TOC 偏移在 [12..16])
-    private const int EntryTailLength = 17;     // file_size + offset + cut_x/cut_y/load_w/load_h + code
+    internal const int EntryTailLength = 17;     // file_size + offset + cut_x/cut_y/load_w/load_h + code
 
     private readonly FileStream _stream;
     /// <summary>

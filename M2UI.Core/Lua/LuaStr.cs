@@ -10,7 +10,7 @@ public static class LuaStr
     ];
 
     /// <summary>單引號 Lua 字串,跳脫反斜線、引號與控制字元。</summary>
-    public static string Q(string s)
+    public static string Quote(string s)
     {
         var sb = new System.Text.StringBuilder(s.Length + 2).Append('\'');
         foreach (var c in s)

@@ -59,19 +59,19 @@ public static partial class IconResolver
     /// </summary>
     static IconArt? ResolveSwitchRadio(string? btnid) => btnid switch
     {
-        var _ when btnid is null => Btn2("lampLight", "lampAuto", "LightOperation"),
-        "STYLE7_LIGHT" => Btn2("lampLight", "lampBright", "Active_TFX_Lighting_MagicUI_XML"),
-        "light1" => Btn2("lampLowmode", "lampLowmode_2", "IDEButtonRadio23_xml"),
-        "clean" => Btn2("btn_swap_btn_off", null, "btn_swap_btn_select", "IdeFiring23_xml"),
-        "8RG" => Btn2("btn_lamp_off", "btn_lamp_on", "btn_lamp_select", "IDEButtonRadio23_lmp"),
-        "Mess" => Btn2("faketex_bg", null, "btn_dialogue_back_on", "GuideRadioBtn"),
-        "Anotherover" => Btn2("btn_setBtn_off_normal", null, "btn_setBtn_on", "RadioBtn"),
-        "detach" => Btn2("drop_fire_btn", null, "drop_fire_btn_select", "IDEButtonDefine"),
-        "Trilateral" => Btn2("btn_bwz3", null, "btn_bwz3_select", "RightShoot"),
-        "PubgNo" => Btn2("btn_dialogue_back_off", null, "btn_dialogue_back_on", "NoFillBtn"),
-        "btnaim3" => Btn2("btn_setBtn_off", null, "btn_setBtn_on", "RectangleRadio"),
-        "ButtonLocation1" => Btn2("btn_lamp_off", null, "btn_lamp_on", "ButtonLocation8-White"),
-        "Stateswitch" => Btn2("up", "down", "game_magic_dpad"),
+        var _ when btnid is null => RadioArt("lampLight", "lampAuto", "LightOperation"),
+        "STYLE7_LIGHT" => RadioArt("lampLight", "lampBright", "Active_TFX_Lighting_MagicUI_XML"),
+        "light1" => RadioArt("lampLowmode", "lampLowmode_2", "IDEButtonRadio23_xml"),
+        "clean" => RadioArt("btn_swap_btn_off", null, "btn_swap_btn_select", "IdeFiring23_xml"),
+        "8RG" => RadioArt("btn_lamp_off", "btn_lamp_on", "btn_lamp_select", "IDEButtonRadio23_lmp"),
+        "Mess" => RadioArt("faketex_bg", null, "btn_dialogue_back_on", "GuideRadioBtn"),
+        "Anotherover" => RadioArt("btn_setBtn_off_normal", null, "btn_setBtn_on", "RadioBtn"),
+        "detach" => RadioArt("drop_fire_btn", null, "drop_fire_btn_select", "IDEButtonDefine"),
+        "Trilateral" => RadioArt("btn_bwz3", null, "btn_bwz3_select", "RightShoot"),
+        "PubgNo" => RadioArt("btn_dialogue_back_off", null, "btn_dialogue_back_on", "NoFillBtn"),
+        "btnaim3" => RadioArt("btn_setBtn_off", null, "btn_setBtn_on", "RectangleRadio"),
+        "ButtonLocation1" => RadioArt("btn_lamp_off", null, "btn_lamp_on", "ButtonLocation8-White"),
+        "Stateswitch" => RadioArt("up", "down", "game_magic_dpad"),
         _ => null,
     };
 
@@ -80,7 +80,7 @@ public static partial class IconResolver
     /// selected image. scene, when given, becomes Text with _prefix appended, as in
     /// RadioBtn_prefix.
     /// </summary>
-    static IconArt Btn2(string off, string? onNormal, string onSelect, string? scene = null) => new(
+    static IconArt RadioArt(string off, string? onNormal, string onSelect, string? scene = null) => new(
         Bg: Img(off),
         Sprite: onNormal is null ? null : Img(onNormal),
         Select: Img(onSelect),

@@ -1,5 +1,5 @@
 /*
- * Replaces one entry of a pack on disk. The new data is compressed first, then the pack is opened
+ * Replaces one entry of a pack on disk. The pack is opened
  * to find the entry, and a one-time backup of the whole pack is written. The change is made on a
  * copy that finally replaces the pack. The open pack must be disposed before the copy is taken and
  * the file replaced, because it holds the file open. If a step fails before the swap, the original
@@ -18,7 +18,7 @@ namespace M2UI.Core.Packs;
 /// </summary>
 public static partial class YcPackWriter
 {
-    /// <summary>把 pack 內某條 entry 換成 newData（壓縮後寫入）。
+    /// <summary>把 pack 內某條 entry 換成 newData（原樣寫入）。
     /// 自動備份為 &lt;backupDir&gt;/&lt;檔名&gt;.before-&lt;hash&gt;（若未備份）。</summary>
     public static PackReplaceResult ReplaceEntry(string packPath, string backupDir, string enginePath, byte[] newData)
     {
@@ -26,7 +26,6 @@ public static partial class YcPackWriter
         // NewLength when the block fits in place.
         var oldLen = new FileInfo(packPath).Length;
         var target = YcFormat.HashHex(enginePath);
-        var comp = newData; // payloads are stored as-is: the catalog reads and sniffs them raw
 
         using var pack = YcPack.Open(packPath);
         if (!pack.Entries.TryGetValue(enginePath, out var entry))
@@ -56,7 +55,7 @@ public static partial class YcPackWriter
         // Captured while the TOC is known: after count:u32, each record is name_length:u32 + name +
         // a 17-byte tail whose file_size sits at +0 and offset at +4; entryPos ends on the tail.
         long entryPos = pack.TocOffset + 4;
-        foreach (var e in pack.Ordered) { entryPos += 4 + e.RawNameBytes!.Length; if (e == entry) break; entryPos += 17; }
+        foreach (var e in pack.Ordered) { entryPos += 4 + e.RawNameBytes!.Length; if (e == entry) break; entryPos += YcPack.EntryTailLength; }
         pack.Dispose();                                       // 釋放讀取 handle，之後才能覆寫主檔
         File.Copy(packPath, patch, overwrite: true);          // ① 建暫存副本
         try
@@ -64,19 +63,19 @@ public static partial class YcPackWriter
             using (var fs = new FileStream(patch, FileMode.Open, FileAccess.ReadWrite))
             {
                 // ② 新區塊不大於原 StoredSize → 原地覆寫；否則追加至檔尾
-                bool inPlace = comp.Length <= entry.StoredSize;
+                bool inPlace = newData.Length <= entry.StoredSize;
                 // A block that fits reuses the old offset and leaves the file length unchanged; a
                 // larger one goes to the current end of the copy.
                 long dataOff = inPlace ? entry.Offset : fs.Length;
                 fs.Position = dataOff;
-                fs.Write(comp);
+                fs.Write(newData);
 
                 // ③ 改 entry 的 offset / size
                 var field = new byte[4];
                 BinaryPrimitives.WriteUInt32LittleEndian(field, (uint)dataOff);
                 fs.Position = entryPos + 4;
                 fs.Write(field);
-                BinaryPrimitives.WriteInt32LittleEndian(field, comp.Length);
+                BinaryPrimitives.WriteInt32LittleEndian(field, newData.Length);
                 fs.Position = entryPos;
                 fs.Write(field);
             }
@@ -90,7 +89,7 @@ public static partial class YcPackWriter
         }
 
         // Ordered is still readable after Dispose. NewLength is read back from the replaced file,
-        // so it equals OldLength for an in-place write and OldLength plus the compressed size for
+        // so it equals OldLength for an in-place write and OldLength plus the new data's size for
         // an append.
         return new PackReplaceResult(packPath, backup, pack.Ordered.Count, oldLen, new FileInfo(packPath).Length);
     }

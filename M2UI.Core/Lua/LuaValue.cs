@@ -61,7 +61,7 @@ public sealed partial class LuaValue
     /// An expression counts as a number only when its trimmed text is a plain number: 12.5
     /// converts, while ScreenW - 4 gives null.
     /// </summary>
-    public double? AsNumber() => Kind == LuaKind.Number ? Number : (Kind == LuaKind.Expr && TryEvalExpr(Text!) is { } v ? v : (double?)null);
+    public double? AsNumber() => Kind == LuaKind.Number ? Number : (Kind == LuaKind.Expr && TryEvalExpr(Text!) is { } v ? v : null);
 
     /// <summary>輸出為 Lua source(table→`{...}`、String→`'…'`、Expr→raw、Number→快速格式、Bool→`true`/`false`、Nil→`nil`)。</summary>
     public string ToLua()
@@ -78,7 +78,7 @@ public sealed partial class LuaValue
             case LuaKind.Nil: sb.Append("nil"); break;
             case LuaKind.Bool: sb.Append(Bool ? "true" : "false"); break;
             case LuaKind.Number: sb.Append(Number.ToString("0.######", CultureInfo.InvariantCulture)); break;
-            case LuaKind.String: sb.Append(LuaStr.Q(Text!)); break;
+            case LuaKind.String: sb.Append(LuaStr.Quote(Text!)); break;
             case LuaKind.Expr: sb.Append((Text ?? "0").Trim()); break;
             case LuaKind.Table:
                 // Multiline only when fields plus items exceed 6. If either list is null the sum
@@ -100,7 +100,7 @@ public sealed partial class LuaValue
                         Sep(sb);
                         // Keys that are valid identifiers are written bare; others, such as
                         // numeric keys, are bracketed and quoted.
-                        if (LuaStr.IsIdent(f.Key)) sb.Append(f.Key); else sb.Append('[').Append(LuaStr.Q(f.Key)).Append(']');
+                        if (LuaStr.IsIdent(f.Key)) sb.Append(f.Key); else sb.Append('[').Append(LuaStr.Quote(f.Key)).Append(']');
                         sb.Append(" = ");
                         f.Value.Write(sb, depth + 1);
                     }
