@@ -89,7 +89,7 @@ public static partial class ClientTunables
     /// with only whitespace between them.
     /// </summary>
     private static Match? AndOrSwitches(string bzconfigText)
-        => ReadFlag(bzconfigText, "showTasks") is null && CalcObjectsRegex.Match(bzconfigText) is { Success: true } m ? m : null;
+        => ReadFlag(bzconfigText, "showTasks") is null && HudSwitchesRegex.Match(bzconfigText) is { Success: true } m ? m : null;
 
     /// <summary>读 <paramref name="name"/> 对应那行字面量 <c>true</c>/<c>false</c>;没有这行就是 <see langword="null"/>。</summary>
     /// <remarks>Um flag por nome, com ou sem o prefixo <c>is_</c>, quando não há linha <c>def.NAME</c>.</remarks>

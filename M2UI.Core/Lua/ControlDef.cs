@@ -8,10 +8,10 @@ using M2UI.Core.Layout;
 namespace M2UI.Core.Lua;
 
 /// <summary>
-/// A Lua <c>datas</c> entry: control identity + source span mirroring hero-v2
-/// readLocalControls(). Every <see cref="RawField"/> carries the exact value
+/// A Lua <c>datas</c> entry: control identity + source span.
+/// Every <see cref="RawField"/> carries the exact value
 /// span and raw source text; edit pipelines recompile only the target span
-/// (hero-v2-style single-field surgery), never the whole entry.
+/// (single-field surgery), never the whole entry.
 /// </summary>
 public sealed partial class ControlDef
 {

@@ -3,8 +3,8 @@ using M2UI.Core.Lua;
 namespace M2UI.Core.Render;
 
 /// <summary>
-/// One drawable element resolved against a ScreenMetrics (port of item()/box() in
-/// tools/preview.ps1). Holds the parsed Lua expressions (live binding to M2Studio)
+/// One drawable element resolved against a ScreenMetrics.
+/// Holds the parsed Lua expressions
 /// and the "follow" relations the stage resolves.
 /// </summary>
 public sealed partial class RenderItem

@@ -6,7 +6,7 @@ namespace M2UI.Core.Client;
 /// </summary>
 public sealed class MirrorPackIndex(string dir)
 {
-    public bool TryExtractPatchAtomic(string fileName, byte[] content,
+    public bool TryPatchAtomic(string fileName, byte[] content,
         out int entryCount, out int byteCount, out string? whyNot)
     {
         var names = Directory.GetFiles(dir).Select(Path.GetFileName).ToList();

@@ -73,12 +73,12 @@ public static partial class IconResolver
             default:
                 // The prefix test runs only after every exact class name has failed, so any cls
                 // beginning with cls_radio reaches ResolveRadio with just its btntype; magic_order
-                // then yields null whatever btnid and magicId are, since MgOrder returns null.
+                // then yields null whatever btnid and magicId are, since MagicOrderCommand returns null.
                 if (cls.StartsWith("cls_radio"))
                     return ResolveRadio(btntype);
                 // magic icons come from the catalog
                 if (key == "magic_order")
-                    return MgOrder(btnid, magicId) is { } com ? CatalogIcons.Resolve("command", com) : null;
+                    return MagicOrderCommand(btnid, magicId) is { } com ? CatalogIcons.Resolve("command", com) : null;
                 // magic_activateon needs magicId; without it the result is null, otherwise the id
                 // itself is passed with "magic" to CatalogIcons.Resolve.
                 if (key == "magic_activateon")
@@ -204,27 +204,27 @@ public static partial class IconResolver
     {
         const string On  = "pic/console/btn_on.png";
         const string Off = "pic/console/btn_off.png";
-        // SprOn("on") gives "pic/console/btnon_099.png" and SprOn("off") gives
+        // Sprite("on") gives "pic/console/btnon_099.png" and Sprite("off") gives
         // "pic/console/btnoff_099.png".
-        string SprOn  (string n) => "pic/console/btn" + n + "_099.png";
+        string Sprite (string n) => "pic/console/btn" + n + "_099.png";
         switch (btntype)
         {
             // Plain and type-prefixed values map alike, so "1" and "type1" both give the on
             // background with the on sprite.
             case "1": case "type1":
-                return new IconArt(On, SprOn("on"), null, null);
+                return new IconArt(On, Sprite("on"), null, null);
             case "2": case "type2":
-                return new IconArt(Off, SprOn("off"), null, null);
+                return new IconArt(Off, Sprite("off"), null, null);
 
             // radio_hunt_*: one state per command
             case "hunt-still":
-                return new IconArt(On, SprOn("on"), null, null);
+                return new IconArt(On, Sprite("on"), null, null);
             case "hunt-charge":
-                return new IconArt(On, SprOn("off"), null, null);
+                return new IconArt(On, Sprite("off"), null, null);
             case "hunt-detour":
-                return new IconArt(Off, SprOn("on"), null, null);
+                return new IconArt(Off, Sprite("on"), null, null);
             case "hunt-home":
-                return new IconArt(Off, SprOn("off"), null, null);
+                return new IconArt(Off, Sprite("off"), null, null);
 
             default:
                 // ResolveRadio never returns null: an unknown btntype is spliced into the sprite
@@ -236,7 +236,7 @@ public static partial class IconResolver
     /// <summary>
     /// Catalog command of a magic command button; none is known, so the result is always <c>null</c>.
     /// </summary>
-    private static string? MgOrder (string btnid, string? magicId)
+    private static string? MagicOrderCommand (string btnid, string? magicId)
     {
         if (magicId is null)
             return null;

@@ -36,7 +36,7 @@ public static partial class ClientTunables
     /// ReadVersion and WriteVersion.
     /// </summary>
     private static readonly Regex Version = new(@"9 menos lado \*(\d+)");
-    private static readonly Regex CalcObjectsRegex = new(
+    private static readonly Regex HudSwitchesRegex = new(
         @"tasks_show\s*=\s*(?<tasks>[01])\s+and\s+1\s+or\s+0\s*
 hero_show\s*=\s*(?<hero>[01])\s+and\s+1\s+or\s+0\s*
 big_show\s*=\s*(?<big>[01])\s+and\s+1\s+or\s+0",

@@ -2,7 +2,7 @@
  * Reads module bytes or UTF-8 text from the client's layers and writes new content back through
  * the mirror file of the winning pack. Save resolves the module in the index, refuses modules
  * without a mirror file, makes a backup next to that file and then asks MirrorPackIndex to patch
- * the entry atomically. A refusal from that step becomes a CideRejectedException carrying the
+ * the entry atomically. A refusal from that step becomes a SaveRejectedException carrying the
  * reason and advice for the operator.
  */
 using System.IO.Compression;
@@ -86,7 +86,7 @@ public sealed partial class LuaModuleStore(LuaModuleIndex index)
         var index = new MirrorPackIndex(dir);
         // The entry is addressed by the mirror file's name alone, and the counts it reports go
         // straight into the result.
-        var ok = index.TryExtractPatchAtomic(Path.GetFileName(info.MirrorPath), content, out var entryCount, out var byteCount, out var whyNot);
+        var ok = index.TryPatchAtomic(Path.GetFileName(info.MirrorPath), content, out var entryCount, out var byteCount, out var whyNot);
         if (!ok)
         {
             // Cada recusa do MirrorPort vira diagnóstico com o gate do operador nomeado.
@@ -100,7 +100,7 @@ public sealed partial class LuaModuleStore(LuaModuleIndex index)
                   + "CHARADA/MAPINFO/ICON (ledger B20) ficam de fora deste gate por decisão."
                 : "n/d";
 
-            throw new CideRejectedException(
+            throw new SaveRejectedException(
                 "recusa do MirrorPort na gravação do módulo",
                 "recuse o save: MirrorPort não vira a entrada do pack -- " + whyNot,
                 advice);

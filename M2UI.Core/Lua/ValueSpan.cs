@@ -31,7 +31,6 @@ public sealed partial class RawField
 
 /// <summary>
 /// One top-level `{ ... }` entry inside a `datas` block, with its field list.
-/// Mirrors hero-v2 readLocalControls(entry, index) output.
 /// </summary>
 public sealed partial class RawEntry
 {

@@ -1,7 +1,7 @@
 /*
  * Turns the launcher's settings JSON into a read-only world layout: start offsets, horizontal
  * step, the ordered panel list and the hidden button names. Parse decodes UTF-8, passes the text
- * to Regress.ParseRoot, refuses a root or world item that reports incomplete fields, and then
+ * to MainSettingJson.ParseRoot, refuses a root or world item that reports incomplete fields, and then
  * rounds the three scalars through MainSettingCaptureNormalization. Positions lays the panels out
  * as a centered row for a given screen size. PatchLayer, also here, opens a patch directory or
  * pack and serves its members by exact file name.
@@ -58,7 +58,7 @@ public sealed class MainSetting
     {
         ArgumentNullException.ThrowIfNull(json);
 
-        var root = Regress.ParseRoot(Encoding.UTF8.GetString(json));
+        var root = MainSettingJson.ParseRoot(Encoding.UTF8.GetString(json));
         RequireFields(root, "MainSetting", "root");
         // The null-forgiving operator relies on the root check having passed.
         var world = root.World!;
@@ -75,7 +75,7 @@ public sealed class MainSetting
     /// <summary>
     /// Recusa o item quando falta algum campo exigido.
     /// </summary>
-    private static void RequireFields(Regress.Item item, string model, string field)
+    private static void RequireFields(MainSettingJson.Item item, string model, string field)
     {
         // Only the first missing field is named in the exception.
         if (item.Incomplete.Length == 0)

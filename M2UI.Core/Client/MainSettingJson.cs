@@ -8,7 +8,7 @@ namespace M2UI.Core.Client;
 /// "hiddenablePanels": [{ "type" }], "hiddenBtnSet": [...] } }</c>) into <see cref="Item"/>s that
 /// name the required fields they lack.
 /// </summary>
-public static class Regress
+public static class MainSettingJson
 {
     /// <summary>The root (with <see cref="World"/>) or the world block (with the layout fields).</summary>
     public sealed class Item

@@ -11,8 +11,8 @@ using System.Text.RegularExpressions;
 namespace M2UI.Core.Lua;
 
 /// <summary>
-/// Source-level, span-preserving reader for M2Studio_decompiled.cs — it never touches the
-/// C# expression-tree AST. Strategy mirrors hero-v2 writeCurrentSourceReplacementSync:
+/// Source-level, span-preserving reader — it never touches the
+/// C# expression-tree AST. Strategy:
 /// capture the exact byte span + raw text of each field, recompile simple single-value
 /// overrides by replacing only the value span, log complex changes for human review.
 /// </summary>
