@@ -65,7 +65,7 @@ public static partial class SceneRenderer
         return (it.BoxW, it.BoxH);
     }
 
-    /// <summary>以部件子矩形（anchor 对齐）算出引擎坐标里的矩形（对齐方案 §13）。</summary>
+    /// <summary>以部件子矩形（anchor 对齐）算出引擎坐标里的矩形。</summary>
     public static Rect ItemEngineRect(RenderItem it, AssetImageCache imgs, RenderScene scene)
     {
         var (w, h) = ItemSize(it, imgs);
@@ -219,7 +219,7 @@ public static partial class SceneRenderer
         // Size 12 in device-independent units, so the text does not grow with zoom.
         var ft = new FormattedText(text, CultureInfo.CurrentCulture, FlowDirection.LeftToRight, Face, 12, LabelBrush, ppd)
         {
-            MaxTextWidth = System.Math.Max(10, rect.Width - 4),
+            MaxTextWidth = Math.Max(10, rect.Width - 4),
             MaxLineCount = 2,
             Trimming = TextTrimming.CharacterEllipsis,
         };
@@ -227,7 +227,7 @@ public static partial class SceneRenderer
         dc.DrawText(ft, new Point(rect.X + (rect.Width - ft.Width) / 2, rect.Y + (rect.Height - ft.Height) / 2));
     }
 
-    /// <summary>UI 辅助线：画布边框；中线；20:9 顶边 432；3:2 顶边 640；尺寸标注（对齐方案 §8.5 / §9.3）。</summary>
+    /// <summary>UI 辅助线：画布边框；中线；20:9 顶边 432；3:2 顶边 640；尺寸标注。</summary>
     private static void DrawGuides(DrawingContext dc, RenderScene scene, double zoom, RenderOptions opt)
     {
         double cw = scene.CanvasW * zoom;
@@ -266,12 +266,12 @@ public static partial class SceneRenderer
         // VisibleSlots is given the canvas height truncated to an integer.
         foreach (var (_, _, pos) in BtnGrid.VisibleSlots((int)scene.CanvasH))
         {
-            // Slot positions are cell centres; 75 is the cell edge, so the half offsets reach the
+            // Slot positions are cell centres; Space is the cell edge, so the half offsets reach the
             // corners.
-            const double half = 75 / 2.0;
+            const double half = BtnGrid.Space / 2;
             double left = pos.X - half;
             double bottom = scene.CanvasH - pos.Y - half; // 屏幕 y（上边）
-            dc.DrawRectangle(null, GridPen, new Rect(left * zoom, bottom * zoom, 75 * zoom, 75 * zoom));
+            dc.DrawRectangle(null, GridPen, new Rect(left * zoom, bottom * zoom, BtnGrid.Space * zoom, BtnGrid.Space * zoom));
         }
     }
 }

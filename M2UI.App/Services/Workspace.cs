@@ -416,14 +416,14 @@ public sealed partial class Workspace : IDisposable
             }
             else
             {
-                scene.CanvasW = 960;
-                scene.CanvasH = 640;
+                scene.CanvasW = ScreenMetrics.Width;
+                scene.CanvasH = ScreenMetrics.Design.Height;
             }
         }
         else
         {
             // 其余:宽 960,高随窗口。
-            scene.CanvasW = 960;
+            scene.CanvasW = ScreenMetrics.Width;
             scene.CanvasH = m.Height;
         }
 
