@@ -76,7 +76,7 @@ public sealed class AssetCatalog : IDisposable
         if (TryRead(enginePath, out _, out var f)) format = f;
         // Width and Height come from the index entry, not the decoded image, and Size is the
         // stored size rather than the length read.
-        return new AssetInfo(enginePath, (int)entry.Width, (int)entry.Height, format, entry.StoredSize);
+        return new AssetInfo(enginePath, entry.Width, entry.Height, format, entry.StoredSize);
     }
 
     /// <summary>名字以 prefix 开头的所有条目,按名字排序。</summary>

@@ -35,7 +35,7 @@ public static partial class ClientTunables
     /// Captures the digits after the literal "*" in each version marker and is shared by
     /// ReadVersion and WriteVersion.
     /// </summary>
-    private static readonly Regex Version = new(@"9 menos lado \*(\d+)");
+    private static readonly Regex VersionMarker = new(@"9 menos lado \*(\d+)");
     private static readonly Regex HudSwitchesRegex = new(
         @"tasks_show\s*=\s*(?<tasks>[01])\s+and\s+1\s+or\s+0\s*
 hero_show\s*=\s*(?<hero>[01])\s+and\s+1\s+or\s+0\s*

@@ -36,14 +36,14 @@ public static partial class ClientTunables
         var m = VersionRe.Match(initText);
         if (m.Success) return m.Groups[1].Value;
         // This early exit turns a text with no version marker into null rather than an empty list.
-        if (!Version.Match(initText).Success)
+        if (!VersionMarker.Match(initText).Success)
         {
             return null;
         }
 
         // Every capture is compared, so a text whose markers all carry "4760" yields "4760", while
         // one "940" plus one "4124" yields null.
-        var values = Version.Matches(initText).Select(m => m.Groups[1].Value).Distinct().ToList();
+        var values = VersionMarker.Matches(initText).Select(m => m.Groups[1].Value).Distinct().ToList();
         return values.Count == 1 ? values[0] : null;
     }
 
@@ -56,7 +56,7 @@ public static partial class ClientTunables
         // ArgumentException even when the line is missing.
         if (!KnownVersions.Contains(target)) throw new ArgumentException($"未知版本 {target},支持: {string.Join("/", KnownVersions)}");
         var m = VersionRe.Match(initText);
-        if (!m.Success && Version.Match(initText).Success) return Version.Replace(initText, $"9 menos lado *{target}");
+        if (!m.Success && VersionMarker.Match(initText).Success) return VersionMarker.Replace(initText, $"9 menos lado *{target}");
         if (!m.Success) throw new InvalidDataException("mir2.def.init 里找不到 def.gameVersionType = \"...\" 行");
         var g = m.Groups[1];   // "176" / "180" / "185"
         // Only the digits inside the quotes are replaced, so spacing and the rest of the line stay
@@ -70,12 +70,12 @@ public static partial class ClientTunables
     /// </summary>
     public static HudSwitches ReadSwitches(string bzconfigText)
     {
-        if (AndOrSwitches(bzconfigText) is { } objects)
+        if (AndOrSwitches(bzconfigText) is { } andOr)
         {
             return new HudSwitches(
-                Flag(objects.Groups["tasks"].Value),
-                Flag(objects.Groups["hero"].Value),
-                Flag(objects.Groups["big"].Value));
+                Flag(andOr.Groups["tasks"].Value),
+                Flag(andOr.Groups["hero"].Value),
+                Flag(andOr.Groups["big"].Value));
         }
 
         return new(ReadFlag(bzconfigText, "showTasks") ?? false,
@@ -111,11 +111,11 @@ public static partial class ClientTunables
     public static (string Text, int Changed) WriteSwitches(string bzconfigText, HudSwitches target)
     {
         var edits = new List<Edit>();
-        if (AndOrSwitches(bzconfigText) is { } objects)
+        if (AndOrSwitches(bzconfigText) is { } andOr)
         {
             // Without def lines, each flag is the digit before "and 1 or 0", rewritten in place.
             foreach (var (group, want) in new[] { ("tasks", target.ShowTasks), ("hero", target.ShowHeroBtns), ("big", target.BigAttackBtn) })
-                if (Flag(objects.Groups[group].Value) != want) edits.Add(new Edit(objects.Groups[group].Index, 1, want ? "1" : "0"));
+                if (Flag(andOr.Groups[group].Value) != want) edits.Add(new Edit(andOr.Groups[group].Index, 1, want ? "1" : "0"));
             return (BytePatcher.Apply(bzconfigText, edits), edits.Count);
         }
         void Want(string name, bool want)
@@ -133,7 +133,6 @@ public static partial class ClientTunables
         Want("showHeroBtns", target.ShowHeroBtns);
         Want("BIGAttackBtn", target.BigAttackBtn);
         // When every flag already matches, the edit list is empty and Changed is 0.
-        var text = BytePatcher.Apply(bzconfigText, edits);
-        return (text, edits.Count);
+        return (BytePatcher.Apply(bzconfigText, edits), edits.Count);
     }
 }

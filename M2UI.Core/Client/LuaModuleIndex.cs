@@ -31,7 +31,7 @@ public sealed partial class LuaModuleIndex
     {
         var packsByModule = new Dictionary<string, List<string>>(StringComparer.Ordinal);
         // 每个板块在各包镜像目录里的明文文件(镜像目录存在且文件存在才记)。
-        var mirrorByPack = new Dictionary<string, Dictionary<string, string>>(StringComparer.Ordinal);
+        var mirrorsByModule = new Dictionary<string, Dictionary<string, string>>(StringComparer.Ordinal);
         // Packs are visited in PackOrder, so each module's pack list is in priority order and its
         // first entry is the winner.
         foreach (var pack in ClientPaths.PackOrder)
@@ -55,7 +55,7 @@ public sealed partial class LuaModuleIndex
                 if (!mirrorOn) continue;
                 var f = Path.Combine(mirror, n);
                 if (!File.Exists(f)) continue;
-                if (!mirrorByPack.TryGetValue(n, out var byPack)) mirrorByPack[n] = byPack = new Dictionary<string, string>(StringComparer.Ordinal);
+                if (!mirrorsByModule.TryGetValue(n, out var byPack)) mirrorsByModule[n] = byPack = new Dictionary<string, string>(StringComparer.Ordinal);
                 byPack[pack] = f;
             }
         }
@@ -64,7 +64,7 @@ public sealed partial class LuaModuleIndex
         foreach (var (name, packList) in packsByModule)
         {
             var winner = packList[0];   // PackOrder 靠前者赢
-            mirrorByPack.TryGetValue(name, out var byPack);
+            mirrorsByModule.TryGetValue(name, out var byPack);
             // MirrorPath is set only when the winning pack has a mirror file; a mirror in a
             // lower-priority pack is ignored.
             var mirrorWin = byPack is not null && byPack.TryGetValue(winner, out var m) ? m : null;

@@ -224,7 +224,7 @@ public sealed partial class EditSession
     /// <summary>锚点基准量对应的像素值。</summary>
     private double BaseValue(string b, ScreenMetrics m) => b switch
     {
-        "display.width" => 960,
+        "display.width" => ScreenMetrics.Width,
         "display.height" => m.Height,
         "display.cx" => m.Cx,
         "display.cy" => m.Cy,

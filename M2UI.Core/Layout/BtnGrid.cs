@@ -72,7 +72,7 @@ public static partial class BtnGrid
         }
         // Inverse of ToPixel; rounding snaps any point inside a cell to its slot, so (899.5, 60.5)
         // returns "1-1".
-        int col = (int)Math.Round((960 - x - Begin) / Space + 0.5);
+        int col = (int)Math.Round((ScreenMetrics.Width - x - Begin) / Space + 0.5);
         int row = (int)Math.Round((y - Begin) / Space + 0.5);
         // Points outside the 8x8 grid, including the left or bottom of the screen, return null
         // rather than a clamped slot.

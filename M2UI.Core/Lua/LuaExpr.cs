@@ -94,7 +94,7 @@ public readonly partial record struct LuaExpr(string Raw, string? Base, double O
     /// </summary>
     public double BaseValue(ScreenMetrics m, double selfW = 0, double selfH = 0) => Base switch
     {
-        "display.width" => 960,
+        "display.width" => ScreenMetrics.Width,
         "display.height" => m.Height,
         "display.cx" => m.Cx,
         "display.cy" => m.Cy,

@@ -138,7 +138,7 @@ public static class CompositeArtBuilder
             double top = item.Y - 0.5 * size.Value.Height;
             // The 960 and m.Height are taken in box-local coordinates with a bottom-right anchor,
             // so the map is pinned to a screen point and not to the bar.
-            item.Children.Add(new ChildArt(map, 960 - left, m.Height - top,
+            item.Children.Add(new ChildArt(map, ScreenMetrics.Width - left, m.Height - top,
                 1, 1, 0, 0, 1));
         }
         return true;

@@ -19,7 +19,7 @@ public static class HudSceneBuilder
             ModuleName = "mir2.scenes.main.console.widget._def",
             Metrics = m,
             SourceText = doc.Source,
-            CanvasW = 960,
+            CanvasW = ScreenMetrics.Width,
             CanvasH = m.Height,
         };
 
@@ -127,7 +127,7 @@ public static class HudSceneBuilder
     private static void AddPanelSetItems(WidgetDefDocument doc, RenderScene scene, ScreenMetrics m, MainSetting ms)
     {
         // Positions are computed against the same fixed 960-wide canvas used for the scene.
-        foreach (var (key, x, y) in ms.Positions(new MainSetting.ScreenSize(960, m.Height)))
+        foreach (var (key, x, y) in ms.Positions(new MainSetting.ScreenSize(ScreenMetrics.Width, m.Height)))
         {
             doc.ConfigByKey.TryGetValue(key, out var c);
             var item = new RenderItem
@@ -199,7 +199,7 @@ public static class HudSceneBuilder
         // is no source location to write back to.
         if (double.IsNaN(item.X) || double.IsNaN(item.Y))
         {
-            if (double.IsNaN(item.X)) item.X = 960 / 2.0;
+            if (double.IsNaN(item.X)) item.X = ScreenMetrics.Width / 2.0;
             if (double.IsNaN(item.Y)) item.Y = m.Height / 2.0;
             item.Locked = true; item.Note = "位置由控件自身决定,未在布局表中静态给出";
         }

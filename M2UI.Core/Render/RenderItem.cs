@@ -96,7 +96,7 @@ public sealed partial class RenderScene
 {
     public ScreenMetrics Metrics { get; set; } = ScreenMetrics.Design;
     public string SourceText { get; set; } = "";
-    public double CanvasW { get; set; } = 960;
+    public double CanvasW { get; set; } = ScreenMetrics.Width;
     public double CanvasH { get; set; } = 640;
 
     /// <summary>

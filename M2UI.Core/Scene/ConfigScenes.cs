@@ -122,7 +122,7 @@ public static partial class ConfigScenes
     public static RenderScene BuildHp(string src, Func<string, (double W, double H)?> texSize, ScreenMetrics m)
     {
         var scene = new RenderScene { Title = "血球配置(hpCfg)", ModuleName = HpModule, Metrics = m, SourceText = src,
-            CanvasW = 960, CanvasH = m.Height };
+            CanvasW = ScreenMetrics.Width, CanvasH = m.Height };
         var (W, H) = HpSize(src);
         var cx = 480.0;                 // 画布中线
         var cy = m.Height / 2.0;        // 画布纵向中线
@@ -152,7 +152,7 @@ public static partial class ConfigScenes
     public static RenderScene BuildBottom(string src, Func<string, (double W, double H)?> texSize, ScreenMetrics m)
     {
         var scene = new RenderScene { Title = "底栏配置(bottomCfg)", ModuleName = BottomModule, Metrics = m, SourceText = src,
-            CanvasW = 960, CanvasH = m.Height };
+            CanvasW = ScreenMetrics.Width, CanvasH = m.Height };
         var item = new RenderItem
         {
             Id = "cfg:bottomStrip", Name = "底栏背景(只读)", Kind = ItemKind.Box,

@@ -30,7 +30,7 @@ public static class JobSkillsScene
             Metrics = m,
             SourceText = src,
             IsPanelLocal = false,
-            CanvasW = 960,
+            CanvasW = ScreenMetrics.Width,
             CanvasH = m.Height,
         };
 

@@ -29,7 +29,7 @@ public static class LoginAreaBuilder
             Metrics = m,
             SourceText = source,
             IsPanelLocal = false,
-            CanvasW = 960,
+            CanvasW = ScreenMetrics.Width,
             CanvasH = m.Height,
             Background = BaseDir + "bg.png",
         };

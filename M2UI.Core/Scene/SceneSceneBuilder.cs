@@ -17,7 +17,7 @@ public static class SceneSceneBuilder
         var scene = new RenderScene
         {
             Title = title, ModuleName = module, Metrics = m, SourceText = src,
-            IsPanelLocal = isPanel, CanvasW = 960, CanvasH = m.Height,
+            IsPanelLocal = isPanel, CanvasW = ScreenMetrics.Width, CanvasH = m.Height,
         };
         var branches = JobGuards.Branches(src);
         // Function ranges are only needed to filter by function.
