@@ -241,11 +241,11 @@ public sealed partial class EditSession
         ValueSpan? span = it.BtnposSpan;
         // Without a literal span there is nothing to replace, so no undo step is pushed either.
         if (span is null) return;                              // 源码里不是直接的字符串字面量
-        if (!BtnGrid.TryParse(btnpos, out int col, out int row)) return; // 非法不写
+        if (!BtnGrid.TryParse(btnpos, out int row, out int col)) return; // 非法不写
         Push(it);
         double ox = it.X, oy = it.Y;
 
-        Point2 p = BtnGrid.ToPixel(col, row);
+        Point2 p = BtnGrid.ToPixel(row, col);
         it.Btnpos = btnpos;
         it.X = p.X;
         it.Y = p.Y;

@@ -52,7 +52,7 @@ public static partial class BtnGrid
     /// Example: row 1, col 1 gives (960-37.5-23, 37.5+23) = (899.5, 60.5).
     /// </summary>
     public static Point2 ToPixel(int row, int col)
-        => new(960 - (col - 0.5) * Space - Begin, (row - 0.5) * Space + Begin);
+        => new(ScreenMetrics.Width - (col - 0.5) * Space - Begin, (row - 0.5) * Space + Begin);
 
     /// <summary>
     /// 像素 → btnpos:row=round((y-BEGIN)/Space+0.5),

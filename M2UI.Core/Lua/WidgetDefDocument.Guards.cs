@@ -29,7 +29,7 @@ public sealed partial class WidgetDefDocument
     /// </summary>
     static string? Str(RawEntry e, string name) => e.Field(name)?.ValRaw.Trim('"', '\'', ' ', '\t');
 
-    static LayoutEntry ToLayout(RawEntry raw, AppendGuard? guard = null)
+    static LayoutEntry ToEngineLayout(RawEntry raw, AppendGuard? guard = null)
     {
         // KeyIsStatic is true only when the raw KEY value starts with a quote, meaning a string
         // literal rather than an expression.

@@ -80,7 +80,7 @@ public sealed partial class LayoutEntry
     public AppendGuard? Guard { get; set; }
 }
 
-/// <summary>single file 解析结果（只 L1 结构索引；源一字不改，增改走 <see cref="Scene.EditPlan"/>）。
+/// <summary>single file 解析结果（结构索引；源一字不改，增改走 <see cref="Editing.EditSession"/>）。
 /// 解析器只声明符号存在；parse 只覆盖解析目标需要的顶层形态：<c>local name = { entry, entry }</c> 表达式，
 /// <c>default[#default + 1] = { entry }</c> 赋值；entry 内 <c>name = value</c> 与 <c>[expr] = value</c> 显式命名项 + 无名索引项，
 /// 多行 / 跨行 value（<c>-1027 + bit.rshift(...) +\n 14</c>）按 lua table 风格多行续接。
@@ -120,7 +120,7 @@ public sealed partial class WidgetDefDocument
                 BtnId = Str(k, "BTNID"),
                 Name = Str(k, "NAME"),
                 Desc = Str(k, "DESC"),
-                Id = k.Field("ID") is { } id && int.TryParse(id.ValRaw.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var v) ? v : (int?)null,
+                Id = k.Field("ID") is { } id && int.TryParse(id.ValRaw.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var v) ? v : null,
                 BanRemove = k.Field("BANREMOVE") is { } br && string.Equals(br.ValRaw.Trim(), "true", StringComparison.OrdinalIgnoreCase),
             };
             config.Add(cdef);
@@ -129,9 +129,9 @@ public sealed partial class WidgetDefDocument
         config.AddRange(ParseNamedTable(source, "Config").Select(ToControlDef).OfType<ControlDef>());
         var def = ParseNamedTable(source, "default").Select(ToLayout).ToList();
         def.AddRange(ParseNamedTable(source, "Default").Select(ToLayout));
-        def.AddRange(ParseNamedTable(source, "DEFAULT_CONFIG").ConvertAll(r => ToLayout(r, null)));
+        def.AddRange(ParseNamedTable(source, "DEFAULT_CONFIG").ConvertAll(r => ToEngineLayout(r)));
         var defPc = ParseNamedTable(source, "default_pc").Select(ToLayout).ToList();
-        defPc.AddRange(ParseNamedTable(source, "PC_CONFIG").ConvertAll(r => ToLayout(r, null)));
+        defPc.AddRange(ParseNamedTable(source, "PC_CONFIG").ConvertAll(r => ToEngineLayout(r)));
         defPc.AddRange(ParseNamedTable(source, "DefaultPc").Select(ToLayout));
         var appendEntries = ParseAppends(source);
         var guards = ClassifyAppends(source, appendEntries);
@@ -139,7 +139,7 @@ public sealed partial class WidgetDefDocument
         // Guards are matched by index, which holds because ClassifyAppends returns exactly one
         // guard per append entry, in the same source order as ParseAppends produced them.
         var engine = Engine(source);
-        for (var i = 0; i < appendEntries.Count; i++) { var e = engine ? ToLayout(appendEntries[i], null) : ToLayout(appendEntries[i]); e.Guard = guards[i]; appends.Add(e); }
+        for (var i = 0; i < appendEntries.Count; i++) { var e = engine ? ToEngineLayout(appendEntries[i]) : ToLayout(appendEntries[i]); e.Guard = guards[i]; appends.Add(e); }
         return new WidgetDefDocument(source, config, def, defPc, appends);
     }
 
@@ -189,12 +189,12 @@ public sealed partial class WidgetDefDocument
         if (TitleCase(src)) return ClassifyBlockAppends(src, appends);
         // The engine layout's appends are judged by their condition's form.
         if (Engine(src)) return appends.Select(raw => EvaluateAppend(src, raw)).ToList();
-        var raw = PosSiteExtractor.BuildCodeMask(src);
+        var mask = PosSiteExtractor.BuildCodeMask(src);
         var arr = src.ToCharArray();
         // Characters outside code become spaces rather than being removed, so every match index in
         // the masked text equals the same index in src and cond slices can be cut from the
         // original.
-        for (var i = 0; i < arr.Length; i++) if (!raw[i]) arr[i] = ' ';
+        for (var i = 0; i < arr.Length; i++) if (!mask[i]) arr[i] = ' ';
         var masked = new string(arr);
 
         // masked 里非代码字符（字符串 / 注释）已替成 ' '，keyword 只在代码区命中；cond 文本从 src 原文截取。
