@@ -136,7 +136,7 @@ public static class CompositeArtBuilder
             // top-left corner.
             double left = item.X - 0.5 * size.Value.Width;
             double top = item.Y - 0.5 * size.Value.Height;
-            // The 960 and m.Height are taken in box-local coordinates with a bottom-right anchor,
+            // ScreenMetrics.Width and m.Height are taken in box-local coordinates with a bottom-right anchor,
             // so the map is pinned to a screen point and not to the bar.
             item.Children.Add(new ChildArt(map, ScreenMetrics.Width - left, m.Height - top,
                 1, 1, 0, 0, 1));
@@ -151,7 +151,7 @@ public static class CompositeArtBuilder
         var b3 = ctx.TexSize("pic/bzmir/newui/bottom/bg3.png");
         // All three strips must exist; bg2's stretch width depends on both bg1 and bg3.
         if (b1 is null || b2 is null || b3 is null) return false;
-        const double S = 960;
+        const double S = ScreenMetrics.Width;
         const double H = 28;
         item.BoxW = S; item.BoxH = H; item.AnchorX = 0.5; item.AnchorY = 0.5;
         item.Children.Add(new ChildArt("pic/bzmir/newui/bottom/bg1.png", 0, 0, 0, 0, 0, 0, 1));

@@ -97,7 +97,7 @@ public sealed partial class RenderScene
     public ScreenMetrics Metrics { get; set; } = ScreenMetrics.Design;
     public string SourceText { get; set; } = "";
     public double CanvasW { get; set; } = ScreenMetrics.Width;
-    public double CanvasH { get; set; } = 640;
+    public double CanvasH { get; set; } = ScreenMetrics.Design.Height;
 
     /// <summary>
     /// 需要单列一份源码的额外配置文本(如 mir2.bzUIConfig),按 key 序数比较。

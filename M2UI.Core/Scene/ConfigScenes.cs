@@ -110,8 +110,7 @@ public static partial class ConfigScenes
                 // hpbg's offset.
                 var item = Piece("btn:" + f.Name, "按钮·" + f.Name, $"pic/bzmir/newui/hp/{pic}.png", block,
                     boxX + bgW / 2, boxY, 0.5, 0.5);
-                var scale = NumV(block, "scale") ?? 1;
-                item.Scale = scale;
+                item.Scale = NumV(block, "scale") ?? 1;
                 item.ScaleSpan = Span(block, "scale");   // scale 也是可编辑抽象值,面板里可拖
                 items.Add(item);
             }

@@ -50,7 +50,7 @@ public static class GameFlow
     }
 
     /// <summary>主流程串联的各步。</summary>
-    public static readonly (string ModuleName, string Label)[] Flow =
+    public static readonly (string Nav, string Label)[] Flow =
     [
         ("flow:login", "登录"),
         ("flow:areas", "选区"),

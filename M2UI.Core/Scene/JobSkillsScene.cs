@@ -39,14 +39,14 @@ public static class JobSkillsScene
         // The running count spans every matching branch, so entries from two blocks for the same
         // job never share a grid slot.
         int n = 0;
-        foreach (var (hs, he, cond) in branches)
+        foreach (var (from, to, branchJob) in branches)
         {
-            if (cond != job) continue;
-            var tm = Regex.Match(src[hs..he], @"autoSkills\s*=\s*\{");
+            if (branchJob != job) continue;
+            var tm = Regex.Match(src[from..to], @"autoSkills\s*=\s*\{");
             if (!tm.Success) continue;
             // Converts the match to an absolute offset of the '{' in the whole source, because
             // ReadEntryAt reads from the full text.
-            int tableOpen = hs + tm.Index + tm.Length - 1;
+            int tableOpen = from + tm.Index + tm.Length - 1;
             RawEntry? table = WidgetDefDocument.ReadEntryAt(src, tableOpen);
             if (table is null) continue;
 

@@ -177,9 +177,9 @@ public static class LoginAreaBuilder
         // NaN from Eval means the expression could not be reduced with the given metrics.
         double x = it.XExpr!.Value.Eval(m);
         double y = it.YExpr!.Value.Eval(m);
-        // 480 is the horizontal centre of the 960-wide canvas; the vertical fallback is half the
+        // Cx is the horizontal centre of the 960-wide canvas; the vertical fallback is half the
         // screen height.
-        it.X = double.IsNaN(x) ? 480 : x;
+        it.X = double.IsNaN(x) ? m.Cx : x;
         it.Y = double.IsNaN(y) ? m.Height / 2 : y;
         // The note is added if either axis fell back, even when the other axis resolved.
         if (double.IsNaN(x) || double.IsNaN(y))

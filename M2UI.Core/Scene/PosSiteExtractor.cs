@@ -50,7 +50,7 @@ public static class PosSiteExtractor
         bool[] mask = BuildCodeMask(src);
         int[] lines = BuildLineStarts(src);
         var sites = new List<SceneSite>();
-        int seg = 0;
+        int nextIndex = 0;
 
         foreach (Match rm in RootRe.Matches(src))
         {
@@ -64,7 +64,7 @@ public static class PosSiteExtractor
             string root = rm.Groups[1].Value;
             string ctorArg = src[(open + 1)..close];
 
-            var site = new SceneSite { Index = seg, Position = rm.Index, Line = LineOf(lines, rm.Index) };
+            var site = new SceneSite { Index = nextIndex, Position = rm.Index, Line = LineOf(lines, rm.Index) };
 
             if (root == "an.newLabel")
             {
@@ -156,7 +156,7 @@ public static class PosSiteExtractor
 
             // Incremented only for sites that are added, so Index stays dense and in order of
             // appearance.
-            seg++;
+            nextIndex++;
             sites.Add(site);
         }
         return sites;
